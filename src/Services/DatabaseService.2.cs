@@ -6,19 +6,10 @@ namespace ZalriTia.Services;
 public static partial class DatabaseService
 {
     /// <summary>
-    /// Read on every access, so each new connection opens whatever database AppStoragePaths reports
-    /// as active at that moment. Switching databases takes effect on the next call without a
-    /// restart.
+    /// Read on every access, so each new connection opens whatever database DatabaseConfiguration
+    /// reports as active at that moment (demo switch, data-folder override, foreign keys on).
     /// </summary>
-    private static string ConnectionString
-    {
-        get
-        {
-            var databasePath = AppStoragePaths.GetActiveDatabasePath();
-
-            return $"Data Source={databasePath}";
-        }
-    }
+    private static string ConnectionString => DatabaseConfiguration.ConnectionString;
 
     /// <summary>
     /// Runs a statement on the caller's open connection and lets every SqliteException reach the

@@ -8,12 +8,6 @@ namespace ZalriTia.Services
 {
     public static partial class DatabaseService
     {
-        /// <summary>
-        /// The path is read again on every use, so a change to the database location applies to the
-        /// next connection that is opened.
-        /// </summary>
-        private static string ConnectionString => $"Data Source={DatabaseFileService.GetDatabasePath()}";
-
         public static void DeleteProject(int id)
         {
             // Initialize runs before each connection is opened, so every public entry point works

@@ -9,12 +9,6 @@ namespace ZalriTia.Services;
 
 public static partial class DatabaseService
 {
-    /// <summary>
-    /// Built once, on first use of the class, from the path configured in AppServices.Stores. A
-    /// path change after that is not picked up.
-    /// </summary>
-    private static string ConnectionString { get; } =
-        "Data Source=" + AppServices.Stores.DatabasePath;
     private static CatalogItem[] BuildSignMakingCatalog()
     {
         // Local factory that keeps the seed table readable. Tax rate and active state are not set

@@ -5,8 +5,6 @@ namespace ZalriTia.Services;
 
 public static partial class DatabaseService
 {
-    private static string ConnectionString { get; }
-
     /// <summary>
     /// Removes trade offer templates whose resource prefix is not in the retained set.
     /// </summary>

@@ -5,13 +5,6 @@ namespace ZalriTia.Services;
 
 public static partial class DatabaseService
 {
-    /// <summary>
-    /// The property is read again on each call, so each new connection uses the path that AppPaths
-    /// reports at that moment.
-    /// </summary>
-    private static string ConnectionString =>
-        $"Data Source={AppPaths.DatabasePath}";
-
     public static void AddMeasurement(MeasurementItem item)
     {
         // Every public method calls Initialize before it opens its own connection. The order of

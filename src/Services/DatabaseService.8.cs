@@ -10,12 +10,6 @@ namespace ZalriTia.Services
     public static partial class DatabaseService
     {
         /// <summary>
-        /// Rebuilt on every access, so each call uses whatever AppPaths.DatabasePath returns at
-        /// that moment.
-        /// </summary>
-        private static string ConnectionString => $"Data Source={AppPaths.DatabasePath}";
-
-        /// <summary>
         /// Each call opens and disposes its own connection. The item is written as given, and no
         /// totals are recalculated here.
         /// </summary>

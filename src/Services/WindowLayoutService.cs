@@ -4,17 +4,6 @@ using System.Windows;
 namespace ZalriTia.Services;
 
 /// <summary>
-/// Sizes in WPF device-independent units, together with the minimums the window should enforce.
-/// </summary>
-public sealed record WindowLayoutResult(
-    double Left,
-    double Top,
-    double Width,
-    double Height,
-    double MinimumWidth,
-    double MinimumHeight);
-
-/// <summary>
 /// Berechnet DPI-sichere Fenstergrößen anhand der WPF-Arbeitsfläche.
 /// </summary>
 public static class WindowLayoutService
