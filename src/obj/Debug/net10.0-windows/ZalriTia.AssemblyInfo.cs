@@ -18,7 +18,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("ZalriTia")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("15.21.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("15.21.0+8c273023272849335a18aeb0e64d3ef44409be97")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("15.21.0+d1c77482651a3bebeb0269a10fb625126cbba2a0")]
 [assembly: System.Reflection.AssemblyProductAttribute("ZalriTia")]
 [assembly: System.Reflection.AssemblyTitleAttribute("ZalriTia")]
 [assembly: System.Reflection.AssemblyVersionAttribute("15.21.0.0")]

@@ -1,0 +1,55 @@
+using System.Windows;
+using ZalriTia.Services;
+
+namespace ZalriTia;
+
+/// <summary>
+/// Start of the program: data folders, database, language, then the main window.
+/// </summary>
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // Both may move the data folders, so they run before anything reads a data path.
+        DemoModeService.Configure(e.Args);
+        ManufacturerModeService.Configure(e.Args);
+        AppDataStartup.Prepare();
+        // ViewModel field initialisers read texts, so the language is loaded before any of them.
+        LanguageManager.Load(SettingsService.Load().LanguageCode);
+        DemoDataService.EnsureSeeded();
+
+        MainWindow = new MainWindow();
+        MainWindow.Show();
+    }
+}
+
+/// <summary>
+/// The data part of the start, free of WPF: creates and migrates the schema. Every step is
+/// idempotent, so it runs on every start.
+/// </summary>
+public static class AppDataStartup
+{
+    public static void Prepare()
+    {
+        // The legacy import must run before anything else opens the database.
+        DatabaseMigrationService.InitializeAndMigrate();
+        DatabaseService.Initialize();
+        // The migrations alter tables that Initialize creates; they run in the order of their ids.
+        DatabaseMigrationService.ApplyMaterialRollWidthsMigration();
+        DatabaseMigrationService.ApplyProductionCostsMigration();
+        DatabaseMigrationService.ApplySmallMaterialsMigration();
+        DatabaseMigrationService.ApplyInvoiceComplianceMigration();
+        DatabaseMigrationService.ApplySalesOrdersMigration();
+        DatabaseMigrationService.ApplySalesOrderProductionInvoiceMigration();
+        DatabaseMigrationService.ApplyProductionPlanningMigration();
+        DatabaseMigrationService.ApplyOfferCatalogMigration();
+        DatabaseMigrationService.ApplyCatalogHierarchyMigration();
+        DatabaseMigrationService.ApplyCatalogManagementMigration();
+        DatabaseMigrationService.ApplyOfferTemplatesMigration();
+        DatabaseMigrationService.ApplyProductionWorkCardMigration();
+        DatabaseMigrationService.ApplySmartMaterialImportMigration();
+        DatabaseMigrationService.ApplyFinancialPrecisionMigration();
+        DatabaseIntegrityService.Initialize();
+    }
+}

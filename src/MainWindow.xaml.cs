@@ -1,0 +1,61 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZalriTia.Services;
+
+namespace ZalriTia;
+
+/// <summary>
+/// The shell: a navigation list beside the content area. Each screen's ViewModel is created once
+/// and kept (the project-scoped ones subscribe to CurrentProjectService for good); its view is
+/// created on first show.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private sealed record Screen(object ViewModel, Func<FrameworkElement> CreateView, Action? OnShow)
+    {
+        public FrameworkElement? View { get; set; }
+    }
+
+    private readonly Dictionary<string, Screen> screens = new(StringComparer.Ordinal);
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        var layout = WindowLayoutService.CalculateInitial(SystemParameters.WorkArea);
+        (Left, Top, Width, Height, MinWidth, MinHeight) = (layout.Left, layout.Top, layout.Width, layout.Height, layout.MinWidth, layout.MinHeight);
+        SourceInitialized += (_, _) =>
+        {
+            var clamped = WindowLayoutService.ClampToWorkingArea(SystemParameters.WorkArea, new Rect(Left, Top, Width, Height));
+            (Left, Top, Width, Height) = (clamped.Left, clamped.Top, clamped.Width, clamped.Height);
+        };
+
+        // Overview and projects
+
+        // Customers
+
+        // Materials and catalogue
+
+        // Sales and billing
+
+        // Settings
+
+        Navigation.SelectedIndex = 0;
+    }
+
+    /// <summary>Registers a screen under the Tag of its navigation entry.</summary>
+    private void Register(string tag, object viewModel, Func<FrameworkElement> createView, Action? onShow = null)
+        => screens[tag] = new Screen(viewModel, createView, onShow);
+
+    /// <summary>Shows the screen whose navigation entry carries the tag.</summary>
+    private void Navigate(string tag)
+        => Navigation.SelectedItem = Navigation.Items.OfType<ListBoxItem>().FirstOrDefault(item => Equals(item.Tag, tag));
+
+    private void Navigation_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (Navigation.SelectedItem is not ListBoxItem { Tag: string tag } || !screens.TryGetValue(tag, out var screen)) return;
+        screen.View ??= screen.CreateView();
+        screen.View.DataContext = screen.ViewModel;
+        screen.OnShow?.Invoke();
+        ScreenHost.Content = screen.View;
+    }
+}
