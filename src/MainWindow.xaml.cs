@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalriTia.Services;
+using ZalriTia.ViewModels;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
@@ -30,6 +32,28 @@ public partial class MainWindow : Window
         };
 
         // Overview and projects
+        var dashboard = new DashboardViewModel();
+        Register("Dashboard", dashboard, () => new DashboardView(), dashboard.Refresh);
+        var projects = new ProjectsViewModel();
+        Register("Projects", projects, () => new ProjectsView(), () => projects.Load(projects.SearchText));
+        var projectCenter = new ProjectCenterViewModel();
+        Register("ProjectCenter", projectCenter, () => new ProjectCenterView(), () => projectCenter.Load(projectCenter.SearchText));
+        var workspace = new ProjectWorkspaceViewModel();
+        Register("ProjectWorkspace", workspace, () => new ProjectWorkspaceView(), workspace.Refresh);
+        var crm = new CrmViewModel();
+        Register("Crm", crm, () => new CrmView(), crm.Refresh);
+        var schedule = new ScheduleViewModel();
+        Register("Schedule", schedule, () => new ScheduleView(), schedule.Refresh);
+        // Projects reloads on show and keeps its own selection, so the linked project is selected there first.
+        schedule.ProjectNavigationRequested += (_, project) =>
+        {
+            projects.SelectedProject = projects.Projects.FirstOrDefault(x => x.Id == project.Id) ?? projects.SelectedProject;
+            Navigate("Projects");
+        };
+        var measurements = new MeasurementsViewModel();
+        Register("Measurements", measurements, () => new MeasurementsView(), measurements.Refresh);
+        var media = new ProjectMediaViewModel();
+        Register("ProjectMedia", media, () => new ProjectMediaView(), media.Refresh);
 
         // Customers
 

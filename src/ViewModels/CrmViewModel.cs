@@ -291,7 +291,7 @@ namespace ZalriTia.ViewModels
 
             // This changes the cached instance before the update call, so if the update fails the
             // list still shows it as done until the next reload.
-            SelectedActivity.Status = LanguageManager.GetString("CrmDoneButton");
+            SelectedActivity.Status = "Erledigt";
             DatabaseService.UpdateCrmActivity(SelectedActivity);
             var completedActivityId = SelectedActivity.Id;
             Load(SearchText);

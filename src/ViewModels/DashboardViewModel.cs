@@ -194,7 +194,7 @@ namespace ZalriTia.ViewModels
 
         public void Refresh()
         {
-            var customers = DatabaseService.GetCustomers("");
+            var customers = CustomerRepository.GetCustomers("");
             var projects = DatabaseService.GetProjects("");
             var offers = DatabaseService.GetOffers("");
             var invoices = DatabaseService.GetInvoices("");
@@ -216,7 +216,7 @@ namespace ZalriTia.ViewModels
 
             // Any status other than the paid one counts as open, so OpenInvoiceCount and
             // OpenInvoiceTotal use the same rule.
-            OpenInvoiceCount = invoices.Count(x => !string.Equals(x.Status, "Bezahlt", StringComparison.OrdinalIgnoreCase));
+            OpenInvoiceCount = invoices.Count(x => InvoiceStatusCodes.Normalize(x.Status) != InvoiceStatusCodes.Paid);
             OpenCrmCount = crmActivities.Count(x => !string.Equals(x.Status, "Erledigt", StringComparison.OrdinalIgnoreCase));
             // Only appointments not marked done are counted. The upcoming list applies the same
             // filter, so it never shows items this count excludes.
@@ -233,7 +233,7 @@ namespace ZalriTia.ViewModels
 
             OfferTotal = offers.Sum(x => x.GrossAmount);
             InvoiceTotal = invoices.Sum(x => x.GrossAmount);
-            OpenInvoiceTotal = invoices.Where(x => !string.Equals(x.Status, "Bezahlt", StringComparison.OrdinalIgnoreCase)).Sum(x => x.GrossAmount);
+            OpenInvoiceTotal = invoices.Where(x => InvoiceStatusCodes.Normalize(x.Status) != InvoiceStatusCodes.Paid).Sum(x => x.GrossAmount);
             MaterialCostTotal = materialCalculations.Sum(x => x.MaterialCost);
             // Profit is summed from the stored calculations, not derived from the invoice or offer
             // totals shown alongside it.

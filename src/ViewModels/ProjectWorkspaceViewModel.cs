@@ -389,11 +389,10 @@ public class ProjectWorkspaceViewModel : ViewModelBase
         InvoiceCount = rows.Count;
         TotalInvoiceNet = rows.Sum(x => x.NetAmount);
         TotalInvoiceGross = rows.Sum(x => x.GrossAmount);
-        // Open means any status other than the localized paid text, ignoring case, and that
-        // includes a blank status. For example, invoices of 1000 open and 500 paid give
-        // TotalInvoiceGross 1500 and OpenInvoiceGross 1000.
+        // Open means any status other than paid, and that includes a blank status. For example,
+        // invoices of 1000 open and 500 paid give TotalInvoiceGross 1500 and OpenInvoiceGross 1000.
         OpenInvoiceGross = rows
-            .Where(x => !string.Equals(x.Status, LanguageManager.GetString("ProjectWorkspacePaid"), StringComparison.OrdinalIgnoreCase))
+            .Where(x => InvoiceStatusCodes.Normalize(x.Status) != InvoiceStatusCodes.Paid)
             .Sum(x => x.GrossAmount);
     }
 
@@ -438,10 +437,10 @@ public class ProjectWorkspaceViewModel : ViewModelBase
             Activities.Add(item);
         }
 
-        // An activity is open unless its status equals the localized done text, ignoring case. The
+        // An activity is open unless its status is the stored done value, ignoring case. The
         // list itself keeps done activities as well.
         OpenActivityCount = rows.Count(x =>
-            !string.Equals(x.Status, LanguageManager.GetString("CrmDoneButton"), StringComparison.OrdinalIgnoreCase));
+            !string.Equals(x.Status, "Erledigt", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

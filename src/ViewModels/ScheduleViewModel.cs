@@ -429,7 +429,7 @@ public class ScheduleViewModel : ViewModelBase
 
         // Edits the loaded instance in place before saving. The whole item is written as it was
         // loaded, so unsaved edits in the form are not included.
-        SelectedItem.Status = LanguageManager.GetString("CrmDoneButton");
+        SelectedItem.Status = "Erledigt";
         DatabaseService.UpdateScheduleItem(SelectedItem);
         // The Id is read before Load, because Load replaces SelectedItem.
         var completedItemId = SelectedItem.Id;
