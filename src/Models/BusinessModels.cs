@@ -8,7 +8,7 @@ namespace ZalriTia.Models;
 public sealed record EInvoiceExportResult(
     string Format,
     string XmlFile,
-    string PdfFile);
+    string? PdfFile);
 
 /// <summary>
 /// Nothing here checks that SentAtUtc has DateTimeKind.Utc.

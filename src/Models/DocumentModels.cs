@@ -21,12 +21,72 @@ public class SalesOrderItem
     public decimal Total       => MoneyMath.RoundMoney(Quantity * UnitPrice);
 }
 
+public class InvoiceItem
+{
+    public int    Id           { get; set; }
+    public int    InvoiceId    { get; set; }
+    public int    Position     { get; set; }
+    public string Description  { get; set; } = "";
+    public string Unit         { get; set; } = "";
+    public decimal Quantity    { get; set; } = 1;
+    public decimal UnitPrice   { get; set; }
+    public decimal VatRate     { get; set; } = 19;
+    /// <summary>
+    /// Rounded per line, like SalesOrderItem.Total.
+    /// </summary>
+    public decimal NetTotal    => MoneyMath.RoundMoney(Quantity * UnitPrice);
+}
+
+/// <summary>
+/// An offer line; same shape as OfferTemplateItem, with OfferId in place of TemplateId.
+/// </summary>
+public class OfferItem
+{
+    public int Id { get; set; }
+    public int OfferId { get; set; }
+    public int Position { get; set; }
+    public int CatalogItemId { get; set; }
+    public string ProductName { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Unit { get; set; } = "Stk.";
+    public decimal Quantity { get; set; } = 1;
+    public decimal UnitPrice { get; set; }
+    public decimal TaxRate { get; set; } = 19;
+}
+
 public enum DocumentEmailType
 {
     Offer,
     OrderConfirmation,
     Invoice,
     PaymentReminder
+}
+
+/// <summary>
+/// An e-mail before sending; the compose window edits it in place.
+/// </summary>
+public class DocumentEmailDraft
+{
+    public string Recipient { get; set; } = "";
+    public string Cc { get; set; } = "";
+    public string Bcc { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public string Body { get; set; } = "";
+    public List<string> Attachments { get; set; } = new();
+}
+
+public class DocumentEmailHistoryItem
+{
+    public string DocumentType { get; set; } = "";
+    public int DocumentId { get; set; }
+    public int CustomerId { get; set; }
+    public string DocumentNumber { get; set; } = "";
+    public string Recipient { get; set; } = "";
+    public string Subject { get; set; } = "";
+    /// <summary>
+    /// Already formatted as local time for display.
+    /// </summary>
+    public string SentAt { get; set; } = "";
 }
 
 public class ScheduleItem

@@ -17,3 +17,8 @@ public sealed class ReadinessReport(IReadOnlyList<ReadinessCheckItem> checks)
     /// </summary>
     public bool IsReady => Checks.Count > 0 && Checks.All(item => item.Passed);
 }
+
+/// <summary>
+/// One readiness check: its code, the group it is shown in, and whether it passed.
+/// </summary>
+public sealed record ReadinessCheckItem(string Code, string Category, bool Passed);

@@ -495,3 +495,13 @@ public static class BackupService
         public void Dispose() => Archive.Dispose();
     }
 }
+
+/// <summary>
+/// A backup archive that passed validation, with the schema version of the database it holds.
+/// </summary>
+public sealed record BackupInspection(string BackupFile, int SchemaVersion, DateTime LastWriteTime, long Length);
+
+/// <summary>
+/// SafetyBackupFile is the backup of the current data taken before the restore.
+/// </summary>
+public sealed record BackupRestoreResult(BackupInspection Inspection, string SafetyBackupFile);

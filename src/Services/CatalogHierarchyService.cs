@@ -66,7 +66,7 @@ public static class CatalogHierarchyService
     /// is not one of the six group keys. The result is always a group code and one of its leaf
     /// codes.
     /// </summary>
-    public static (string Category, string Subcategory) Classify(CatalogItem item)
+    public static (string CategoryCode, string SubcategoryCode) Classify(CatalogItem item)
     {
         // All four fields are joined and normalized, so a keyword can match in any of them, and
         // across field boundaries, because spaces are removed.

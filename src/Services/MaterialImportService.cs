@@ -285,7 +285,7 @@ namespace ZalriTia.Services
                     ? parsed : 0m;
         }
 
-        private static string ReadText(string path)
+        internal static string ReadText(string path)
         {
             byte[] bytes = File.ReadAllBytes(path);
             // Strict UTF-8 (throwOnInvalid) is tried first so that an invalid byte raises instead
@@ -296,7 +296,7 @@ namespace ZalriTia.Services
                 return Encoding.Latin1.GetString(bytes); }
         }
 
-        private static char DetectDelimiter(string content)
+        internal static char DetectDelimiter(string content)
         {
             // Only the header line decides the delimiter. On a tie the order ';', ',', '\t'
             // decides, since OrderByDescending is stable; a single-column header therefore yields
@@ -318,7 +318,7 @@ namespace ZalriTia.Services
             return count;
         }
 
-        private static List<List<string>> ParseCsv(string content, char delimiter)
+        internal static List<List<string>> ParseCsv(string content, char delimiter)
         {
             var rows = new List<List<string>>(); var row = new List<string>(); var cell = new StringBuilder();
             bool inQuotes = false;

@@ -120,3 +120,8 @@ public static class SupportBundleService
         JsonSerializer.Serialize(stream, value, new JsonSerializerOptions { WriteIndented = true });
     }
 }
+
+/// <summary>
+/// Sha256 is the archive's hash in upper-case hex.
+/// </summary>
+public sealed record SupportBundleResult(string FilePath, string Sha256, long Length);

@@ -397,9 +397,3 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
 
     private static string L(string key) => LanguageManager.GetString(key);
 }
-
-public sealed class SourceOrderDateFilterOption
-{
-    public string Code { get; init; } = "";
-    public string DisplayName { get; init; } = "";
-}
