@@ -51,5 +51,7 @@ public static class AppDataStartup
         DatabaseMigrationService.ApplySmartMaterialImportMigration();
         DatabaseMigrationService.ApplyFinancialPrecisionMigration();
         DatabaseIntegrityService.Initialize();
+        // The standard catalogue; only entries not yet in the table are added.
+        DatabaseService.SeedStandardCatalogItems();
     }
 }
