@@ -50,8 +50,9 @@ public partial class MainWindow : Window
             projects.SelectedProject = projects.Projects.FirstOrDefault(x => x.Id == project.Id) ?? projects.SelectedProject;
             Navigate("Projects");
         };
-        var measurements = new MeasurementsViewModel();
-        Register("Measurements", measurements, () => new MeasurementsView(), measurements.Refresh);
+        // Measurements waits for PdfService (issue 4):
+        // var measurements = new MeasurementsViewModel();
+        // Register("Measurements", measurements, () => new MeasurementsView(), measurements.Refresh);
         var media = new ProjectMediaViewModel();
         Register("ProjectMedia", media, () => new ProjectMediaView(), media.Refresh);
 
