@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Xml.Linq;
 using ZalriTia.Models;
 using QuestPDF.Fluent;
-using QuestPDF.Infrastructure;
 
 namespace ZalriTia.Services;
 
