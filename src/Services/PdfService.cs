@@ -26,8 +26,8 @@ public static class PdfService
     {
         var (code, titleKey) = invoice.InvoiceType switch
         {
-            "Prepayment" => (PdfDocumentTypeCodes.Prepayment, "WorkflowTypePrepayment"),
-            "Partial" => (PdfDocumentTypeCodes.PartialInvoice, "WorkflowTypePartialInvoice"),
+            InvoiceTypeCodes.Prepayment => (PdfDocumentTypeCodes.Prepayment, "WorkflowTypePrepayment"),
+            InvoiceTypeCodes.Partial => (PdfDocumentTypeCodes.PartialInvoice, "WorkflowTypePartialInvoice"),
             _ => (PdfDocumentTypeCodes.Invoice, "PdfInvoiceTitle")
         };
         var sheet = new Sheet(code, LanguageManager.GetString(titleKey), invoice.InvoiceNumber, invoice.CustomerName)
@@ -44,17 +44,20 @@ public static class PdfService
     }
 
     /// <summary>
-    /// The order's discount is shown between its subtotal and net amount.
+    /// The order's discount is shown between its subtotal and net amount. An order without items
+    /// is priced by its header, like the invoice drafted from it.
     /// </summary>
     public static string ExportSalesOrder(SalesOrder order)
     {
+        var lines = order.Items.Select(item => (item.Quantity, item.UnitPrice, item.VatRate)).ToList();
+        if (lines.Count == 0) lines.Add((1m, order.NetAmount + order.DiscountAmount, order.VatRate));
         var sheet = new Sheet(PdfDocumentTypeCodes.SalesOrder, LanguageManager.GetString("SalesOrdersPdfTitle"), order.OrderNumber, order.CustomerName)
         {
             Subject = order.Title,
             Facts = [(LanguageManager.GetString("PdfDate"), Date(order.OrderDate))],
             Introduction = order.IntroductionText,
             Closing = order.ClosingText,
-            Totals = MoneyMath.Calculate(order.Items.Select(item => (item.Quantity, item.UnitPrice, item.VatRate)), order.DiscountAmount)
+            Totals = MoneyMath.Calculate(lines, order.DiscountAmount)
         };
         if (!order.HideItemsTable) sheet.Priced(order.Items.Select(item => (item.Position, item.Description, item.Quantity, item.Unit, item.UnitPrice, item.VatRate)));
         return Write(sheet, Path.Combine(ProjectFolderService.SalesOrdersFolder, order.OrderNumber + ".pdf"));
@@ -285,7 +288,12 @@ public static class PdfService
             var lines = cells.Select((cell, index) => Wrap(cell, cellFont, widths[index] - 4)).ToArray();
             var lineHeight = cellFont.GetHeight();
             var height = lines.Max(cell => cell.Count) * lineHeight + 4;
-            if (y + height > bottom) NewPage();
+            if (y + height > bottom)
+            {
+                NewPage();
+                // The column captions are repeated at the top of the new page.
+                if (!header) Row(sheet.Columns.Select(LanguageManager.GetString).ToArray(), sheet, bold, header: true);
+            }
             if (header) graphics.DrawRectangle(accent, Left, y, Width, height);
             else graphics.DrawLine(XPens.LightGray, Left, y + height, Right, y + height);
             var x = Left;
