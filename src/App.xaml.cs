@@ -51,5 +51,6 @@ public static class AppDataStartup
         DatabaseMigrationService.ApplySmartMaterialImportMigration();
         DatabaseMigrationService.ApplyFinancialPrecisionMigration();
         DatabaseIntegrityService.Initialize();
+        DatabaseService.SeedStandardCatalogItems();
     }
 }

@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalriTia.Services;
+using ZalriTia.ViewModels;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
@@ -34,6 +36,13 @@ public partial class MainWindow : Window
         // Customers
 
         // Materials and catalogue
+        var materials = new MaterialsViewModel();
+        Register("Materials", materials, () => new MaterialsView(), () => materials.Load(materials.SearchText));
+        var materialCalculation = new MaterialCalculationViewModel();
+        Register("MaterialCalculation", materialCalculation, () => new MaterialCalculationView(), materialCalculation.Refresh);
+        var catalog = new CatalogManagementViewModel();
+        Register("Catalog", catalog, () => new CatalogManagementView(), catalog.Load);
+        Register("AiCenter", new AiCenterViewModel(), () => new AiCenterView());
 
         // Sales and billing
 
