@@ -1,10 +1,12 @@
 using System.Windows;
 using ZalriTia.Services;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
 /// <summary>
-/// Start of the program: data folders, database, language, then the main window.
+/// Start of the program: data folders, database, language, licence check, first-run setup, then
+/// the main window.
 /// </summary>
 public partial class App : Application
 {
@@ -19,7 +21,27 @@ public partial class App : Application
         LanguageManager.Load(SettingsService.Load().LanguageCode);
         DemoDataService.EnsureSeeded();
 
+        // The dialogs below show before the main window; closing them must not end the program.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        // The main window opens only with write access; demo mode has its own licence.
+        if (!LicenseService.CanWrite())
+        {
+            new LicenseWindow().ShowDialog();
+            if (!LicenseService.CanWrite())
+            {
+                Shutdown();
+                return;
+            }
+        }
+
+        var settings = SettingsService.Load();
+        // First-run setup fixes the language to German, so the texts are reloaded after it.
+        if (!DemoModeService.IsDemoMode && !settings.IndustrySetupCompleted && new InitialSetupWindow(settings).ShowDialog() == true)
+            LanguageManager.Load(settings.LanguageCode);
+        IndustryProfileService.EnsureSelectedStarterCatalog(settings);
+
         MainWindow = new MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
     }
 }

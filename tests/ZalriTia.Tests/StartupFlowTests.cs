@@ -1,0 +1,62 @@
+using Microsoft.Data.Sqlite;
+using ZalriTia.Services;
+
+namespace ZalriTia.Tests;
+
+public class StartupFlowTests : TestEnvironment
+{
+    [Fact]
+    public void FirstRunSetupStoresTradeAndSeedsItsStarterCatalogOnce()
+    {
+        AppDataStartup.Prepare();
+        var profile = IndustryProfileService.Get("painting");
+
+        IndustryProfileService.CompleteInitialSetup(SettingsService.Load(), profile, true);
+        var settings = SettingsService.Load();
+        var seeded = TradePrefixes();
+        // A later start runs this again.
+        IndustryProfileService.EnsureSelectedStarterCatalog(settings);
+
+        Assert.True(settings.IndustrySetupCompleted);
+        Assert.Equal("painting", settings.IndustryCode);
+        Assert.Equal(profile.StarterItems.Select(item => item.ResourcePrefix).Order(), seeded);
+        Assert.Equal(seeded, TradePrefixes());
+    }
+
+    [Fact]
+    public void DemoDataIsSeededOnceIntoTheDemoDatabase()
+    {
+        try
+        {
+            DemoModeService.Configure(["--demo"]);
+            AppDataStartup.Prepare();
+            DemoDataService.EnsureSeeded();
+            var first = Counts();
+            DemoDataService.EnsureSeeded();
+
+            Assert.Equal(Path.Combine(Root, "demo", "demo.db"), DatabaseConfiguration.DatabasePath);
+            Assert.Equal((10L, 3L, 2L, 3L), first);
+            Assert.Equal(first, Counts());
+        }
+        finally
+        {
+            DemoModeService.Configure([]);
+        }
+    }
+
+    private static IEnumerable<string> TradePrefixes() =>
+        DatabaseService.GetCatalogItems(true).Select(item => item.ResourcePrefix).Where(prefix => prefix.StartsWith("Trade_")).Order().ToList();
+
+    private static (long Customers, long Projects, long Orders, long Appointments) Counts()
+    {
+        using var connection = DatabaseConfiguration.CreateConnection();
+        connection.Open();
+        long Count(string table)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = $"SELECT COUNT(*) FROM {table};";
+            return (long)command.ExecuteScalar()!;
+        }
+        return (Count("CustomersV11"), Count("Projects"), Count("SalesOrders"), Count("ScheduleItems"));
+    }
+}
