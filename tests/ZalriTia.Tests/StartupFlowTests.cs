@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using ZalriTia.Services;
 
 namespace ZalriTia.Tests;
