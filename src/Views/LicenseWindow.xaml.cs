@@ -56,6 +56,4 @@ public partial class LicenseWindow : Window
             MessageText.Text = exception.Message;
         }
     }
-
-    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }
