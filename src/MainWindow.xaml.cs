@@ -50,15 +50,21 @@ public partial class MainWindow : Window
             projects.SelectedProject = projects.Projects.FirstOrDefault(x => x.Id == project.Id) ?? projects.SelectedProject;
             Navigate("Projects");
         };
-        // Measurements waits for PdfService (issue 4):
-        // var measurements = new MeasurementsViewModel();
-        // Register("Measurements", measurements, () => new MeasurementsView(), measurements.Refresh);
+        var measurements = new MeasurementsViewModel();
+        Register("Measurements", measurements, () => new MeasurementsView(), measurements.Refresh);
         var media = new ProjectMediaViewModel();
         Register("ProjectMedia", media, () => new ProjectMediaView(), media.Refresh);
 
         // Customers
 
         // Materials and catalogue
+        var materials = new MaterialsViewModel();
+        Register("Materials", materials, () => new MaterialsView(), () => materials.Load(materials.SearchText));
+        var materialCalculation = new MaterialCalculationViewModel();
+        Register("MaterialCalculation", materialCalculation, () => new MaterialCalculationView(), materialCalculation.Refresh);
+        var catalog = new CatalogManagementViewModel();
+        Register("Catalog", catalog, () => new CatalogManagementView(), catalog.Load);
+        Register("AiCenter", new AiCenterViewModel(), () => new AiCenterView());
 
         // Sales and billing
 
