@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalriTia.Services;
+using ZalriTia.ViewModels;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
@@ -32,6 +34,12 @@ public partial class MainWindow : Window
         // Overview and projects
 
         // Customers
+        var customers = new CustomersViewModel();
+        Register("Customers", customers, () => new CustomersView(), customers.Load);
+        var customerFile = new CustomerFileViewModel();
+        Register("CustomerFile", customerFile, () => new CustomerFileView(), customerFile.Load);
+        var customerContacts = new CustomerContactsViewModel();
+        Register("CustomerContacts", customerContacts, () => new CustomerContactsView(), customerContacts.Load);
 
         // Materials and catalogue
 
