@@ -42,6 +42,13 @@ public partial class MainWindow : Window
         Register("CustomerContacts", customerContacts, () => new CustomerContactsView(), customerContacts.Load);
 
         // Materials and catalogue
+        var materials = new MaterialsViewModel();
+        Register("Materials", materials, () => new MaterialsView(), () => materials.Load(materials.SearchText));
+        var materialCalculation = new MaterialCalculationViewModel();
+        Register("MaterialCalculation", materialCalculation, () => new MaterialCalculationView(), materialCalculation.Refresh);
+        var catalog = new CatalogManagementViewModel();
+        Register("Catalog", catalog, () => new CatalogManagementView(), catalog.Load);
+        Register("AiCenter", new AiCenterViewModel(), () => new AiCenterView());
 
         // Sales and billing
 
