@@ -56,6 +56,12 @@ public partial class MainWindow : Window
         Register("ProjectMedia", media, () => new ProjectMediaView(), media.Refresh);
 
         // Customers
+        var customers = new CustomersViewModel();
+        Register("Customers", customers, () => new CustomersView(), customers.Load);
+        var customerFile = new CustomerFileViewModel();
+        Register("CustomerFile", customerFile, () => new CustomerFileView(), customerFile.Load);
+        var customerContacts = new CustomerContactsViewModel();
+        Register("CustomerContacts", customerContacts, () => new CustomerContactsView(), customerContacts.Load);
 
         // Materials and catalogue
         var materials = new MaterialsViewModel();
