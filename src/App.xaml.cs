@@ -19,6 +19,17 @@ public partial class App : Application
         LanguageManager.Load(SettingsService.Load().LanguageCode);
         DemoDataService.EnsureSeeded();
 
+        // --self-test <report.json>: the release self-test writes its report, and the program ends
+        // with 0 (passed) or 1 (failed) without opening the main window.
+        var selfTest = Array.IndexOf(e.Args, "--self-test");
+        if (selfTest >= 0)
+        {
+            var reportPath = e.Args.ElementAtOrDefault(selfTest + 1) ?? "self-test-report.json";
+            try { ReleaseSelfTestService.WriteReport(reportPath); Shutdown(0); }
+            catch (Exception exception) { ReleaseSelfTestService.WriteFailureReport(reportPath, exception); Shutdown(1); }
+            return;
+        }
+
         MainWindow = new MainWindow();
         MainWindow.Show();
     }

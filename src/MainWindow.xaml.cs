@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalriTia.Services;
+using ZalriTia.ViewModels;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
@@ -38,6 +40,8 @@ public partial class MainWindow : Window
         // Sales and billing
 
         // Settings
+        var settings = new SettingsViewModel();
+        Register("Settings", settings, () => new SettingsView(), settings.Load);
 
         Navigation.SelectedIndex = 0;
     }

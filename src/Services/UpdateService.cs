@@ -24,7 +24,7 @@ public static class UpdateService
     }
 
     public static Task<UpdateInfo> CheckAsync(CancellationToken cancellationToken = default)
-        => CheckAsync("https://vendor.example/app/updates/manifest.json", cancellationToken);
+        => CheckAsync(ProductionConfiguration.UpdateManifestUrl, cancellationToken);
 
     /// <summary>
     /// Only the approved manifest address is fetched; the body is then checked entirely by

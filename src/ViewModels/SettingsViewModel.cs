@@ -489,7 +489,7 @@ public class SettingsViewModel : ViewModelBase
         set { settings.WindowsSystemTestsPassed = value; OnPropertyChanged(); }
     }
 
-    public string UpdateManifestUrl => "https://updates.example/business-suite/updates/manifest.json";
+    public string UpdateManifestUrl => ProductionConfiguration.UpdateManifestUrl;
 
     public string UpdateStatus
     {
