@@ -1,10 +1,12 @@
 using System.Windows;
 using ZalriTia.Services;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
 /// <summary>
-/// Start of the program: data folders, database, language, then the main window.
+/// Start of the program: data folders, database, language, licence check, first-run setup, then
+/// the main window.
 /// </summary>
 public partial class App : Application
 {
@@ -19,8 +21,21 @@ public partial class App : Application
         LanguageManager.Load(SettingsService.Load().LanguageCode);
         DemoDataService.EnsureSeeded();
 
+        // The dialogs below show before the main window; closing them must not end the program.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        // The main window opens only with write access; demo mode has its own licence.
+        if (!LicenseService.CanWrite())
+        {
+            new LicenseWindow().ShowDialog();
+            if (!LicenseService.CanWrite())
+            {
+                Shutdown();
+                return;
+            }
+        }
+
         // --self-test <report.json>: the release self-test writes its report, and the program ends
-        // with 0 (passed) or 1 (failed) without opening the main window.
+        // with 0 (passed) or 1 (failed) without the first-run setup or the main window.
         var selfTest = Array.IndexOf(e.Args, "--self-test");
         if (selfTest >= 0)
         {
@@ -30,7 +45,14 @@ public partial class App : Application
             return;
         }
 
+        var settings = SettingsService.Load();
+        // First-run setup fixes the language to German, so the texts are reloaded after it.
+        if (!DemoModeService.IsDemoMode && !settings.IndustrySetupCompleted && new InitialSetupWindow(settings).ShowDialog() == true)
+            LanguageManager.Load(settings.LanguageCode);
+        IndustryProfileService.EnsureSelectedStarterCatalog(settings);
+
         MainWindow = new MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
     }
 }
