@@ -34,6 +34,17 @@ public partial class App : Application
             }
         }
 
+        // --self-test <report.json>: the release self-test writes its report, and the program ends
+        // with 0 (passed) or 1 (failed) without the first-run setup or the main window.
+        var selfTest = Array.IndexOf(e.Args, "--self-test");
+        if (selfTest >= 0)
+        {
+            var reportPath = e.Args.ElementAtOrDefault(selfTest + 1) ?? "self-test-report.json";
+            try { ReleaseSelfTestService.WriteReport(reportPath); Shutdown(0); }
+            catch (Exception exception) { ReleaseSelfTestService.WriteFailureReport(reportPath, exception); Shutdown(1); }
+            return;
+        }
+
         var settings = SettingsService.Load();
         // First-run setup fixes the language to German, so the texts are reloaded after it.
         if (!DemoModeService.IsDemoMode && !settings.IndustrySetupCompleted && new InitialSetupWindow(settings).ShowDialog() == true)

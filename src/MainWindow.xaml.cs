@@ -75,6 +75,8 @@ public partial class MainWindow : Window
         // Sales and billing
 
         // Settings
+        var settings = new SettingsViewModel();
+        Register("Settings", settings, () => new SettingsView(), settings.Load);
 
         Navigation.SelectedIndex = 0;
     }
