@@ -50,6 +50,7 @@ public static class AppDataStartup
         DatabaseMigrationService.ApplyProductionWorkCardMigration();
         DatabaseMigrationService.ApplySmartMaterialImportMigration();
         DatabaseMigrationService.ApplyFinancialPrecisionMigration();
+        DocumentWorkflowService.EnsureSchema();
         DatabaseIntegrityService.Initialize();
         // The standard catalogue; only entries not yet in the table are added.
         DatabaseService.SeedStandardCatalogItems();

@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalriTia.Services;
+using ZalriTia.ViewModels;
+using ZalriTia.Views;
 
 namespace ZalriTia;
 
@@ -36,6 +38,10 @@ public partial class MainWindow : Window
         // Materials and catalogue
 
         // Sales and billing
+        var salesOrders = new SalesOrdersViewModel();
+        Register("SalesOrders", salesOrders, () => new SalesOrdersView(), () => salesOrders.Load(salesOrders.SearchText, true));
+        var documentWorkflow = new DocumentWorkflowViewModel();
+        Register("DocumentWorkflow", documentWorkflow, () => new DocumentWorkflowView(), documentWorkflow.Load);
 
         // Settings
 

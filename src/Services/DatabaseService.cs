@@ -679,14 +679,27 @@ public static partial class DatabaseService
 
         // Created after the status and lock migration above, so that backfill can still write
         // IsLocked=1. On later runs the backfill only selects rows with IsLocked=0, and
-        // OLD.IsLocked=1 never matches them. Once IsLocked=1, the row cannot be updated at all,
-        // including IsLocked itself, and cannot be deleted. Its items cannot be inserted, changed
-        // or removed either. Audit events can never be updated or deleted, so they are
-        // append-only.
+        // OLD.IsLocked=1 never matches them. Once IsLocked=1, the row cannot be updated, including
+        // IsLocked itself, except for the document texts and the table flag
+        // (InvoiceComplianceService.UpdateDocumentTexts) and the renumbering of a legacy "AR-"
+        // number (DatabaseNumberService.RepairLegacyPaymentDocumentNumbers); it cannot be deleted.
+        // Dropped and recreated, like the order item trigger above, so the stricter form from an
+        // earlier run or the migration is replaced. Its items cannot be inserted, changed or
+        // removed either. Audit events can never be updated or deleted, so they are append-only.
         Execute(c, """
-            CREATE TRIGGER IF NOT EXISTS TR_Invoices_BlockLockedUpdate
-                BEFORE UPDATE ON Invoices
+            DROP TRIGGER IF EXISTS TR_Invoices_BlockLockedUpdate;
+            CREATE TRIGGER TR_Invoices_BlockLockedUpdate
+                BEFORE UPDATE OF Id,ProjectId,CustomerName,Title,ServiceType,NetAmount,NetAmountCents,VatRate,
+                    GrossAmount,GrossAmountCents,Status,DueDate,Notes,CreatedAt,IsLocked,LockedAt,PrintedAt,
+                    IsCancellation,OriginalInvoiceId,InvoiceType,SourceSalesOrderId,CancellationReason ON Invoices
                 WHEN OLD.IsLocked = 1
+                BEGIN
+                    SELECT RAISE(ABORT, 'INVOICE_LOCKED');
+                END;
+
+                CREATE TRIGGER IF NOT EXISTS TR_Invoices_BlockLockedRenumber
+                BEFORE UPDATE OF InvoiceNumber ON Invoices
+                WHEN OLD.IsLocked = 1 AND OLD.InvoiceNumber NOT LIKE 'AR-%'
                 BEGIN
                     SELECT RAISE(ABORT, 'INVOICE_LOCKED');
                 END;

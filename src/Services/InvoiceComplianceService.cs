@@ -70,10 +70,10 @@ public static class InvoiceComplianceService
             // lines labelled as a discount; any other gap is labelled as an order adjustment.
             bool discountMismatch=order.DiscountAmount>0m&&Math.Abs(historicalDifference+order.DiscountAmount)<.01m;
             decimal discountPercent=MoneyMath.CalculateDiscountPercent(positionSum,order.DiscountAmount);
-            // The order's own items are passed here, not the invoice lines, so a fallback line
-            // added above never takes part. When the order has no items, positionSum already
-            // equals net plus discount.
-            foreach(var part in MoneyMath.AllocateByVatRate(order.Items.Select(item=>(
+            // The invoice lines so far are the order's items, or the fallback line when the order
+            // has none; the gap is spread over their VAT rates, so a fallback line carries it at
+            // the order's rate.
+            foreach(var part in MoneyMath.AllocateByVatRate(invoice.Items.Select(item=>(
                     item.Quantity,item.UnitPrice,item.VatRate)),historicalDifference))
             {
                 invoice.Items.Add(new InvoiceItem{Position=invoice.Items.Count+1,
@@ -285,9 +285,9 @@ public static class InvoiceComplianceService
         // writes a Printed audit event, so every print is recorded.
         if (!invoice.IsLocked)
         {
-            // The official number is allocated inside this transaction. A failed UPDATE rolls the
-            // allocation back together with the lock.
-            invoice.InvoiceNumber = AllocateOfficialNumber(connection, transaction, DateTime.Now.Year);
+            // A draft keeps the official number it got at creation; only a temporary or empty one
+            // is replaced inside this transaction, so a failed UPDATE rolls that back with the lock.
+            invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction, invoice.InvoiceNumber, invoice.Id, DateTime.Now.Year);
             invoice.Status = "Printed";
             invoice.IsLocked = true;
             invoice.LockedAt = now;
@@ -355,8 +355,8 @@ public static class InvoiceComplianceService
             return GetInvoice(invoiceId) ?? invoice;
         }
         string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        invoice.InvoiceNumber = AllocateOfficialNumber(connection, transaction, DateTime.Now.Year);
-        // Preparing for email locks the invoice and gives it an official number, but leaves Status
+        invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction, invoice.InvoiceNumber, invoice.Id, DateTime.Now.Year);
+        // Preparing for email locks the invoice and keeps or gives it an official number, but leaves Status
         // Open and PrintedAt empty. This keeps it apart from a printed invoice.
         invoice.Status = "Open";
         invoice.IsLocked = true;
