@@ -73,6 +73,10 @@ public partial class MainWindow : Window
         Register("AiCenter", new AiCenterViewModel(), () => new AiCenterView());
 
         // Sales and billing
+        var salesOrders = new SalesOrdersViewModel();
+        Register("SalesOrders", salesOrders, () => new SalesOrdersView(), () => salesOrders.Load(salesOrders.SearchText, true));
+        var documentWorkflow = new DocumentWorkflowViewModel();
+        Register("DocumentWorkflow", documentWorkflow, () => new DocumentWorkflowView(), documentWorkflow.Load);
 
         // Settings
         var settings = new SettingsViewModel();
