@@ -21,37 +21,21 @@ public class SalesOrderItem
     public decimal Total       => MoneyMath.RoundMoney(Quantity * UnitPrice);
 }
 
-public class InvoiceItem
+/// <summary>
+/// An invoice line: the shape of an order line, with InvoiceId; NetTotal is the rounded line net.
+/// </summary>
+public class InvoiceItem : SalesOrderItem
 {
-    public int    Id           { get; set; }
     public int    InvoiceId    { get; set; }
-    public int    Position     { get; set; }
-    public string Description  { get; set; } = "";
-    public string Unit         { get; set; } = "";
-    public decimal Quantity    { get; set; } = 1;
-    public decimal UnitPrice   { get; set; }
-    public decimal VatRate     { get; set; } = 19;
-    /// <summary>
-    /// Rounded per line, like SalesOrderItem.Total.
-    /// </summary>
-    public decimal NetTotal    => MoneyMath.RoundMoney(Quantity * UnitPrice);
+    public decimal NetTotal    => Total;
 }
 
 /// <summary>
-/// An offer line; same shape as OfferTemplateItem, with OfferId in place of TemplateId.
+/// An offer line: the shape of a template line, with OfferId.
 /// </summary>
-public class OfferItem
+public class OfferItem : OfferTemplateItem
 {
-    public int Id { get; set; }
     public int OfferId { get; set; }
-    public int Position { get; set; }
-    public int CatalogItemId { get; set; }
-    public string ProductName { get; set; } = "";
-    public string Description { get; set; } = "";
-    public string Unit { get; set; } = "Stk.";
-    public decimal Quantity { get; set; } = 1;
-    public decimal UnitPrice { get; set; }
-    public decimal TaxRate { get; set; } = 19;
 }
 
 public enum DocumentEmailType
