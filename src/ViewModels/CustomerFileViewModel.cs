@@ -192,12 +192,11 @@ public class CustomerFileViewModel : ViewModelBase
         SalesOrders.Clear();
         Invoices.Clear();
         PaymentDocuments.Clear();
+        OnPropertyChanged(nameof(SelectedCustomerTaxNumber));
+        OnPropertyChanged(nameof(SelectedCustomerVatId));
         // Lists stay cleared when no customer is selected.
         if (SelectedCustomer is null)
             return;
-
-        OnPropertyChanged(nameof(SelectedCustomerTaxNumber));
-        OnPropertyChanged(nameof(SelectedCustomerVatId));
 
         // The master data contact person is shown first as a synthetic main contact; it has no Id
         // of its own and is built from the customer's phone, mobile and e-mail.
