@@ -195,7 +195,9 @@ public static class PdfService
             bold = new XFont(design.FontFamily, 9.5, XFontStyleEx.Bold);
             small = new XFont(design.FontFamily, 7.5);
             heading = new XFont(design.FontFamily, 16, XFontStyleEx.Bold);
-            var rgb = Convert.ToInt32(design.AccentColor.TrimStart('#'), 16);
+            // The accent box on the settings screen is editable; a value that is no hex colour
+            // takes the default accent instead of failing every PDF of the type.
+            var rgb = int.TryParse(design.AccentColor.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0xC40018;
             accent = new XSolidBrush(XColor.FromArgb(rgb >> 16 & 255, rgb >> 8 & 255, rgb & 255));
         }
 

@@ -35,7 +35,8 @@ public class BillingTests : TestEnvironment
         using var connection = DatabaseConfiguration.CreateConnection();
         connection.Open();
         using var command = connection.CreateCommand();
-        command.CommandText = "UPDATE Invoices SET NetAmountCents=1 WHERE Id=" + draft.Id;
+        command.CommandText = "UPDATE Invoices SET NetAmountCents=1 WHERE Id=$Id";
+        command.Parameters.AddWithValue("$Id", draft.Id);
         var blocked = Assert.Throws<SqliteException>(() => command.ExecuteNonQuery());
         // An order without lines keeps its discount: one line before the discount, one discount line.
         var withoutLines = InvoiceComplianceService.CreateDraftFromSalesOrder(Order(90m, 10m).Id);
