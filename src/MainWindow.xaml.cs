@@ -44,9 +44,12 @@ public partial class MainWindow : Window
         Register("Crm", crm, () => new CrmView(), crm.Refresh);
         var schedule = new ScheduleViewModel();
         Register("Schedule", schedule, () => new ScheduleView(), schedule.Refresh);
-        // Projects reloads on show and keeps its own selection, so the linked project is selected there first.
+        // Projects reloads on show and keeps its own selection, so the linked project is selected there first,
+        // in the unfiltered list: a search left on Projects would otherwise hide it and bring back the old one.
         schedule.ProjectNavigationRequested += (_, project) =>
         {
+            projects.SearchText = "";
+            projects.Load();
             projects.SelectedProject = projects.Projects.FirstOrDefault(x => x.Id == project.Id) ?? projects.SelectedProject;
             Navigate("Projects");
         };

@@ -1,3 +1,5 @@
+using ZalriTia.Services;
+
 namespace ZalriTia.Models;
 
 /// <summary>
@@ -19,6 +21,7 @@ public class Invoice
     /// One of the InvoiceStatusCodes values.
     /// </summary>
     public string Status { get; set; } = "Open";
+    public string StatusDisplay => LanguageManager.GetString(InvoiceStatusCodes.ResourceKey(Status));
     public string DueDate { get; set; } = "";
     public string Notes { get; set; } = "";
     public string IntroductionText { get; set; } = "";
