@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Markup;
 using ZalriTia.Services;
 using ZalriTia.Views;
 
@@ -51,6 +52,10 @@ public partial class App : Application
             LanguageManager.Load(settings.LanguageCode);
         IndustryProfileService.EnsureSelectedStarterCatalog(settings);
 
+        // Bindings format and parse numbers and dates with the element language, en-US unless set,
+        // so the windows take the culture of the loaded language.
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+            new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(LanguageManager.CurrentCulture.IetfLanguageTag)));
         MainWindow = new MainWindow();
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         MainWindow.Show();
