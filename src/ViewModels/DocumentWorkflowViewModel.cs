@@ -231,7 +231,7 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
         // list is empty.
         SelectedOrder = Orders.FirstOrDefault(x => x.Id == selectedId) ?? Orders.FirstOrDefault();
         if (SelectedOrder == null)
-            StatusText = "Bitte erstellen Sie zuerst aus einem Angebot eine Auftragsbestätigung. Danach können Vorkasse, Abschlagsrechnung und Schlussrechnung angelegt werden.";
+            StatusText = L("WorkflowNoOrderHint");
         // The SelectedOrder setter already reloads when the order changes. This call covers the
         // case where the same instance is reassigned or the selection stays null, where the setter
         // returns early.

@@ -289,8 +289,9 @@ public class SettingsViewModel : ViewModelBase
         {
             // Returning early on an unchanged value matters because the port is overwritten below.
             // Without it, a binding that writes back the same security mode during Load would
-            // reset a custom port.
-            if (string.Equals(settings.SmtpSecurity, value, StringComparison.Ordinal)) return;
+            // reset a custom port. The null that the ComboBox writes back while its option list is
+            // replaced is ignored for the same reason.
+            if (value is null || string.Equals(settings.SmtpSecurity, value, StringComparison.Ordinal)) return;
 
             settings.SmtpSecurity = value;
             OnPropertyChanged();
@@ -1140,6 +1141,9 @@ public class SettingsViewModel : ViewModelBase
             new SmtpSecurityOption("StartTls", ResourceText("SettingsSmtpStartTlsOption"))
         ];
         OnPropertyChanged(nameof(SmtpSecurityOptions));
+        // The new option objects leave the ComboBox without a selection; this selects the stored
+        // code again.
+        OnPropertyChanged(nameof(SmtpSecurity));
     }
 
     private void RebuildPdfDesignOptions()

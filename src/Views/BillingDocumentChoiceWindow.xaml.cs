@@ -19,8 +19,9 @@ public partial class BillingDocumentChoiceWindow : Window
         InitializeComponent();
         OrderText.Text = order.InvoiceSelectionDisplay;
         FinalOption.IsEnabled = !order.HasInvoice;
-        // Prefilled like the workflow screen's partial invoice: 30 percent of the order net.
-        AmountBox.Text = MoneyMath.RoundMoney(order.NetAmount * 0.3m).ToString("N2", LanguageManager.CurrentCulture);
+        // Prefilled like the workflow screen's partial invoice: 30 percent of the order net. No
+        // thousands separator, since the French one is a space, which Confirm_Click would refuse.
+        AmountBox.Text = MoneyMath.RoundMoney(order.NetAmount * 0.3m).ToString("0.00", LanguageManager.CurrentCulture);
         (order.HasInvoice ? PrepaymentOption : FinalOption).IsChecked = true;
     }
 
