@@ -21,8 +21,8 @@ public partial class SmartCsvImportWindow : Window
 }
 
 /// <summary>
-/// Shows the language text of a resource key (profile groups, the universal profile); a text that
-/// is no key, such as a maker's name, is shown as it is.
+/// Shows the language text of a resource key (profile groups, the universal profile, customer import
+/// field labels); a text that is no key, such as a maker's name, is shown as it is.
 /// </summary>
 public sealed class ResourceTextConverter : IValueConverter
 {
