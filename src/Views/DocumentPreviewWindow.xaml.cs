@@ -21,7 +21,8 @@ public partial class DocumentPreviewWindow : Window
         var folder = Directory.CreateTempSubdirectory("zalritia-preview-").FullName;
         Closed += (_, _) => { try { Directory.Delete(folder, true); } catch (IOException) { } };
         var pages = new List<BitmapImage>();
-        for (var index = 0; index < PdfPreviewRenderService.GetPageCount(pdfPath); index++)
+        var pageCount = PdfPreviewRenderService.GetPageCount(pdfPath);
+        for (var index = 0; index < pageCount; index++)
         {
             var png = Path.Combine(folder, $"page-{index + 1}.png");
             PdfPreviewRenderService.RenderPage(pdfPath, png, index, 1190);

@@ -139,14 +139,11 @@ public sealed class DocumentOperation
     }
 
     /// <summary>
-    /// The PDF 2.0 / PDF/A-3 /AFRelationship values; the member name is written as the name.
+    /// The /AFRelationship values in use (PDF 2.0 / PDF/A-3); the member name is written as the name.
     /// </summary>
     public enum DocumentAttachmentRelationship
     {
-        Data,
-        Source,
         Alternative,
-        Supplement,
         Unspecified
     }
 }
