@@ -166,6 +166,19 @@ public static partial class DatabaseService
 
     public static void RemoveUnmodifiedTradeCatalogExcept(IEnumerable<string> allowedResourcePrefixes)
     {
+        ArgumentNullException.ThrowIfNull(allowedResourcePrefixes);
+        Initialize();
+        var allowed=allowedResourcePrefixes.Where(prefix=>!string.IsNullOrWhiteSpace(prefix)).Select(prefix=>prefix.Trim()).Distinct().ToList();
+        using var connection=new SqliteConnection(ConnectionString);
+        connection.Open();
+        using var command=connection.CreateCommand();
+        // Only trade starter rows ("Trade_" + key) that the user never edited are candidates; the
+        // standard catalogue and items added by hand carry other prefixes and stay.
+        var keep=allowed.Count==0?"":" AND ResourcePrefix NOT IN ("+string.Join(",",allowed.Select((_,index)=>"$Allowed"+index))+")";
+        command.CommandText="DELETE FROM CatalogItems WHERE substr(ResourcePrefix,1,6)='Trade_' AND IsCustomized=0"+keep+";";
+        for(var index=0;index<allowed.Count;index++)
+            command.Parameters.AddWithValue("$Allowed"+index,allowed[index]);
+        command.ExecuteNonQuery();
     }
 
     public static void UpdateCatalogItem(CatalogItem item)

@@ -23,6 +23,25 @@ public class StartupFlowTests : TestEnvironment
     }
 
     [Fact]
+    public void TradeSwitchRemovesOnlyTheOldTradesUnmodifiedStarterEntries()
+    {
+        AppDataStartup.Prepare();
+        IndustryProfileService.CompleteInitialSetup(SettingsService.Load(), IndustryProfileService.Get("painting"), true);
+        var edited = DatabaseService.GetCatalogItems(true).Single(item => item.ResourcePrefix == "Trade_painting_01");
+        edited.SellingPrice = 14m;
+        DatabaseService.UpdateCatalogItem(edited);
+        var standard = OtherPrefixes();
+        var landscaping = IndustryProfileService.Get("landscaping");
+
+        IndustryProfileService.CompleteInitialSetup(SettingsService.Load(), landscaping, true);
+        IndustryProfileService.EnsureSelectedStarterCatalog(SettingsService.Load());
+
+        Assert.Equal(landscaping.StarterItems.Select(item => item.ResourcePrefix).Append("Trade_painting_01").Order(), TradePrefixes());
+        Assert.NotEmpty(standard);
+        Assert.Equal(standard, OtherPrefixes());
+    }
+
+    [Fact]
     public void DemoDataIsSeededOnceIntoTheDemoDatabase()
     {
         try
@@ -45,6 +64,9 @@ public class StartupFlowTests : TestEnvironment
 
     private static IEnumerable<string> TradePrefixes() =>
         DatabaseService.GetCatalogItems(true).Select(item => item.ResourcePrefix).Where(prefix => prefix.StartsWith("Trade_")).Order().ToList();
+
+    private static IEnumerable<string> OtherPrefixes() =>
+        DatabaseService.GetCatalogItems(true).Select(item => item.ResourcePrefix).Where(prefix => !prefix.StartsWith("Trade_")).Order().ToList();
 
     private static (long Customers, long Projects, long Orders, long Appointments) Counts()
     {
