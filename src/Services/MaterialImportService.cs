@@ -262,10 +262,13 @@ namespace ZalriTia.Services
 
         private static string Normalize(string value)
         {
-            // FormD splits umlauts into base letter plus combining mark, and dropping the marks
-            // together with spaces and punctuation turns "Rollen-Breite (cm)" into
-            // "rollenbreitecm" and "Länge" into "lange". Only letters and digits survive.
-            var text = (value ?? "").Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD);
+            // ä, ö, ü and ß are first written out as ae, oe, ue and ss, so "Länge" and "Laenge"
+            // both become "laenge". FormD then splits other accented letters into base letter plus
+            // combining mark, and dropping the marks together with spaces and punctuation turns
+            // "Rollen-Breite (cm)" into "rollenbreitecm". Only letters and digits survive.
+            var text = (value ?? "").Trim().ToLowerInvariant()
+                .Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue").Replace("ß", "ss")
+                .Normalize(NormalizationForm.FormD);
             var builder = new StringBuilder();
             foreach (char ch in text)
                 if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(ch))

@@ -26,7 +26,7 @@ public class MaterialTests : TestEnvironment
     public void SupplierImportAddsMaterialsAndUpdatesThemOnTheSecondRun()
     {
         var file = Path.Combine(Root, "orafol.csv");
-        File.WriteAllText(file, "SKU;Name;Width;Length;Price\n751-010;Weiß glänzend;126;50;150,00\n751-070;Schwarz;61;50;75,00\n");
+        File.WriteAllText(file, "SKU;Name;Width;Rollenlänge (m);Price\n751-010;Weiß glänzend;126;50;150,00\n751-070;Schwarz;61;50;75,00\n");
         var orafol = MaterialImportService.Profiles.Single(profile => profile.Code == "orafol");
 
         var first = MaterialImportService.ImportCsv(file, orafol);
