@@ -1,5 +1,8 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media.Imaging;
 using ZalriTia.ViewModels;
 
 namespace ZalriTia.Views;
@@ -30,4 +33,27 @@ public partial class SettingsView : UserControl
     {
         if (DataContext is SettingsViewModel viewModel) viewModel.SmtpPassword = SmtpPasswordBox.Password;
     }
+}
+
+/// <summary>
+/// The image in the file at a path, read whole when loaded so the file stays free to be overwritten
+/// (a new logo or letterhead is stored under the same name); no image for a missing file.
+/// </summary>
+public sealed class ImageFileConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is not string path || !File.Exists(path)) return null;
+        using var stream = File.OpenRead(path);
+        var image = new BitmapImage();
+        image.BeginInit();
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.StreamSource = stream;
+        image.EndInit();
+        image.Freeze();
+        return image;
+    }
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
 }
