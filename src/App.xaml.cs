@@ -22,6 +22,11 @@ public partial class App : Application
         LanguageManager.Load(SettingsService.Load().LanguageCode);
         DemoDataService.EnsureSeeded();
 
+        // --self-test <report.json>: the release self-test writes its report, and the program ends
+        // with 0 (passed) or 1 (failed) without the first-run setup or the main window.
+        var selfTest = Array.IndexOf(e.Args, "--self-test");
+        var reportPath = selfTest >= 0 ? e.Args.ElementAtOrDefault(selfTest + 1) ?? "self-test-report.json" : null;
+
         // The dialogs below show before the main window; closing them must not end the program.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         // The main window opens only with write access; demo mode has its own licence.
@@ -30,17 +35,16 @@ public partial class App : Application
             new LicenseWindow().ShowDialog();
             if (!LicenseService.CanWrite())
             {
-                Shutdown();
+                // A refused start fails, and a self-test reports it.
+                if (reportPath != null)
+                    ReleaseSelfTestService.WriteFailureReport(reportPath, new UnauthorizedAccessException(LicenseService.GetCurrentLicense().ValidationCode));
+                Shutdown(1);
                 return;
             }
         }
 
-        // --self-test <report.json>: the release self-test writes its report, and the program ends
-        // with 0 (passed) or 1 (failed) without the first-run setup or the main window.
-        var selfTest = Array.IndexOf(e.Args, "--self-test");
-        if (selfTest >= 0)
+        if (reportPath != null)
         {
-            var reportPath = e.Args.ElementAtOrDefault(selfTest + 1) ?? "self-test-report.json";
             try { ReleaseSelfTestService.WriteReport(reportPath); Shutdown(0); }
             catch (Exception exception) { ReleaseSelfTestService.WriteFailureReport(reportPath, exception); Shutdown(1); }
             return;

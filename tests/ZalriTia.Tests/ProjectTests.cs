@@ -11,7 +11,7 @@ public class ProjectTests : TestEnvironment
     public ProjectTests() => AppDataStartup.Prepare();
 
     [Fact]
-    public void NewProjectGetsNumberAndFolderTreeIsUpdatedAndDeleted()
+    public void NewProjectGetsNumberAndFolderTreeAndIsUpdatedAndDeleted()
     {
         var number = DatabaseNumberService.GenerateProjectNumber();
         DatabaseService.AddProject(new Project { ProjectNumber = number, CustomerName = "Muster GmbH", Title = "Schaufenster" });
