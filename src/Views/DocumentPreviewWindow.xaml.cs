@@ -26,13 +26,8 @@ public partial class DocumentPreviewWindow : Window
         {
             var png = Path.Combine(folder, $"page-{index + 1}.png");
             PdfPreviewRenderService.RenderPage(pdfPath, png, index, 1190);
-            // OnLoad reads the file at once, so the folder can be deleted while the images show.
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.UriSource = new Uri(png);
-            image.EndInit();
-            pages.Add(image);
+            // The file is read at once, so the folder can be deleted while the images show.
+            pages.Add(ImageFileConverter.Load(png));
         }
         Pages.ItemsSource = pages;
     }

@@ -37,13 +37,12 @@ public partial class SettingsView : UserControl
 
 /// <summary>
 /// The image in the file at a path, read whole when loaded so the file stays free to be overwritten
-/// (a new logo or letterhead is stored under the same name); no image for a missing file.
+/// or deleted (a new logo or letterhead is stored under the same name); no image for a missing file.
 /// </summary>
 public sealed class ImageFileConverter : IValueConverter
 {
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    public static BitmapImage Load(string path)
     {
-        if (value is not string path || !File.Exists(path)) return null;
         using var stream = File.OpenRead(path);
         var image = new BitmapImage();
         image.BeginInit();
@@ -53,6 +52,9 @@ public sealed class ImageFileConverter : IValueConverter
         image.Freeze();
         return image;
     }
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is string path && File.Exists(path) ? Load(path) : null;
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
