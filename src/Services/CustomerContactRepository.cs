@@ -167,8 +167,8 @@ public static class CustomerContactRepository
     {
         Initialize();
 
-        // Id 0 marks a contact that has not been saved yet. Insert does not write the new row id
-        // back into the contact, so saving the same object again inserts a duplicate row.
+        // Id 0 marks a contact that has not been saved yet. Insert writes the new row id back
+        // into the contact, so saving the same object again updates that row.
         if(contact.Id==0)
         {
             Insert(contact);
@@ -219,14 +219,17 @@ VALUES
     $Notes,
     $CreatedAt,
     $UpdatedAt
-);";
+);
+SELECT last_insert_rowid();";
 
         AddParameters(
             cmd,
             c,
             true);
 
-        cmd.ExecuteNonQuery();
+        c.Id =
+            Convert.ToInt32(
+                cmd.ExecuteScalar());
     }
 
     private static

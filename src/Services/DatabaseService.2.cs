@@ -801,7 +801,8 @@ public static partial class DatabaseService
         command.CommandText =
         @"INSERT INTO Projects
                 (ProjectNumber, CustomerName, Title, ServiceType, Status, DueDate, Location, ContactName, Notes, FolderPath, CreatedAt)
-                VALUES ($ProjectNumber, $CustomerName, $Title, $ServiceType, $Status, $DueDate, $Location, $ContactName, $Notes, $FolderPath, $CreatedAt);";
+                VALUES ($ProjectNumber, $CustomerName, $Title, $ServiceType, $Status, $DueDate, $Location, $ContactName, $Notes, $FolderPath, $CreatedAt);
+                SELECT last_insert_rowid();";
 
         command.Parameters.AddWithValue(
             "$ProjectNumber",
@@ -847,7 +848,7 @@ public static partial class DatabaseService
             "$CreatedAt",
             DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-        command.ExecuteNonQuery();
+        project.Id = Convert.ToInt32(command.ExecuteScalar());
     }
 
     /// <summary>

@@ -226,7 +226,8 @@ public static void UpdateCrmActivity(CrmActivity activity)
             using var command = connection.CreateCommand();
             command.CommandText = @"INSERT INTO ScheduleItems
                 (ProjectId, LinkedOrderId, LinkedOrderNumber, AppointmentDate, StartTime, EndTime, CustomerName, ProjectTitle, AppointmentType, InstallerName, Vehicle, Location, Status, Notes, CreatedAt)
-                VALUES ($ProjectId, $LinkedOrderId, $LinkedOrderNumber, $AppointmentDate, $StartTime, $EndTime, $CustomerName, $ProjectTitle, $AppointmentType, $InstallerName, $Vehicle, $Location, $Status, $Notes, $CreatedAt);";
+                VALUES ($ProjectId, $LinkedOrderId, $LinkedOrderNumber, $AppointmentDate, $StartTime, $EndTime, $CustomerName, $ProjectTitle, $AppointmentType, $InstallerName, $Vehicle, $Location, $Status, $Notes, $CreatedAt);
+                SELECT last_insert_rowid();";
 
             command.Parameters.AddWithValue("$ProjectId", item.ProjectId);
             command.Parameters.AddWithValue("$LinkedOrderId", item.LinkedOrderId);
@@ -246,7 +247,7 @@ public static void UpdateCrmActivity(CrmActivity activity)
             // the item is not written.
             command.Parameters.AddWithValue("$CreatedAt", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            command.ExecuteNonQuery();
+            item.Id = Convert.ToInt32(command.ExecuteScalar());
         }
 
         public static void DeleteScheduleItem(int id)

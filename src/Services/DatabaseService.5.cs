@@ -145,7 +145,7 @@ public static partial class DatabaseService
                     (ItemType,Category,Subcategory,ProductName,Description,Unit,PurchasePrice,SellingPrice,
                      TaxRate,CategoryResourceKey,SubcategoryResourceKey,ResourcePrefix,IsActive,IsCustomized,CreatedAt)
                     SELECT $ItemType,$Category,$Subcategory,$ProductName,$Description,$Unit,$PurchasePrice,$SellingPrice,
-                           $TaxRate,'','',$ResourcePrefix,1,0,$CreatedAt
+                           $TaxRate,$CategoryResourceKey,$SubcategoryResourceKey,$ResourcePrefix,1,0,$CreatedAt
                     WHERE NOT EXISTS (
                         SELECT 1 FROM CatalogItems WHERE ResourcePrefix=$ResourcePrefix
                     );
@@ -154,6 +154,8 @@ public static partial class DatabaseService
             // The prefix is trimmed for both the stored value and the existence check, so "
             // CatalogX" and "CatalogX" count as the same item.
             command.Parameters.AddWithValue("$ResourcePrefix",item.ResourcePrefix.Trim());
+            command.Parameters.AddWithValue("$CategoryResourceKey",item.CategoryResourceKey);
+            command.Parameters.AddWithValue("$SubcategoryResourceKey",item.SubcategoryResourceKey);
             command.Parameters.AddWithValue("$CreatedAt",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             command.ExecuteNonQuery();
         }

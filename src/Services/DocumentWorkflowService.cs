@@ -716,6 +716,16 @@ public static class DocumentWorkflowService
         command.Parameters.AddWithValue("$Id", workflowDocumentId);
         if (command.ExecuteNonQuery() != 1)
             throw new InvalidOperationException("WORKFLOW_CANCELLATION_NOT_ALLOWED");
+        // Credits applied to a cancelled final invoice are paid documents again, so the next
+        // final invoice deducts them.
+        using var release = connection.CreateCommand();
+        release.CommandText = """
+            UPDATE WorkflowDocuments SET
+                AppliedToWorkflowDocumentId=0,Status='Paid'
+                WHERE AppliedToWorkflowDocumentId=$Id;
+            """;
+        release.Parameters.AddWithValue("$Id", workflowDocumentId);
+        release.ExecuteNonQuery();
         return GetDocument(workflowDocumentId)!;
     }
 

@@ -19,6 +19,9 @@ public class CatalogManagementViewModel : ViewModelBase
     private decimal purchasePrice;
     private decimal sellingPrice;
     private bool showInactive;
+    // The entry shown in the form, kept apart from the list selection, which a search or filter
+    // may clear; null while a new entry is edited.
+    private CatalogItem? editedItem;
 
     public ObservableCollection<CatalogItem> Items { get; } = [];
     public ObservableCollection<CatalogTreeNode> CatalogTree { get; } = [];
@@ -31,11 +34,12 @@ public class CatalogManagementViewModel : ViewModelBase
         get => selectedItem;
         set
         {
-            // Picking the same item again returns early, so the form is not reloaded and any
-            // unsaved edits stay in place.
+            // Picking the same item again, or the reloaded copy of the item in the form, does not
+            // reload the form, so any unsaved edits stay in place.
             if (!SetProperty(ref selectedItem, value)) return;
-            // A null selection leaves the form fields as they were; NewItem resets them itself.
-            if (value is not null) LoadSelected(value);
+            // A null selection leaves the form and the item it edits as they were; NewItem resets
+            // them itself.
+            if (value is not null && value.Id != editedItem?.Id) LoadSelected(value);
             OnPropertyChanged(nameof(HasSelection));
             OnPropertyChanged(nameof(ActiveActionText));
         }
@@ -149,6 +153,7 @@ public class CatalogManagementViewModel : ViewModelBase
             BuildItemTypes(SelectedItemType?.Code);
             OnPropertyChanged(nameof(ActiveActionText));
             Load();
+            if (SelectedItem is not null) LoadSelected(SelectedItem);
         };
         BuildItemTypes("Material");
         Load();
@@ -203,12 +208,12 @@ public class CatalogManagementViewModel : ViewModelBase
             return;
         }
 
-        var isNew = SelectedItem is null;
+        var isNew = editedItem is null;
         // The resource keys and prefix are taken from the existing entry so it keeps its links to
         // localized text; IsCustomized is always set on save.
         var item = new CatalogItem
         {
-            Id = SelectedItem?.Id ?? 0,
+            Id = editedItem?.Id ?? 0,
             ItemType = SelectedItemType.Code,
             Category = Category,
             Subcategory = Subcategory,
@@ -219,21 +224,22 @@ public class CatalogManagementViewModel : ViewModelBase
             SellingPrice = SellingPrice,
             TaxRate = TaxRate,
             IsActive = IsActive,
-            CategoryResourceKey = SelectedItem?.CategoryResourceKey ?? "",
-            SubcategoryResourceKey = SelectedItem?.SubcategoryResourceKey ?? "",
-            ResourcePrefix = SelectedItem?.ResourcePrefix ?? "",
+            CategoryResourceKey = editedItem?.CategoryResourceKey ?? "",
+            SubcategoryResourceKey = editedItem?.SubcategoryResourceKey ?? "",
+            ResourcePrefix = editedItem?.ResourcePrefix ?? "",
             IsCustomized = true
         };
 
         if (isNew) DatabaseService.AddCatalogItem(item);
         else DatabaseService.UpdateCatalogItem(item);
+        editedItem = item;
 
         // Read after the add so that any id assigned by AddCatalogItem is used to reselect the
         // entry.
         var savedId = item.Id;
         Load();
         // Null if the saved entry is hidden by the search, the tree filter or the inactive
-        // setting.
+        // setting; the form still edits it.
         SelectedItem = Items.FirstOrDefault(x => x.Id == savedId);
         StatusText = LanguageManager.GetString(isNew ? "CatalogManagementAdded" : "CatalogManagementUpdated");
     }
@@ -248,6 +254,7 @@ public class CatalogManagementViewModel : ViewModelBase
 
         var newStatus = !SelectedItem.IsActive;
         DatabaseService.SetCatalogItemActive(SelectedItem.Id, newStatus);
+        IsActive = newStatus;
         // Cleared before Load, which would otherwise look for a deactivated item that is now
         // hidden.
         if (!newStatus && !ShowInactive) SelectedItem = null;
@@ -258,6 +265,7 @@ public class CatalogManagementViewModel : ViewModelBase
     private void NewItem()
     {
         SelectedItem = null;
+        editedItem = null;
         BuildItemTypes("Material");
         // Uses the first existing category as the default, or empty when the catalog is empty.
         Category = Categories.FirstOrDefault() ?? "";
@@ -274,6 +282,7 @@ public class CatalogManagementViewModel : ViewModelBase
 
     private void LoadSelected(CatalogItem item)
     {
+        editedItem = item;
         BuildItemTypes(item.ItemType);
         // The form shows display names, which may be localized, and Save writes these back as the
         // stored Category and ProductName.

@@ -201,12 +201,9 @@ public class CustomerContactsViewModel : ViewModelBase
         CurrentContact.CustomerId = SelectedCustomer.Id;
         CustomerContactRepository.Save(CurrentContact);
         LoadContacts();
-        // The match uses name and email because a new contact may not carry an id; when none
-        // match, the last row is taken.
-        SelectedContact = Contacts.FirstOrDefault(x =>
-            x.Email == CurrentContact.Email &&
-            x.LastName == CurrentContact.LastName &&
-            x.FirstName == CurrentContact.FirstName)
+        // Save writes the id of a new contact back, so the saved row is found by its id; when none
+        // matches, the last row is taken.
+        SelectedContact = Contacts.FirstOrDefault(x => x.Id == CurrentContact.Id)
             ?? Contacts.LastOrDefault();
 
         StatusText = LanguageManager.GetString("ContactsStatusSaved");

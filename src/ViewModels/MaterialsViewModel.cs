@@ -42,6 +42,9 @@ public class MaterialsViewModel : ViewModelBase
     private string statusText = LanguageManager.GetString("MaterialsStatusReady");
 
     private MaterialItem? selectedMaterial;
+    // The material whose values the fields hold, kept apart from the list selection, which a
+    // search may clear; null while a new material is entered.
+    private MaterialItem? editedMaterial;
 
     public ObservableCollection<MaterialItem> Materials { get; } = new();
 
@@ -231,19 +234,19 @@ public class MaterialsViewModel : ViewModelBase
 
         // Captured before Load, because Load changes SelectedMaterial and the status message at
         // the end still needs to know whether this was an add.
-        var isNewMaterial = SelectedMaterial is null;
+        var isNewMaterial = editedMaterial is null;
         var rollWidths = ParseRollWidths(RollWidthsText);
 
         // SupplierSku and SourceProfile have no entry fields, so they are carried over from the
-        // selected material so that an edit does not blank them.
+        // edited material so that an edit does not blank them.
         var selectedMaterial = new MaterialItem
         {
-            Id = SelectedMaterial?.Id ?? 0,
+            Id = editedMaterial?.Id ?? 0,
             Manufacturer = Manufacturer,
             ProductName = ProductName,
             ArticleNumber = ArticleNumber,
-            SupplierSku = SelectedMaterial?.SupplierSku ?? "",
-            SourceProfile = SelectedMaterial?.SourceProfile ?? "",
+            SupplierSku = editedMaterial?.SupplierSku ?? "",
+            SourceProfile = editedMaterial?.SourceProfile ?? "",
             Category = Category,
             Color = Color,
             RollWidthCm = rollWidths.FirstOrDefault(),
@@ -257,7 +260,7 @@ public class MaterialsViewModel : ViewModelBase
             Notes = Notes
         };
 
-        if (SelectedMaterial is null)
+        if (editedMaterial is null)
         {
             DatabaseService.AddMaterial(selectedMaterial);
         }
@@ -273,10 +276,11 @@ public class MaterialsViewModel : ViewModelBase
         // Taken after AddMaterial so a new row's Id can be used to select it again. If the Id
         // stays 0, the selection falls back to what Load picks.
         var savedMaterialId = selectedMaterial.Id;
+        editedMaterial = selectedMaterial;
         Load(SearchText);
 
         // After a search, the saved row may not match, and FirstOrDefault then leaves nothing
-        // selected.
+        // selected; the fields keep the material Load picked, or the saved one when it picked none.
         if (savedMaterialId > 0)
         {
             SelectedMaterial = Materials.FirstOrDefault(existingMaterial => existingMaterial.Id == savedMaterialId);
@@ -287,8 +291,9 @@ public class MaterialsViewModel : ViewModelBase
 
     private void NewMaterial()
     {
-        // Clearing the selection first makes the next Save insert instead of update.
+        // Clearing the material in the fields first makes the next Save insert instead of update.
         SelectedMaterial = null;
+        editedMaterial = null;
         Manufacturer = "";
         ProductName = "";
         ArticleNumber = "";
@@ -309,6 +314,7 @@ public class MaterialsViewModel : ViewModelBase
 
     private void LoadSelectedMaterial(MaterialItem material)
     {
+        editedMaterial = material;
         Manufacturer = material.Manufacturer;
         ProductName = material.ProductName;
         ArticleNumber = material.ArticleNumber;
@@ -364,6 +370,7 @@ public class MaterialsViewModel : ViewModelBase
         // Id.
         DatabaseService.DeleteMaterial(SelectedMaterial.Id);
         SelectedMaterial = null;
+        editedMaterial = null;
         Load(SearchText);
         StatusText = LanguageManager.GetString("MaterialsStatusDeleted");
     }

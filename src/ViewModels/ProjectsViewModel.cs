@@ -15,6 +15,9 @@ public class ProjectsViewModel : ViewModelBase
     public ObservableCollection<Project> Projects { get; } = new();
 
     private Project? selectedProject;
+    // The project whose values the editor holds, kept apart from the list selection, which a search
+    // may clear; null while a new project is entered.
+    private Project? editedProject;
 
     public Project? SelectedProject
     {
@@ -207,6 +210,7 @@ public class ProjectsViewModel : ViewModelBase
         // If nothing was selected, the setter returns early, so the clears below are needed as
         // well.
         SelectedProject = null;
+        editedProject = null;
         CurrentProject = null;
         CurrentProjectService.Clear();
 
@@ -228,6 +232,7 @@ public class ProjectsViewModel : ViewModelBase
 
     private void LoadProjectIntoEditor(Project project)
     {
+        editedProject = project;
         CustomerName = project.CustomerName;
         Title = project.Title;
         ServiceType = project.ServiceType;
@@ -246,7 +251,7 @@ public class ProjectsViewModel : ViewModelBase
             return;
         }
 
-        if (SelectedProject == null)
+        if (editedProject == null)
         {
             AddNewProject();
             return;
@@ -271,8 +276,9 @@ public class ProjectsViewModel : ViewModelBase
         };
 
         DatabaseService.AddProject(project);
-        // The new row is found by ProjectNumber because the Id is not read back here. If the
-        // search filter hides it, whatever Load picked stays selected.
+        editedProject = project;
+        // The new row is found by ProjectNumber. If the search filter hides it, whatever Load
+        // picked stays selected, or the editor keeps the new project when Load picked none.
         Load(SearchText);
 
         var added = Projects.FirstOrDefault(x => x.ProjectNumber == project.ProjectNumber);
@@ -286,29 +292,30 @@ public class ProjectsViewModel : ViewModelBase
 
     private void UpdateSelectedProject()
     {
-        if (SelectedProject == null)
+        if (editedProject == null)
         {
             return;
         }
 
-        // This edits the listed object in place before it is written, so the list shows the
+        // This edits the project object in place before it is written, so the list shows the
         // changes even if the write fails.
-        SelectedProject.CustomerName = CustomerName.Trim();
-        SelectedProject.Title = Title.Trim();
-        SelectedProject.ServiceType = ServiceType.Trim();
-        SelectedProject.Status = Status.Trim();
-        SelectedProject.DueDate = DueDate.Trim();
-        SelectedProject.Location = Location.Trim();
-        SelectedProject.ContactName = ContactName.Trim();
-        SelectedProject.Notes = Notes.Trim();
+        editedProject.CustomerName = CustomerName.Trim();
+        editedProject.Title = Title.Trim();
+        editedProject.ServiceType = ServiceType.Trim();
+        editedProject.Status = Status.Trim();
+        editedProject.DueDate = DueDate.Trim();
+        editedProject.Location = Location.Trim();
+        editedProject.ContactName = ContactName.Trim();
+        editedProject.Notes = Notes.Trim();
 
-        DatabaseService.UpdateProject(SelectedProject);
+        DatabaseService.UpdateProject(editedProject);
 
-        // Taken before Load, which reassigns SelectedProject.
-        var selectedId = SelectedProject.Id;
+        // Taken before Load, which may load another project into the editor.
+        var selectedId = editedProject.Id;
         Load(SearchText);
 
-        // Becomes null if the edited project no longer matches the search.
+        // Becomes null if the edited project no longer matches the search; the editor then keeps
+        // the project Load picked, or the edited one when Load picked none.
         SelectedProject = Projects.FirstOrDefault(x => x.Id == selectedId);
         StatusText = LanguageManager.GetString("ProjectsStatusUpdated");
     }

@@ -238,6 +238,10 @@ public class SalesOrdersViewModel : ViewModelBase
             return;
         }
 
+        // The order is taken once, so the history is recorded for it even if the selection
+        // changes while the e-mail is sent.
+        var order = SelectedOrder;
+
         try
         {
             var settings = SettingsService.Load();
@@ -246,7 +250,7 @@ public class SalesOrdersViewModel : ViewModelBase
             var customer = CustomerRepository.GetCustomers("")
                 .FirstOrDefault(item => string.Equals(
                     item.CompanyName.Trim(),
-                    SelectedOrder.CustomerName.Trim(),
+                    order.CustomerName.Trim(),
                     StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException("EMAIL_CUSTOMER_NOT_FOUND");
             // The recipient is checked before the PDF is rendered, so no attachment is built for a
@@ -257,13 +261,13 @@ public class SalesOrdersViewModel : ViewModelBase
             }
 
             var attachment = EmailAttachmentService.Prepare(
-                PdfService.ExportSalesOrder(SelectedOrder),
+                PdfService.ExportSalesOrder(order),
                 "Auftragsbestaetigung",
-                SelectedOrder.OrderNumber);
+                order.OrderNumber);
             var draft = DocumentEmailTemplateService.CreateDraft(
                 settings,
                 DocumentEmailType.OrderConfirmation,
-                SelectedOrder.OrderNumber,
+                order.OrderNumber,
                 customer,
                 new[] { attachment });
             var composeWindow = new EmailComposeWindow(draft)
@@ -294,7 +298,7 @@ public class SalesOrdersViewModel : ViewModelBase
             // catch, so no send is recorded.
             DocumentEmailHistoryService.Record(
                 "OrderConfirmation",
-                SelectedOrder.Id, customer.Id, SelectedOrder.OrderNumber,
+                order.Id, customer.Id, order.OrderNumber,
                 result, draft.Subject);
             // Reloading keeps the selection and picks up the new sent timestamp from the history
             // just recorded.

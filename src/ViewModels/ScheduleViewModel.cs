@@ -59,6 +59,10 @@ public class ScheduleViewModel : ViewModelBase
         Refresh();
     }
 
+    // The appointment whose values the form holds, kept apart from the list selection, which a
+    // search may clear; null while a new appointment is entered.
+    private ScheduleItem? editedItem;
+
     public ScheduleItem? SelectedItem
     {
         get => selectedItem;
@@ -135,7 +139,7 @@ public class ScheduleViewModel : ViewModelBase
         {
             // The text is parsed in the current culture first and then in invariant culture. Text
             // that parses in neither leaves AppointmentDateValue unchanged, so the two can differ
-            // until Save writes the raw text.
+            // until Save refuses the text or writes it as yyyy-MM-dd.
             if (SetProperty(ref appointmentDate, value) && (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var parsedDate)
                 || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDate)))
             {
@@ -288,7 +292,9 @@ public class ScheduleViewModel : ViewModelBase
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(AppointmentDate))
+        // The date is read like the text box reads it and stored as yyyy-MM-dd.
+        if (!DateTime.TryParse(AppointmentDate, CultureInfo.CurrentCulture, DateTimeStyles.None, out var appointmentDay)
+            && !DateTime.TryParse(AppointmentDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out appointmentDay))
         {
             StatusText = LanguageManager.GetString("ScheduleStatusDateRequired");
             return;
@@ -311,15 +317,16 @@ public class ScheduleViewModel : ViewModelBase
             return;
         }
 
+        AppointmentDate = appointmentDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         StartTime = normalizedStartTime;
         EndTime = normalizedEndTime;
 
-        // A null selection means insert, otherwise update by the selected Id. NewAppointment
-        // clears the selection to start an insert.
-        var isNew = SelectedItem == null;
+        // No appointment in the form means insert, otherwise update by its Id. NewAppointment
+        // clears it to start an insert.
+        var isNew = editedItem == null;
         var item = new ScheduleItem
         {
-            Id = SelectedItem?.Id ?? 0,
+            Id = editedItem?.Id ?? 0,
             ProjectId = linkedProjectId,
             LinkedOrderId = linkedOrderId,
             LinkedOrderNumber = linkedOrderNumber,
@@ -345,10 +352,11 @@ public class ScheduleViewModel : ViewModelBase
             DatabaseService.UpdateScheduleItem(item);
         }
 
+        editedItem = item;
         Load(SearchText);
-        // The Id is matched first. If the add call does not fill in item.Id, it stays 0, and the
-        // new row is found by date, start time and project. When several rows share these, the
-        // first one is taken.
+        // The Id is matched first, then date, start time and project. When several rows share
+        // these, the first one is taken. When the search hides the saved row, the form keeps the
+        // appointment Load picked, or the saved one when Load picked none.
         SelectedItem = ScheduleItems.FirstOrDefault(existingItem => existingItem.Id == item.Id)
             ?? ScheduleItems.FirstOrDefault(existingItem => existingItem.AppointmentDate == item.AppointmentDate
                 && existingItem.StartTime == item.StartTime
@@ -359,6 +367,7 @@ public class ScheduleViewModel : ViewModelBase
     private void NewAppointment()
     {
         SelectedItem = null;
+        editedItem = null;
         // A new entry links to the current project by default. It has no order link even if the
         // project has orders.
         linkedProjectId = CurrentProject?.Id ?? 0;
@@ -382,6 +391,7 @@ public class ScheduleViewModel : ViewModelBase
 
     private void LoadSelectedItem(ScheduleItem item)
     {
+        editedItem = item;
         AppointmentDate = item.AppointmentDate;
         StartTime = item.StartTime;
         EndTime = item.EndTime;
@@ -413,6 +423,7 @@ public class ScheduleViewModel : ViewModelBase
 
         DatabaseService.DeleteScheduleItem(SelectedItem.Id);
         SelectedItem = null;
+        editedItem = null;
         // Refresh also reloads CurrentProject, the link list and the customer fields. The final
         // StatusText then overwrites the text Refresh set.
         Refresh();

@@ -91,6 +91,29 @@ public class BillingTests : TestEnvironment
     }
 
     [Fact]
+    public void CancelledFinalInvoiceGivesBackTheCreditsItApplied()
+    {
+        var order = OrderWithLines();
+        using (var connection = DatabaseConfiguration.CreateConnection())
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                INSERT INTO WorkflowDocuments (SalesOrderId,DocumentType,DocumentNumber,Title,Status,CreatedAt) VALUES ($Order,'FinalInvoice','SR-1','Schluss','Open','2026-03-01 10:00:00');
+                INSERT INTO WorkflowDocuments (SalesOrderId,AppliedToWorkflowDocumentId,DocumentType,DocumentNumber,Title,Status,CreatedAt) VALUES ($Order,last_insert_rowid(),'PrepaymentRequest','VKA-1','Anzahlung','Applied','2026-02-01 10:00:00');
+                """;
+            command.Parameters.AddWithValue("$Order", order.Id);
+            command.ExecuteNonQuery();
+        }
+        var final = DocumentWorkflowService.GetDocuments(order.Id).Single(document => document.DocumentType == "FinalInvoice");
+
+        DocumentWorkflowService.CancelDocument(final.Id, "Falscher Betrag");
+
+        var credit = DocumentWorkflowService.GetDocuments(order.Id).Single(document => document.DocumentType == "PrepaymentRequest");
+        Assert.Equal(("Paid", false), (credit.Status, credit.IsApplied));
+    }
+
+    [Fact]
     public void PlanMakesOneTaskPerLineAndFinishingThemMovesTheOrder()
     {
         var order = OrderWithLines();

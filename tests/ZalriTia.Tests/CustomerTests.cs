@@ -18,7 +18,10 @@ public class CustomerTests : TestEnvironment
         var customer = SaveCustomer("KD-000001", "Alpha GmbH");
         var other = SaveCustomer("KD-000002", "Beta AG");
         CustomerContactRepository.Save(new CustomerContact { CustomerId = customer.Id, FirstName = "Carl", LastName = "Zahn" });
-        CustomerContactRepository.Save(new CustomerContact { CustomerId = customer.Id, FirstName = "Anna", LastName = "Adler" });
+        var adler = new CustomerContact { CustomerId = customer.Id, FirstName = "Anna", LastName = "Adler" };
+        CustomerContactRepository.Save(adler);
+        adler.Position = "Einkauf";
+        CustomerContactRepository.Save(adler);
         var zahn = CustomerContactRepository.GetByCustomerId(customer.Id).Single(contact => contact.LastName == "Zahn");
 
         zahn.IsMainContact = true;

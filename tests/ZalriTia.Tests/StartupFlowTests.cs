@@ -1,3 +1,4 @@
+using ZalriTia.Models;
 using ZalriTia.Services;
 
 namespace ZalriTia.Tests;
@@ -20,6 +21,10 @@ public class StartupFlowTests : TestEnvironment
         Assert.Equal("painting", settings.IndustryCode);
         Assert.Equal(profile.StarterItems.Select(item => item.ResourcePrefix).Order(), seeded);
         Assert.Equal(seeded, TradePrefixes());
+
+        DatabaseService.SeedCatalogItems([new CatalogItem { ProductName = "Folie", CategoryResourceKey = "CatalogCategoryVehicle", SubcategoryResourceKey = "CatalogSubVehicleLettering", ResourcePrefix = "Trade_keyed" }]);
+        var keyed = DatabaseService.GetCatalogItems(true).Single(item => item.ResourcePrefix == "Trade_keyed");
+        Assert.Equal(("CatalogCategoryVehicle", "CatalogSubVehicleLettering"), (keyed.CategoryResourceKey, keyed.SubcategoryResourceKey));
     }
 
     [Fact]
