@@ -473,7 +473,7 @@ public static partial class DatabaseService
 
         command.Parameters.AddWithValue(
             "$OfferNumber",
-            offer.OfferNumber);
+            offer.OfferNumber?.Trim() ?? "");
 
         command.Parameters.AddWithValue(
             "$CustomerId",

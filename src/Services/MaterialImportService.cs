@@ -216,8 +216,9 @@ namespace ZalriTia.Services
             command.Transaction = transaction;
             // The upsert relies on a unique constraint on (MaterialId, WidthCm); re-importing the
             // same width overwrites its prices and stock instead of adding a second row. CreatedAt
-            // is only set on first insert.
-            command.CommandText = @"INSERT INTO MaterialRollWidths
+            // is only set on first insert. The imported width becomes the only default.
+            command.CommandText = @"UPDATE MaterialRollWidths SET IsDefault=0 WHERE MaterialId=$MaterialId AND WidthCm<>$WidthCm;
+                INSERT INTO MaterialRollWidths
                 (MaterialId,WidthCm,PurchasePricePerM,SellingPricePerM,StockMeters,MinimumStockMeters,IsDefault,CreatedAt)
                 VALUES ($MaterialId,$WidthCm,$Purchase,$Selling,$Stock,$Minimum,1,$CreatedAt)
                 ON CONFLICT(MaterialId,WidthCm) DO UPDATE SET PurchasePricePerM=$Purchase,

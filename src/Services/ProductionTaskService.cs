@@ -101,7 +101,7 @@ public static class ProductionTaskService
         task.Id = Convert.ToInt32((long)(command.ExecuteScalar() ?? 0L));
         // The order status is derived from all tasks of the order after this insert, inside the
         // same transaction, so the counts include the new task.
-        SyncOrderStatus(connection, transaction, task.SalesOrderId, task.Status, now);
+        SyncOrderStatus(connection, transaction, task.SalesOrderId, ProductionTaskCodes.NormalizeStatus(task.Status), now);
         transaction.Commit();
         // The task is read back so the caller sees stored values such as the computed sort order;
         // if it cannot be read, the passed object with its new Id is returned.

@@ -108,6 +108,7 @@ public static class ProjectFolderService
             name = name.Replace(c, '_');
         }
 
-        return string.IsNullOrWhiteSpace(name) ? "Projekt" : name.Trim();
+        // A name of dots alone would point at the folder itself or its parent.
+        return string.IsNullOrWhiteSpace(name.Replace('.', ' ')) ? "Projekt" : name.Trim();
     }
 }

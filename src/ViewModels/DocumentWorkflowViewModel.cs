@@ -223,6 +223,9 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
     public void Load()
     {
         int selectedId = SelectedOrder?.Id ?? 0;
+        // The selected document and the payment typed for it are kept across the refresh too.
+        int documentId = SelectedDocument?.Id ?? 0;
+        var paymentAmount = PaymentAmount;
         Orders.Clear();
         foreach (var order in SalesOrderService.GetOrders(""))
             Orders.Add(order);
@@ -235,7 +238,9 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
         // The SelectedOrder setter already reloads when the order changes. This call covers the
         // case where the same instance is reassigned or the selection stays null, where the setter
         // returns early.
-        LoadDocuments();
+        LoadDocuments(documentId);
+        if (documentId > 0 && SelectedDocument?.Id == documentId)
+            PaymentAmount = paymentAmount;
     }
 
     private void LoadDocuments(int preferredDocumentId = 0)

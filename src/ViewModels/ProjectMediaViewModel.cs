@@ -353,12 +353,19 @@ public class ProjectMediaViewModel : ViewModelBase
         }
 
         // Shell execution opens the file with the application the system has registered for its
-        // type.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        // type; without one, the system's message is shown.
+        try
         {
-            FileName = path,
-            UseShellExecute = true
-        });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = path,
+                UseShellExecute = true
+            });
+        }
+        catch (System.ComponentModel.Win32Exception exception)
+        {
+            StatusText = exception.Message;
+        }
     }
 
     private void DeleteSelected()

@@ -149,6 +149,7 @@ public class SettingsViewModel : ViewModelBase
         {
             settings.PrepaymentInvoicePrefix = SettingsService.NormalizeDocumentPrefix(value, "VK");
             OnPropertyChanged();
+            OnPropertyChanged(nameof(PdfPreviewDocumentNumber));
         }
     }
 
@@ -159,6 +160,7 @@ public class SettingsViewModel : ViewModelBase
         {
             settings.PartialInvoicePrefix = SettingsService.NormalizeDocumentPrefix(value, "AR");
             OnPropertyChanged();
+            OnPropertyChanged(nameof(PdfPreviewDocumentNumber));
         }
     }
 
