@@ -81,7 +81,8 @@ namespace ZalriTia.Services
             using var command = connection.CreateCommand();
             command.CommandText = @"INSERT INTO CrmActivities
                 (ProjectId, CustomerName, ContactName, ActivityType, Subject, DueDate, Status, Priority, Notes, CreatedAt)
-                VALUES ($ProjectId, $CustomerName, $ContactName, $ActivityType, $Subject, $DueDate, $Status, $Priority, $Notes, $CreatedAt);";
+                VALUES ($ProjectId, $CustomerName, $ContactName, $ActivityType, $Subject, $DueDate, $Status, $Priority, $Notes, $CreatedAt);
+                SELECT last_insert_rowid();";
 
             command.Parameters.AddWithValue("$ProjectId", activity.ProjectId);
             command.Parameters.AddWithValue("$CustomerName", activity.CustomerName);
@@ -96,7 +97,7 @@ namespace ZalriTia.Services
             // The value on the activity object is ignored.
             command.Parameters.AddWithValue("$CreatedAt", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            command.ExecuteNonQuery();
+            activity.Id = Convert.ToInt32(command.ExecuteScalar());
         }
 
         public static void DeleteCrmActivity(int id)

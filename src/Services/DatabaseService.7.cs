@@ -19,7 +19,8 @@ public static partial class DatabaseService
         using var cmd = connection.CreateCommand();
         cmd.CommandText = @"INSERT INTO Measurements
                 (ProjectId, MeasurementNumber, CustomerName, ProjectTitle, AreaName, PositionName, MaterialName, WidthMm, HeightMm, Quantity, AreaSqm, LinearMeters, InstallerName, MeasurementDate, Status, Checklist, Notes, CreatedAt)
-                VALUES ($ProjectId, $MeasurementNumber, $CustomerName, $ProjectTitle, $AreaName, $PositionName, $MaterialName, $WidthMm, $HeightMm, $Quantity, $AreaSqm, $LinearMeters, $InstallerName, $MeasurementDate, $Status, $Checklist, $Notes, $CreatedAt);";
+                VALUES ($ProjectId, $MeasurementNumber, $CustomerName, $ProjectTitle, $AreaName, $PositionName, $MaterialName, $WidthMm, $HeightMm, $Quantity, $AreaSqm, $LinearMeters, $InstallerName, $MeasurementDate, $Status, $Checklist, $Notes, $CreatedAt);
+                SELECT last_insert_rowid();";
 
         cmd.Parameters.AddWithValue("$ProjectId", item.ProjectId);
         cmd.Parameters.AddWithValue("$MeasurementNumber", item.MeasurementNumber);
@@ -42,7 +43,7 @@ public static partial class DatabaseService
         // sorts by plain string comparison in the same order as by time.
         cmd.Parameters.AddWithValue("$CreatedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-        cmd.ExecuteNonQuery();
+        item.Id = Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     public static void DeleteMeasurement(int id)
@@ -213,7 +214,8 @@ public static partial class DatabaseService
         using var cmd = connection.CreateCommand();
         cmd.CommandText = @"INSERT INTO ProjectMedia
                 (ProjectId, MediaNumber, CustomerName, ProjectTitle, MediaType, Category, FilePath, LinkedMeasurement, SignatureName, SignatureText, Notes, CreatedAt)
-                VALUES ($ProjectId, $MediaNumber, $CustomerName, $ProjectTitle, $MediaType, $Category, $FilePath, $LinkedMeasurement, $SignatureName, $SignatureText, $Notes, $CreatedAt);";
+                VALUES ($ProjectId, $MediaNumber, $CustomerName, $ProjectTitle, $MediaType, $Category, $FilePath, $LinkedMeasurement, $SignatureName, $SignatureText, $Notes, $CreatedAt);
+                SELECT last_insert_rowid();";
 
         cmd.Parameters.AddWithValue("$ProjectId", item.ProjectId);
         cmd.Parameters.AddWithValue("$MediaNumber", item.MediaNumber);
@@ -230,7 +232,7 @@ public static partial class DatabaseService
         // the same way across tables.
         cmd.Parameters.AddWithValue("$CreatedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-        cmd.ExecuteNonQuery();
+        item.Id = Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     public static void DeleteProjectMedia(int id)
@@ -376,7 +378,8 @@ public static partial class DatabaseService
         // Any new column needs a placeholder here and a bound parameter further down.
         cmd.CommandText = @"INSERT INTO MaterialCalculations
                 (ProjectId, CalculationNumber, CustomerName, ProjectTitle, MaterialName, RollWidthCm, WidthMm, HeightMm, Quantity, AreaSqm, RequiredLengthM, WasteSqm, PurchasePricePerM, SellingPricePerM, MaterialCost, SellingPrice, WorkHours, HourlyRate, TravelCost, TotalCost, TotalSelling, Profit, MarginPercent, StockWarning, Notes, CreatedAt, GrossAreaSqm, MaterialRollWidthId, IsRotated, UseTransferFilm, TransferFilmPricePerSqm, TransferFilmCost, WeedingLevel, WeedingMinutesPerSqm, WeedingTimeMinutes, TotalWorkHours, MachineMinutesPerMeter, MachineCostPerMinute, MachineRuntimeMinutes, MachineCost, WorkshopSurchargePercent, WorkshopSurchargeCost, UseAssembly, CleaningFlatFee, CleaningCost, CleaningWorkMinutes, AppliedCleaningWorkMinutes)
-                VALUES ($ProjectId, $CalculationNumber, $CustomerName, $ProjectTitle, $MaterialName, $RollWidthCm, $WidthMm, $HeightMm, $Quantity, $AreaSqm, $RequiredLengthM, $WasteSqm, $PurchasePricePerM, $SellingPricePerM, $MaterialCost, $SellingPrice, $WorkHours, $HourlyRate, $TravelCost, $TotalCost, $TotalSelling, $Profit, $MarginPercent, $StockWarning, $Notes, $CreatedAt, $GrossAreaSqm, $MaterialRollWidthId, $IsRotated, $UseTransferFilm, $TransferFilmPricePerSqm, $TransferFilmCost, $WeedingLevel, $WeedingMinutesPerSqm, $WeedingTimeMinutes, $TotalWorkHours, $MachineMinutesPerMeter, $MachineCostPerMinute, $MachineRuntimeMinutes, $MachineCost, $WorkshopSurchargePercent, $WorkshopSurchargeCost, $UseAssembly, $CleaningFlatFee, $CleaningCost, $CleaningWorkMinutes, $AppliedCleaningWorkMinutes);";
+                VALUES ($ProjectId, $CalculationNumber, $CustomerName, $ProjectTitle, $MaterialName, $RollWidthCm, $WidthMm, $HeightMm, $Quantity, $AreaSqm, $RequiredLengthM, $WasteSqm, $PurchasePricePerM, $SellingPricePerM, $MaterialCost, $SellingPrice, $WorkHours, $HourlyRate, $TravelCost, $TotalCost, $TotalSelling, $Profit, $MarginPercent, $StockWarning, $Notes, $CreatedAt, $GrossAreaSqm, $MaterialRollWidthId, $IsRotated, $UseTransferFilm, $TransferFilmPricePerSqm, $TransferFilmCost, $WeedingLevel, $WeedingMinutesPerSqm, $WeedingTimeMinutes, $TotalWorkHours, $MachineMinutesPerMeter, $MachineCostPerMinute, $MachineRuntimeMinutes, $MachineCost, $WorkshopSurchargePercent, $WorkshopSurchargeCost, $UseAssembly, $CleaningFlatFee, $CleaningCost, $CleaningWorkMinutes, $AppliedCleaningWorkMinutes);
+                SELECT last_insert_rowid();";
 
         cmd.Parameters.AddWithValue("$ProjectId", item.ProjectId);
         cmd.Parameters.AddWithValue("$CalculationNumber", item.CalculationNumber);
@@ -411,11 +414,11 @@ public static partial class DatabaseService
         cmd.Parameters.AddWithValue("$IsRotated", item.IsRotated ? 1 : 0);
 
         // Every placeholder from $UseTransferFilm to $AppliedCleaningWorkMinutes has to be bound
-        // by this helper. Any placeholder left without a value makes ExecuteNonQuery fail, and no
-        // row is written.
+        // by this helper. Any placeholder left without a value makes the insert fail, and no row
+        // is written.
         AddProductionCostParameters(cmd, item);
 
-        cmd.ExecuteNonQuery();
+        item.Id = Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     public static void DeleteMaterialCalculation(int id)

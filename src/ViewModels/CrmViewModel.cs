@@ -13,6 +13,9 @@ namespace ZalriTia.ViewModels
     public class CrmViewModel : ViewModelBase
     {
         private CrmActivity? selectedActivity;
+        // The activity whose values the form holds, kept apart from the list selection, which a
+        // search may clear; null while a new activity is entered.
+        private CrmActivity? editedActivity;
 
         public ObservableCollection<CrmActivity> Activities { get; } = new();
 
@@ -198,13 +201,13 @@ namespace ZalriTia.ViewModels
                 return;
             }
 
-            // A null selection means insert; otherwise the selected id is kept and the row is
+            // No activity in the form means insert; otherwise its id is kept and the row is
             // updated.
-            var isNew = SelectedActivity == null;
+            var isNew = editedActivity == null;
 
             var activity = new CrmActivity
             {
-                Id = SelectedActivity?.Id ?? 0,
+                Id = editedActivity?.Id ?? 0,
                 ProjectId = CurrentProject.Id,
                 CustomerName = CurrentProject.CustomerName,
                 ContactName = string.IsNullOrWhiteSpace(ContactName) ? CurrentProject.ContactName : ContactName.Trim(),
@@ -225,10 +228,12 @@ namespace ZalriTia.ViewModels
                 DatabaseService.UpdateCrmActivity(activity);
             }
 
+            editedActivity = activity;
             Load(SearchText);
-            // The id lookup only works if AddCrmActivity sets the new id on the object; otherwise
-            // subject and project are used as a fallback, which picks the first match when
-            // subjects repeat.
+            // AddCrmActivity sets the new id on the object, so the id finds the saved row; subject
+            // and project are a fallback, which picks the first match when subjects repeat. When
+            // the search hides the row, the form keeps the activity Load picked, or the saved one
+            // when Load picked none.
             SelectedActivity = Activities.FirstOrDefault(existingActivity => existingActivity.Id == activity.Id)
                 ?? Activities.FirstOrDefault(existingActivity => existingActivity.Subject == activity.Subject && existingActivity.ProjectId == activity.ProjectId);
             StatusText = LanguageManager.Format(isNew ? "CrmStatusSaved" : "CrmStatusUpdated", CurrentProject.DisplayName);
@@ -244,6 +249,7 @@ namespace ZalriTia.ViewModels
 
         private void LoadSelectedActivity(CrmActivity activity)
         {
+            editedActivity = activity;
             CustomerName = activity.CustomerName;
             ContactName = activity.ContactName;
             ActivityType = activity.ActivityType;
@@ -256,9 +262,10 @@ namespace ZalriTia.ViewModels
 
         private void ClearEntryFields()
         {
-            // Setting the selection to null first makes the next Save insert a new activity
-            // instead of overwriting the old one.
+            // Clearing the selection and the activity in the form first makes the next Save
+            // insert a new activity instead of overwriting the old one.
             SelectedActivity = null;
+            editedActivity = null;
             ActivityType = LanguageManager.GetString("CrmDefaultActivity");
             Subject = "";
             DueDate = "";
@@ -277,6 +284,7 @@ namespace ZalriTia.ViewModels
 
             DatabaseService.DeleteCrmActivity(SelectedActivity.Id);
             SelectedActivity = null;
+            editedActivity = null;
             Load(SearchText);
             StatusText = LanguageManager.GetString("CrmStatusDeleted");
         }
@@ -293,6 +301,7 @@ namespace ZalriTia.ViewModels
             // list still shows it as done until the next reload.
             SelectedActivity.Status = "Erledigt";
             DatabaseService.UpdateCrmActivity(SelectedActivity);
+            Status = SelectedActivity.Status;
             var completedActivityId = SelectedActivity.Id;
             Load(SearchText);
             SelectedActivity = Activities.FirstOrDefault(activity => activity.Id == completedActivityId);

@@ -13,6 +13,9 @@ public class MaterialCalculationViewModel : ViewModelBase
     public ObservableCollection<MaterialItem> Materials { get; } = new();
 
     private MaterialCalculation? selectedCalculation;
+    // The calculation whose values the form holds, kept apart from the list selection, which a
+    // search or a project change may clear; null while a new calculation is entered.
+    private MaterialCalculation? editedCalculation;
     public MaterialCalculation? SelectedCalculation
     {
         get => selectedCalculation;
@@ -226,6 +229,7 @@ public class MaterialCalculationViewModel : ViewModelBase
         // Mirrors ApplyCurrentProject but uses the project passed by the event, then reloads so
         // the list filter follows the new project.
         CurrentProject = project;
+        editedCalculation = null;
         if (project == null)
         {
             CustomerName = "";
@@ -371,14 +375,14 @@ public class MaterialCalculationViewModel : ViewModelBase
             return;
         }
 
-        // A calculation counts as new when nothing is selected. An existing one keeps its id and
+        // A calculation counts as new when the form holds none. An existing one keeps its id and
         // number, and only a new one asks the database for a fresh number.
-        bool isNew = SelectedCalculation == null;
+        bool isNew = editedCalculation == null;
         var item = new MaterialCalculation
         {
-            Id = SelectedCalculation?.Id ?? 0,
+            Id = editedCalculation?.Id ?? 0,
             ProjectId = CurrentProject.Id,
-            CalculationNumber = SelectedCalculation?.CalculationNumber ?? DatabaseService.GenerateMaterialCalculationNumber(),
+            CalculationNumber = editedCalculation?.CalculationNumber ?? DatabaseService.GenerateMaterialCalculationNumber(),
             CustomerName = CurrentProject.CustomerName,
             ProjectTitle = CurrentProject.Title,
             MaterialName = MaterialName,
@@ -428,9 +432,11 @@ public class MaterialCalculationViewModel : ViewModelBase
         if (isNew) DatabaseService.AddMaterialCalculation(item);
         else DatabaseService.UpdateMaterialCalculation(item);
 
-        // Reselection after reload goes by calculation number, since a new item's id is not read
-        // back here. If the active project filter hides the item, the selection becomes null.
+        // Reselection after reload goes by calculation number. If the search hides the item, the
+        // selection becomes null, and the form keeps the calculation Load picked, or the saved one
+        // when Load picked none.
         var savedCalculationNumber = item.CalculationNumber;
+        editedCalculation = item;
         Load(SearchText);
         SelectedCalculation = Calculations.FirstOrDefault(existingCalculation =>
             existingCalculation.CalculationNumber == savedCalculationNumber);
@@ -440,9 +446,10 @@ public class MaterialCalculationViewModel : ViewModelBase
 
     private void NewCalculation()
     {
-        // Clearing the selection makes the next Save create a new record rather than update the
-        // one that was shown.
+        // Clearing the selection and the calculation in the form makes the next Save create a new
+        // record rather than update the one that was shown.
         SelectedCalculation = null;
+        editedCalculation = null;
         ClearEntryFields();
         ApplyCurrentProject();
         StatusText = LanguageManager.GetString("MaterialCalcStatusNew");
@@ -450,6 +457,7 @@ public class MaterialCalculationViewModel : ViewModelBase
 
     private void LoadSelectedCalculation(MaterialCalculation calculation)
     {
+        editedCalculation = calculation;
         // The material is found again by its joined "Manufacturer ProductName" text, not by id. If
         // it was renamed or removed, SelectedMaterial becomes null and the calculation shows the
         // no-material warning. This runs first because setting SelectedMaterial overwrites
@@ -531,6 +539,7 @@ public class MaterialCalculationViewModel : ViewModelBase
         // Clearing the selection first means Load does not try to reselect the deleted id and
         // simply picks the first remaining entry.
         SelectedCalculation = null;
+        editedCalculation = null;
         Load(SearchText);
         StatusText = LanguageManager.GetString("MaterialCalcStatusDeleted");
     }

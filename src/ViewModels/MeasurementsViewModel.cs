@@ -34,6 +34,9 @@ public class MeasurementsViewModel : ViewModelBase
     private string projectStatusText = LanguageManager.GetString("ProjectsStatusNoneSelected");
 
     private MeasurementItem? selectedMeasurement;
+    // The measurement whose values the form holds, kept apart from the list selection, which a
+    // search or a project change may clear; null while a new measurement is entered.
+    private MeasurementItem? editedMeasurement;
 
     public ObservableCollection<MeasurementItem> Measurements { get; } = new();
 
@@ -273,6 +276,7 @@ public class MeasurementsViewModel : ViewModelBase
     private void OnCurrentProjectChanged(object? sender, Project? project)
     {
         CurrentProject = project;
+        editedMeasurement = null;
 
         if (project is null)
         {
@@ -317,12 +321,12 @@ public class MeasurementsViewModel : ViewModelBase
         // setter has run.
         Calculate();
 
-        var isNewMeasurement = SelectedMeasurement is null;
+        var isNewMeasurement = editedMeasurement is null;
         var selectedMeasurement = new MeasurementItem
         {
-            Id = SelectedMeasurement?.Id ?? 0,
+            Id = editedMeasurement?.Id ?? 0,
             ProjectId = CurrentProject.Id,
-            MeasurementNumber = SelectedMeasurement?.MeasurementNumber ?? DatabaseService.GenerateMeasurementNumber(),
+            MeasurementNumber = editedMeasurement?.MeasurementNumber ?? DatabaseService.GenerateMeasurementNumber(),
             CustomerName = CurrentProject.CustomerName,
             ProjectTitle = CurrentProject.Title,
             AreaName = AreaName,
@@ -350,9 +354,10 @@ public class MeasurementsViewModel : ViewModelBase
         }
 
         var savedMeasurementNumber = selectedMeasurement.MeasurementNumber;
+        editedMeasurement = selectedMeasurement;
         Load(SearchText);
-        // Reselected by number rather than Id, so a newly added row can be found even if its Id is
-        // not set on the object. If the search hides it, nothing ends up selected.
+        // Reselected by number. If the search hides it, nothing ends up selected, and the form
+        // keeps the measurement Load picked, or the saved one when Load picked none.
         SelectedMeasurement = Measurements.FirstOrDefault(existingMeasurement => existingMeasurement.MeasurementNumber == savedMeasurementNumber);
 
         ProjectStatusText = LanguageManager.Format(isNewMeasurement ? "MeasurementsStatusSaved" : "MeasurementsStatusUpdated", CurrentProject.DisplayName);
@@ -360,9 +365,11 @@ public class MeasurementsViewModel : ViewModelBase
 
     private void NewMeasurement()
     {
-        // Clearing the selection first makes the next Save add a new row. ApplyCurrentProject then
+        // Clearing the selection and the measurement in the form first makes the next Save add a
+        // new row. ApplyCurrentProject then
         // refills the customer and title from the project.
         SelectedMeasurement = null;
+        editedMeasurement = null;
         ClearEntryFields();
         ApplyCurrentProject();
         ProjectStatusText = LanguageManager.GetString("MeasurementsStatusNew");
@@ -370,6 +377,7 @@ public class MeasurementsViewModel : ViewModelBase
 
     private void LoadSelectedMeasurement(MeasurementItem measurement)
     {
+        editedMeasurement = measurement;
         CustomerName = measurement.CustomerName;
         ProjectTitle = measurement.ProjectTitle;
         AreaName = measurement.AreaName;
@@ -413,6 +421,7 @@ public class MeasurementsViewModel : ViewModelBase
         DatabaseService.DeleteMeasurement(SelectedMeasurement.Id);
 
         SelectedMeasurement = null;
+        editedMeasurement = null;
         Load(SearchText);
         ProjectStatusText = LanguageManager.GetString("MeasurementsStatusDeleted");
     }

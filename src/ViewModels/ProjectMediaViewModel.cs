@@ -16,6 +16,9 @@ public class ProjectMediaViewModel : ViewModelBase
     public ObservableCollection<ProjectMedia> MediaItems { get; } = new();
 
     private ProjectMedia? selectedMedia;
+    // The entry whose values the form holds, kept apart from the list selection, which a search or
+    // a project change may clear; null while a new entry is made.
+    private ProjectMedia? editedMedia;
 
     public ProjectMedia? SelectedMedia
     {
@@ -208,6 +211,7 @@ public class ProjectMediaViewModel : ViewModelBase
     private void OnCurrentProjectChanged(object? sender, Project? project)
     {
         CurrentProject = project;
+        editedMedia = null;
 
         if (project == null)
         {
@@ -261,8 +265,8 @@ public class ProjectMediaViewModel : ViewModelBase
             return;
         }
 
-        // This must be read before Load, because the reload resets SelectedMedia.
-        var isNew = SelectedMedia == null;
+        // This must be read before Load, because the reload may load another entry into the form.
+        var isNew = editedMedia == null;
         var savedFilePath = FilePath;
 
         // Only an existing file is copied into the project folder, and the stored path then points
@@ -276,9 +280,9 @@ public class ProjectMediaViewModel : ViewModelBase
         // editing those fields has no effect on what is saved.
         var media = new ProjectMedia
         {
-            Id = SelectedMedia?.Id ?? 0,
+            Id = editedMedia?.Id ?? 0,
             ProjectId = CurrentProject.Id,
-            MediaNumber = SelectedMedia?.MediaNumber ?? DatabaseService.GenerateMediaNumber(),
+            MediaNumber = editedMedia?.MediaNumber ?? DatabaseService.GenerateMediaNumber(),
             CustomerName = CurrentProject.CustomerName,
             ProjectTitle = CurrentProject.Title,
             MediaType = MediaType,
@@ -295,12 +299,14 @@ public class ProjectMediaViewModel : ViewModelBase
         else
             DatabaseService.UpdateProjectMedia(media);
 
-        // The entry is found again by its number after the reload, because a newly added entry has
-        // no known Id here.
+        // The entry is found again by its number after the reload.
         var savedMediaNumber = media.MediaNumber;
+        editedMedia = media;
+        FilePath = savedFilePath;
 
         // Load picks a fallback selection first, and the lookup below then replaces it. If the
-        // saved entry is hidden by the search or the project filter, the selection ends up null.
+        // saved entry is hidden by the search or the project filter, the selection ends up null,
+        // and the form keeps the entry Load picked, or the saved one when Load picked none.
         Load(SearchText);
 
         SelectedMedia = MediaItems.FirstOrDefault(existingMedia =>
@@ -308,11 +314,13 @@ public class ProjectMediaViewModel : ViewModelBase
         StatusText = LanguageManager.Format(isNew ? "MediaStatusSaved" : "MediaStatusUpdated", CurrentProject.DisplayName);
     }
     /// <summary>
-    /// Clearing the selection first makes the next Save insert a new entry instead of updating one.
+    /// Clearing the selection and the entry in the form first makes the next Save insert a new
+    /// entry instead of updating one.
     /// </summary>
     private void NewMedia()
     {
         SelectedMedia = null;
+        editedMedia = null;
         CustomerName = CurrentProject?.CustomerName ?? "";
         ProjectTitle = CurrentProject?.Title ?? "";
         MediaType = LanguageManager.GetString("ProjectWorkspacePhoto");
@@ -326,6 +334,7 @@ public class ProjectMediaViewModel : ViewModelBase
     }
     private void LoadSelectedMedia(ProjectMedia media)
     {
+        editedMedia = media;
         CustomerName = media.CustomerName;
         ProjectTitle = media.ProjectTitle;
         MediaType = media.MediaType;
@@ -382,6 +391,7 @@ public class ProjectMediaViewModel : ViewModelBase
         // Clearing the selection first stops Load from trying to restore the deleted Id, so it
         // falls back to the first remaining item.
         SelectedMedia = null;
+        editedMedia = null;
 
         Load(SearchText);
 
