@@ -140,8 +140,7 @@ public class ScheduleViewModel : ViewModelBase
             // The text is parsed in the current culture first and then in invariant culture. Text
             // that parses in neither leaves AppointmentDateValue unchanged, so the two can differ
             // until Save refuses the text or writes it as yyyy-MM-dd.
-            if (SetProperty(ref appointmentDate, value) && (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var parsedDate)
-                || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDate)))
+            if (SetProperty(ref appointmentDate, value) && TryParseDate(value, out var parsedDate))
             {
                 // Writes the backing field directly instead of using the AppointmentDateValue
                 // setter. This avoids the setter rewriting the text the user typed into
@@ -293,8 +292,7 @@ public class ScheduleViewModel : ViewModelBase
         }
 
         // The date is read like the text box reads it and stored as yyyy-MM-dd.
-        if (!DateTime.TryParse(AppointmentDate, CultureInfo.CurrentCulture, DateTimeStyles.None, out var appointmentDay)
-            && !DateTime.TryParse(AppointmentDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out appointmentDay))
+        if (!TryParseDate(AppointmentDate, out var appointmentDay))
         {
             StatusText = LanguageManager.GetString("ScheduleStatusDateRequired");
             return;
@@ -448,6 +446,10 @@ public class ScheduleViewModel : ViewModelBase
         SelectedItem = ScheduleItems.FirstOrDefault(item => item.Id == completedItemId);
         StatusText = LanguageManager.GetString("ScheduleStatusDone");
     }
+
+    private static bool TryParseDate(string? value, out DateTime date) =>
+        DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)
+        || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
 
     private static bool TryNormalizeTime(string? value, out string normalized)
     {
