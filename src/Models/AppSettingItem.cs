@@ -29,8 +29,8 @@ public class AppSettingItem
             {
                 // Prepayment and partial invoices copy the invoice design when one exists, so they
                 // match the invoice by default.
-                if ((code == "Prepayment" || code == "PartialInvoice")
-                    && PdfDocumentDesigns.TryGetValue("Invoice", out var invoiceDesign) && invoiceDesign is not null)
+                if ((code == PdfDocumentTypeCodes.Prepayment || code == PdfDocumentTypeCodes.PartialInvoice)
+                    && PdfDocumentDesigns.TryGetValue(PdfDocumentTypeCodes.Invoice, out var invoiceDesign) && invoiceDesign is not null)
                 {
                     // Cloned, so later edits to one design do not change the other.
                     PdfDocumentDesigns[code] = invoiceDesign.Clone();

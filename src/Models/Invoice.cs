@@ -20,7 +20,7 @@ public class Invoice
     /// <summary>
     /// One of the InvoiceStatusCodes values.
     /// </summary>
-    public string Status { get; set; } = "Open";
+    public string Status { get; set; } = InvoiceStatusCodes.Open;
     public string StatusDisplay => LanguageManager.GetString(InvoiceStatusCodes.ResourceKey(Status));
     public string DueDate { get; set; } = "";
     public string Notes { get; set; } = "";
@@ -30,7 +30,7 @@ public class Invoice
     /// <summary>
     /// One of the InvoiceTypeCodes values.
     /// </summary>
-    public string InvoiceType { get; set; } = "Standard";
+    public string InvoiceType { get; set; } = InvoiceTypeCodes.Standard;
     public int SourceSalesOrderId { get; set; }
     public string CancellationReason { get; set; } = "";
     public string CreatedAt { get; set; } = "";

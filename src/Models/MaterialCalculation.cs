@@ -1,3 +1,5 @@
+using ZalriTia.Services;
+
 namespace ZalriTia.Models;
 
 /// <summary>
@@ -40,7 +42,7 @@ public class MaterialCalculation
     public decimal WeedingMinutesPerSqm { get; set; }
     public decimal WeedingTimeMinutes { get; set; }
     public decimal TotalWorkHours { get; set; }
-    public string WeedingLevel { get; set; } = "Simple";
+    public string WeedingLevel { get; set; } = WeedingLevels.Simple;
     public decimal MachineMinutesPerMeter { get; set; }
     public decimal MachineCostPerMinute { get; set; }
     public decimal MachineRuntimeMinutes { get; set; }

@@ -26,8 +26,8 @@ public class ProductionTask
     /// Priority and Status hold codes, not display text; the display properties map them to
     /// resource keys.
     /// </summary>
-    public string Priority { get; set; } = "Normal";
-    public string Status { get; set; } = "Planned";
+    public string Priority { get; set; } = ProductionTaskCodes.PriorityNormal;
+    public string Status { get; set; } = ProductionTaskCodes.StatusPlanned;
     public string Notes { get; set; } = "";
     public string CreatedAt { get; set; } = "";
     public string UpdatedAt { get; set; } = "";

@@ -32,7 +32,7 @@ public class SalesOrder
     public decimal VatRate { get; set; } = 19;
     public decimal GrossAmount { get; set; }
 
-    public string Status { get; set; } = "Confirmed";
+    public string Status { get; set; } = SalesOrderStatusCodes.Confirmed;
     public bool HideItemsTable { get; set; }
     public string OrderDate { get; set; } = "";
     public string DueDate { get; set; } = "";
