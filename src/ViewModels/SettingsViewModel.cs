@@ -563,7 +563,7 @@ public class SettingsViewModel : ViewModelBase
     /// <summary>
     /// With no document type selected yet, the Offer design is edited and shown.
     /// </summary>
-    private PdfDocumentDesignSetting CurrentPdfDesign => settings.GetPdfDocumentDesign(SelectedPdfDocument?.Code ?? "Offer");
+    private PdfDocumentDesignSetting CurrentPdfDesign => settings.GetPdfDocumentDesign(SelectedPdfDocument?.Code ?? PdfDocumentTypeCodes.Offer);
 
     public PdfDesignOption SelectedPdfDocument
     {
@@ -663,22 +663,22 @@ public class SettingsViewModel : ViewModelBase
 
     public string LetterheadSectionTitle => SelectedPdfDocument?.Code switch
     {
-        "Production" => ResourceText("SettingsProductionTemplateTitle"),
-        "Measurement" => ResourceText("SettingsMeasurementTemplateTitle"),
+        PdfDocumentTypeCodes.Production => ResourceText("SettingsProductionTemplateTitle"),
+        PdfDocumentTypeCodes.Measurement => ResourceText("SettingsMeasurementTemplateTitle"),
         _ => ResourceText("SettingsLetterheadTitle")
     };
 
     public string LetterheadSectionDescription => SelectedPdfDocument?.Code switch
     {
-        "Production" => ResourceText("SettingsProductionTemplateDescription"),
-        "Measurement" => ResourceText("SettingsMeasurementTemplateDescription"),
+        PdfDocumentTypeCodes.Production => ResourceText("SettingsProductionTemplateDescription"),
+        PdfDocumentTypeCodes.Measurement => ResourceText("SettingsMeasurementTemplateDescription"),
         _ => ResourceText("SettingsLetterheadDescription")
     };
 
     public string LetterheadUploadButtonText => SelectedPdfDocument?.Code switch
     {
-        "Production" => ResourceText("SettingsProductionTemplateUpload"),
-        "Measurement" => ResourceText("SettingsMeasurementTemplateUpload"),
+        PdfDocumentTypeCodes.Production => ResourceText("SettingsProductionTemplateUpload"),
+        PdfDocumentTypeCodes.Measurement => ResourceText("SettingsMeasurementTemplateUpload"),
         _ => ResourceText("SettingsLetterheadUpload")
     };
 
@@ -689,12 +689,12 @@ public class SettingsViewModel : ViewModelBase
 
     public string PdfPreviewDocumentTitle => SelectedPdfDocument?.Code switch
     {
-        "Invoice" => ResourceText("PdfInvoiceTitle"),
-        "Prepayment" => ResourceText("WorkflowTypePrepayment"),
-        "PartialInvoice" => ResourceText("WorkflowTypePartialInvoice"),
-        "SalesOrder" => ResourceText("SalesOrdersPdfTitle"),
-        "Production" => ResourceText("ProductionWorkCardTitle"),
-        "Measurement" => ResourceText("PdfMeasurementTitle"),
+        PdfDocumentTypeCodes.Invoice => ResourceText("PdfInvoiceTitle"),
+        PdfDocumentTypeCodes.Prepayment => ResourceText("WorkflowTypePrepayment"),
+        PdfDocumentTypeCodes.PartialInvoice => ResourceText("WorkflowTypePartialInvoice"),
+        PdfDocumentTypeCodes.SalesOrder => ResourceText("SalesOrdersPdfTitle"),
+        PdfDocumentTypeCodes.Production => ResourceText("ProductionWorkCardTitle"),
+        PdfDocumentTypeCodes.Measurement => ResourceText("PdfMeasurementTitle"),
         _ => ResourceText("PdfOfferTitle")
     };
 
@@ -705,12 +705,12 @@ public class SettingsViewModel : ViewModelBase
     /// </summary>
     public string PdfPreviewDocumentNumber => SelectedPdfDocument?.Code switch
     {
-        "Invoice" => $"{settings.InvoicePrefix}{DateTime.Today.Year}-0001",
-        "Prepayment" => $"{settings.PrepaymentInvoicePrefix}{DateTime.Today.Year}-0001",
-        "PartialInvoice" => $"{settings.PartialInvoicePrefix}{DateTime.Today.Year}-0001",
-        "SalesOrder" => $"{settings.OrderPrefix}{DateTime.Today.Year}-0001",
-        "Production" => $"{settings.OrderPrefix}{DateTime.Today.Year}-0001",
-        "Measurement" => "AUF-0001",
+        PdfDocumentTypeCodes.Invoice => $"{settings.InvoicePrefix}{DateTime.Today.Year}-0001",
+        PdfDocumentTypeCodes.Prepayment => $"{settings.PrepaymentInvoicePrefix}{DateTime.Today.Year}-0001",
+        PdfDocumentTypeCodes.PartialInvoice => $"{settings.PartialInvoicePrefix}{DateTime.Today.Year}-0001",
+        PdfDocumentTypeCodes.SalesOrder => $"{settings.OrderPrefix}{DateTime.Today.Year}-0001",
+        PdfDocumentTypeCodes.Production => $"{settings.OrderPrefix}{DateTime.Today.Year}-0001",
+        PdfDocumentTypeCodes.Measurement => "AUF-0001",
         _ => $"{settings.OfferPrefix}{DateTime.Today.Year}-0001"
     };
 
@@ -768,7 +768,7 @@ public class SettingsViewModel : ViewModelBase
     /// be built from the current bank data. 386.75 is a sample amount used only for the preview.
     /// </summary>
     public bool ShowGiroCodeInPdfPreview =>
-        SelectedPdfDocument?.Code is "Invoice" or "Prepayment" or "PartialInvoice" &&
+        SelectedPdfDocument?.Code is PdfDocumentTypeCodes.Invoice or PdfDocumentTypeCodes.Prepayment or PdfDocumentTypeCodes.PartialInvoice &&
         GiroCodeService.TryCreateMatrix(settings, 386.75m, PdfPreviewDocumentNumber, out _, out _);
 
     public ImageSource GiroCodePreviewImage
@@ -1153,16 +1153,16 @@ public class SettingsViewModel : ViewModelBase
         // The current document type is remembered by code, because the rebuilt list holds new
         // option objects. Assigning the field directly skips the setter's extra refresh, and
         // RefreshPdfDesignBindings runs explicitly instead.
-        var documentCode = selectedPdfDocument?.Code ?? "Offer";
+        var documentCode = selectedPdfDocument?.Code ?? PdfDocumentTypeCodes.Offer;
         PdfDocuments =
         [
-            new PdfDesignOption("Offer", ResourceText("SettingsPdfDocumentOffer")),
-            new PdfDesignOption("Invoice", ResourceText("SettingsPdfDocumentInvoice")),
-            new PdfDesignOption("Prepayment", ResourceText("SettingsPdfDocumentPrepayment")),
-            new PdfDesignOption("PartialInvoice", ResourceText("SettingsPdfDocumentPartialInvoice")),
-            new PdfDesignOption("SalesOrder", ResourceText("SettingsPdfDocumentSalesOrder")),
-            new PdfDesignOption("Production", ResourceText("SettingsPdfDocumentProduction")),
-            new PdfDesignOption("Measurement", ResourceText("SettingsPdfDocumentMeasurement"))
+            new PdfDesignOption(PdfDocumentTypeCodes.Offer, ResourceText("SettingsPdfDocumentOffer")),
+            new PdfDesignOption(PdfDocumentTypeCodes.Invoice, ResourceText("SettingsPdfDocumentInvoice")),
+            new PdfDesignOption(PdfDocumentTypeCodes.Prepayment, ResourceText("SettingsPdfDocumentPrepayment")),
+            new PdfDesignOption(PdfDocumentTypeCodes.PartialInvoice, ResourceText("SettingsPdfDocumentPartialInvoice")),
+            new PdfDesignOption(PdfDocumentTypeCodes.SalesOrder, ResourceText("SettingsPdfDocumentSalesOrder")),
+            new PdfDesignOption(PdfDocumentTypeCodes.Production, ResourceText("SettingsPdfDocumentProduction")),
+            new PdfDesignOption(PdfDocumentTypeCodes.Measurement, ResourceText("SettingsPdfDocumentMeasurement"))
         ];
         OnPropertyChanged(nameof(PdfDocuments));
         selectedPdfDocument = PdfDocuments.FirstOrDefault(x => x.Code == documentCode) ?? PdfDocuments[0];
@@ -1184,7 +1184,7 @@ public class SettingsViewModel : ViewModelBase
         {
             design.LetterheadImagePath = LetterheadService.EnsurePdfPreview(
                 design.LetterheadSourcePath,
-                SelectedPdfDocument?.Code ?? "Offer");
+                SelectedPdfDocument?.Code ?? PdfDocumentTypeCodes.Offer);
             if (!string.IsNullOrWhiteSpace(design.LetterheadImagePath))
             {
                 SettingsService.Save(settings);
@@ -1271,7 +1271,7 @@ public class SettingsViewModel : ViewModelBase
             return;
         }
 
-        var documentCode = SelectedPdfDocument?.Code ?? "Offer";
+        var documentCode = SelectedPdfDocument?.Code ?? PdfDocumentTypeCodes.Offer;
         var result = LetterheadService.Import(dialog.FileName, documentCode);
         // The imported letterhead belongs only to the currently selected document type's design.
         CurrentPdfDesign.LetterheadSourcePath = result.SourcePath;
