@@ -1333,7 +1333,7 @@ public class SettingsViewModel : ViewModelBase
         {
             // This exact exception message is checked first so it gets its own text; every other
             // failure is mapped by category.
-            var message = ex.Message == "SMTP_PORT_IS_IMAP"
+            var messageKey = ex.Message == "SMTP_PORT_IS_IMAP"
                 ? "SettingsSmtpImapPortFailed"
                 : EmailDeliveryService.ClassifyConnectionFailure(ex) switch
                 {
@@ -1347,7 +1347,7 @@ public class SettingsViewModel : ViewModelBase
 
             var baseMessage = ex.GetBaseException().Message;
             // The resource texts take the innermost exception message as their {0} placeholder.
-            SmtpTestStatus = string.Format(ResourceText(message), baseMessage);
+            SmtpTestStatus = string.Format(ResourceText(messageKey), baseMessage);
             SmtpTestStatusBrush = Brushes.OrangeRed;
             StatusText = SmtpTestStatus;
         }
