@@ -650,16 +650,16 @@ public class SettingsViewModel : ViewModelBase
     /// file makes the preview fall back to the plain layout.
     /// </summary>
     public bool HasDocumentLetterhead =>
-        !string.IsNullOrWhiteSpace(DocumentLetterheadPath) && System.IO.File.Exists(DocumentLetterheadPath);
+        !string.IsNullOrWhiteSpace(DocumentLetterheadPath) && File.Exists(DocumentLetterheadPath);
 
     /// <summary>
     /// This is true only while a PDF letterhead exists but no rendered image for it is available
     /// yet.
     /// </summary>
     public bool HasPdfLetterheadPreview =>
-        string.Equals(System.IO.Path.GetExtension(DocumentLetterheadPath), ".pdf", StringComparison.OrdinalIgnoreCase) &&
-        System.IO.File.Exists(DocumentLetterheadPath) &&
-        (string.IsNullOrWhiteSpace(DocumentLetterheadImagePath) || !System.IO.File.Exists(DocumentLetterheadImagePath));
+        string.Equals(Path.GetExtension(DocumentLetterheadPath), ".pdf", StringComparison.OrdinalIgnoreCase) &&
+        File.Exists(DocumentLetterheadPath) &&
+        (string.IsNullOrWhiteSpace(DocumentLetterheadImagePath) || !File.Exists(DocumentLetterheadImagePath));
 
     public string LetterheadSectionTitle => SelectedPdfDocument?.Code switch
     {
@@ -1179,8 +1179,8 @@ public class SettingsViewModel : ViewModelBase
         // A PDF letterhead that has no rendered image yet gets one generated here. Settings are
         // saved only when a path came back, so a failed render is retried next time.
         if (string.IsNullOrWhiteSpace(design.LetterheadImagePath) &&
-            string.Equals(System.IO.Path.GetExtension(design.LetterheadSourcePath), ".pdf", StringComparison.OrdinalIgnoreCase) &&
-            System.IO.File.Exists(design.LetterheadSourcePath))
+            string.Equals(Path.GetExtension(design.LetterheadSourcePath), ".pdf", StringComparison.OrdinalIgnoreCase) &&
+            File.Exists(design.LetterheadSourcePath))
         {
             design.LetterheadImagePath = LetterheadService.EnsurePdfPreview(
                 design.LetterheadSourcePath,
@@ -1229,15 +1229,15 @@ public class SettingsViewModel : ViewModelBase
             return;
         }
 
-        System.IO.Directory.CreateDirectory(DatabaseConfiguration.AppFolder);
-        var extension = System.IO.Path.GetExtension(dialog.FileName).ToLowerInvariant();
+        Directory.CreateDirectory(DatabaseConfiguration.AppFolder);
+        var extension = Path.GetExtension(dialog.FileName).ToLowerInvariant();
         // The target name depends only on the extension. A new logo with the same extension
         // overwrites the previous copy; one with a different extension is stored beside it.
-        var targetPath = System.IO.Path.Combine(DatabaseConfiguration.AppFolder, "company-logo" + extension);
+        var targetPath = Path.Combine(DatabaseConfiguration.AppFolder, "company-logo" + extension);
         // The aspect ratio is measured from the copied file, so the stored path and the measured
         // image are the same file.
-        System.IO.File.Copy(dialog.FileName, targetPath, overwrite: true);
-        using (var stream = System.IO.File.OpenRead(targetPath))
+        File.Copy(dialog.FileName, targetPath, overwrite: true);
+        using (var stream = File.OpenRead(targetPath))
         {
             // OnLoad reads the whole image during Create, so the stream can be closed when the
             // using block ends.
@@ -1408,7 +1408,7 @@ public class SettingsViewModel : ViewModelBase
 
     private void OpenSupportFolder()
     {
-        System.IO.Directory.CreateDirectory(SupportBundleService.SupportFolder);
+        Directory.CreateDirectory(SupportBundleService.SupportFolder);
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SupportBundleService.SupportFolder)
         {
             UseShellExecute = true
