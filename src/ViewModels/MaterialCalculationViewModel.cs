@@ -95,7 +95,7 @@ public class MaterialCalculationViewModel : ViewModelBase
     public decimal TransferFilmPricePerSqm { get => transferFilmPricePerSqm; set { if (SetProperty(ref transferFilmPricePerSqm, value)) Calculate(); } }
     private decimal transferFilmCost;
     public decimal TransferFilmCost { get => transferFilmCost; private set => SetProperty(ref transferFilmCost, value); }
-    private string weedingLevel = "Simple";
+    private string weedingLevel = WeedingLevels.Simple;
     public string WeedingLevel { get => weedingLevel; set { if (SetProperty(ref weedingLevel, value)) Calculate(); } }
     private decimal weedingMinutesPerSqm;
     public decimal WeedingMinutesPerSqm { get => weedingMinutesPerSqm; private set => SetProperty(ref weedingMinutesPerSqm, value); }
@@ -479,7 +479,7 @@ public class MaterialCalculationViewModel : ViewModelBase
         TravelCost = calculation.TravelCost;
         UseTransferFilm = calculation.UseTransferFilm;
         TransferFilmPricePerSqm = calculation.TransferFilmPricePerSqm;
-        WeedingLevel = string.IsNullOrWhiteSpace(calculation.WeedingLevel) ? "Simple" : calculation.WeedingLevel;
+        WeedingLevel = string.IsNullOrWhiteSpace(calculation.WeedingLevel) ? WeedingLevels.Simple : calculation.WeedingLevel;
         // Each setter here triggers a Calculate, so intermediate results appear until the final
         // Calculate at the end runs with all fields restored.
         MachineMinutesPerMeter = calculation.MachineMinutesPerMeter;
@@ -512,7 +512,7 @@ public class MaterialCalculationViewModel : ViewModelBase
         LoadGlobalCostDefaults();
         UseTransferFilm = false;
         TransferFilmPricePerSqm = 0;
-        WeedingLevel = "Simple";
+        WeedingLevel = WeedingLevels.Simple;
         MachineMinutesPerMeter = 0;
         MachineCostPerMinute = 0;
         Notes = "";
