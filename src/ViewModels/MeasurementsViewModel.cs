@@ -322,7 +322,7 @@ public class MeasurementsViewModel : ViewModelBase
         Calculate();
 
         var isNewMeasurement = editedMeasurement is null;
-        var selectedMeasurement = new MeasurementItem
+        var measurement = new MeasurementItem
         {
             Id = editedMeasurement?.Id ?? 0,
             ProjectId = CurrentProject.Id,
@@ -346,15 +346,15 @@ public class MeasurementsViewModel : ViewModelBase
 
         if (isNewMeasurement)
         {
-            DatabaseService.AddMeasurement(selectedMeasurement);
+            DatabaseService.AddMeasurement(measurement);
         }
         else
         {
-            DatabaseService.UpdateMeasurement(selectedMeasurement);
+            DatabaseService.UpdateMeasurement(measurement);
         }
 
-        var savedMeasurementNumber = selectedMeasurement.MeasurementNumber;
-        editedMeasurement = selectedMeasurement;
+        var savedMeasurementNumber = measurement.MeasurementNumber;
+        editedMeasurement = measurement;
         Load(SearchText);
         // Reselected by number. If the search hides it, nothing ends up selected, and the form
         // keeps the measurement Load picked, or the saved one when Load picked none.
