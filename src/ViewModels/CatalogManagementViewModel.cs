@@ -155,7 +155,7 @@ public class CatalogManagementViewModel : ViewModelBase
             Load();
             if (SelectedItem is not null) LoadSelected(SelectedItem);
         };
-        BuildItemTypes("Material");
+        BuildItemTypes(CatalogItemTypes.Material);
         Load();
     }
 
@@ -266,7 +266,7 @@ public class CatalogManagementViewModel : ViewModelBase
     {
         SelectedItem = null;
         editedItem = null;
-        BuildItemTypes("Material");
+        BuildItemTypes(CatalogItemTypes.Material);
         // Uses the first existing category as the default, or empty when the catalog is empty.
         Category = Categories.FirstOrDefault() ?? "";
         Subcategory = "";
@@ -301,8 +301,8 @@ public class CatalogManagementViewModel : ViewModelBase
     private void BuildItemTypes(string? selectedCode)
     {
         ItemTypes.Clear();
-        ItemTypes.Add(new CatalogFilterOption { Code = "Material", DisplayName = LanguageManager.GetString("CatalogTypeMaterial") });
-        ItemTypes.Add(new CatalogFilterOption { Code = "Dienstleistung", DisplayName = LanguageManager.GetString("CatalogTypeService") });
+        ItemTypes.Add(new CatalogFilterOption { Code = CatalogItemTypes.Material, DisplayName = LanguageManager.GetString("CatalogTypeMaterial") });
+        ItemTypes.Add(new CatalogFilterOption { Code = CatalogItemTypes.Service, DisplayName = LanguageManager.GetString("CatalogTypeService") });
         // Falls back to the first type (Material) for a null or unknown code.
         SelectedItemType = ItemTypes.FirstOrDefault(x => x.Code == selectedCode) ?? ItemTypes.First();
     }
