@@ -178,13 +178,13 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
     /// Counting the final invoice here would subtract its own payment from the order total a second
     /// time.
     /// </summary>
-    public decimal PaidCredits => Documents.Where(x => x.IsPaid && !x.IsApplied && x.DocumentType != "FinalInvoice").Sum(x => x.GrossAmount);
+    public decimal PaidCredits => Documents.Where(x => x.IsPaid && !x.IsApplied && x.DocumentType != WorkflowDocumentTypeCodes.FinalInvoice).Sum(x => x.GrossAmount);
     /// <summary>
     /// Once a final invoice exists and is not cancelled, its open amount is the authoritative
     /// remainder. Before that, the remainder is the order gross minus paid credits, floored at
     /// zero. For example, 1190 gross minus 1500 in credits shows 0, not -310.
     /// </summary>
-    public decimal RemainingAmount => Documents.FirstOrDefault(x => x.DocumentType == "FinalInvoice" && x.Status != "Cancelled")?.OpenAmount
+    public decimal RemainingAmount => Documents.FirstOrDefault(x => x.DocumentType == WorkflowDocumentTypeCodes.FinalInvoice && x.Status != WorkflowDocumentStatusCodes.Cancelled)?.OpenAmount
         ?? Math.Max(0m, OrderGrossAmount - PaidCredits);
 
     public ICommand RefreshCommand { get; }

@@ -78,7 +78,7 @@ public class SalesOrdersViewModel : ViewModelBase
     /// A cancelled order or one that already has an invoice cannot be billed; the service enforces
     /// its own rules too, reported through the error codes handled in CreateInvoice.
     /// </summary>
-    public bool CanCreateInvoice => SelectedOrder != null && !SelectedOrder.HasInvoice && SalesOrderStatusCodes.Normalize(SelectedOrder.Status) != "Cancelled";
+    public bool CanCreateInvoice => SelectedOrder != null && !SelectedOrder.HasInvoice && SalesOrderStatusCodes.Normalize(SelectedOrder.Status) != SalesOrderStatusCodes.Cancelled;
     public string StatusDisplay => SelectedStatus?.DisplayName ?? "";
 
     public ICommand SaveWorkflowCommand { get; }
@@ -109,7 +109,7 @@ public class SalesOrdersViewModel : ViewModelBase
     {
         // With no order selected SelectedStatus is null, so after a language change the first
         // option ends up selected even though no order is shown.
-        var selectedCode = SelectedStatus?.Code ?? "Confirmed";
+        var selectedCode = SelectedStatus?.Code ?? SalesOrderStatusCodes.Confirmed;
         RebuildStatusOptions();
         // Status options are new objects after a rebuild, so the selection is re-matched by Code;
         // the old instance would no longer be found in the list and the combo box would show
@@ -131,11 +131,11 @@ public class SalesOrdersViewModel : ViewModelBase
     {
         StatusOptions = new List<SalesOrderStatusOption>
         {
-            new("Confirmed", LanguageManager.GetString("SalesOrdersStatusConfirmed")),
-            new("InProduction", LanguageManager.GetString("SalesOrdersStatusInProduction")),
-            new("ReadyForInstallation", LanguageManager.GetString("SalesOrdersStatusReadyForInstallation")),
-            new("Completed", LanguageManager.GetString("SalesOrdersStatusCompleted")),
-            new("Cancelled", LanguageManager.GetString("SalesOrdersStatusCancelled"))
+            new(SalesOrderStatusCodes.Confirmed, LanguageManager.GetString("SalesOrdersStatusConfirmed")),
+            new(SalesOrderStatusCodes.InProduction, LanguageManager.GetString("SalesOrdersStatusInProduction")),
+            new(SalesOrderStatusCodes.ReadyForInstallation, LanguageManager.GetString("SalesOrdersStatusReadyForInstallation")),
+            new(SalesOrderStatusCodes.Completed, LanguageManager.GetString("SalesOrdersStatusCompleted")),
+            new(SalesOrderStatusCodes.Cancelled, LanguageManager.GetString("SalesOrdersStatusCancelled"))
         };
         OnPropertyChanged(nameof(StatusOptions));
     }
@@ -198,7 +198,7 @@ public class SalesOrdersViewModel : ViewModelBase
         }
 
         // A missing status selection is saved as "Confirmed".
-        SalesOrderService.UpdateWorkflow(SelectedOrder.Id, SelectedStatus?.Code??"Confirmed",DueDate,Notes);
+        SalesOrderService.UpdateWorkflow(SelectedOrder.Id, SelectedStatus?.Code??SalesOrderStatusCodes.Confirmed,DueDate,Notes);
         // Document texts and the current item list are saved separately from the workflow fields;
         // both writes happen before the reload.
         SalesOrderService.UpdateDocumentText(
