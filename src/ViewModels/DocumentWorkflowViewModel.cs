@@ -225,7 +225,7 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
         int selectedId = SelectedOrder?.Id ?? 0;
         // The selected document and the payment typed for it are kept across the refresh too.
         int documentId = SelectedDocument?.Id ?? 0;
-        var paymentAmount = PaymentAmount;
+        var previousPaymentAmount = PaymentAmount;
         Orders.Clear();
         foreach (var order in SalesOrderService.GetOrders(""))
             Orders.Add(order);
@@ -240,7 +240,7 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
         // returns early.
         LoadDocuments(documentId);
         if (documentId > 0 && SelectedDocument?.Id == documentId)
-            PaymentAmount = paymentAmount;
+            PaymentAmount = previousPaymentAmount;
     }
 
     private void LoadDocuments(int preferredDocumentId = 0)
@@ -383,11 +383,11 @@ public sealed class DocumentWorkflowViewModel : ViewModelBase
     {
         // Settings are reloaded so the default texts follow the new language. Any texts the user
         // has edited are overwritten.
-        var s = SettingsService.Load();
+        var appSettings = SettingsService.Load();
         DesignTitle = L("WorkflowDefaultDesignTitle");
-        DesignDescription = s.DefaultDesignOrderText;
-        PrepaymentDescription = s.DefaultPrepaymentText;
-        PartialDescription = s.DefaultPartialInvoiceText;
+        DesignDescription = appSettings.DefaultDesignOrderText;
+        PrepaymentDescription = appSettings.DefaultPrepaymentText;
+        PartialDescription = appSettings.DefaultPartialInvoiceText;
         OnPropertyChanged(nameof(DesignTitle));
         OnPropertyChanged(nameof(DesignDescription));
         OnPropertyChanged(nameof(PrepaymentDescription));
