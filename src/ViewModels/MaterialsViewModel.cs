@@ -207,9 +207,9 @@ public class MaterialsViewModel : ViewModelBase
 
         Materials.Clear();
 
-        foreach (var p in DatabaseService.GetMaterials(search))
+        foreach (var material in DatabaseService.GetMaterials(search))
         {
-            Materials.Add(p);
+            Materials.Add(material);
         }
 
         // The previous item is selected again if it still matches the search. Otherwise the first
@@ -239,7 +239,7 @@ public class MaterialsViewModel : ViewModelBase
 
         // SupplierSku and SourceProfile have no entry fields, so they are carried over from the
         // edited material so that an edit does not blank them.
-        var selectedMaterial = new MaterialItem
+        var material = new MaterialItem
         {
             Id = editedMaterial?.Id ?? 0,
             Manufacturer = Manufacturer,
@@ -262,21 +262,21 @@ public class MaterialsViewModel : ViewModelBase
 
         if (editedMaterial is null)
         {
-            DatabaseService.AddMaterial(selectedMaterial);
+            DatabaseService.AddMaterial(material);
         }
         else
         {
-            DatabaseService.UpdateMaterial(selectedMaterial);
+            DatabaseService.UpdateMaterial(material);
         }
 
         // Runs after Add or Update so that a newly added material can be linked to its widths. An
         // empty list is passed on as is.
-        DatabaseService.ReplaceMaterialRollWidths(selectedMaterial, rollWidths);
+        DatabaseService.ReplaceMaterialRollWidths(material, rollWidths);
 
         // Taken after AddMaterial so a new row's Id can be used to select it again. If the Id
         // stays 0, the selection falls back to what Load picks.
-        var savedMaterialId = selectedMaterial.Id;
-        editedMaterial = selectedMaterial;
+        var savedMaterialId = material.Id;
+        editedMaterial = material;
         Load(SearchText);
 
         // After a search, the saved row may not match, and FirstOrDefault then leaves nothing
