@@ -164,8 +164,6 @@ public class CustomersViewModel : ViewModelBase
             return;
         }
 
-        var savedCustomerNumber = CurrentCustomer.CustomerNumber;
-
         try
         {
             CustomerRepository.Save(CurrentCustomer);
@@ -176,8 +174,8 @@ public class CustomersViewModel : ViewModelBase
             return;
         }
 
-        // Read again after Save because the repository may have assigned or changed the number.
-        savedCustomerNumber = CurrentCustomer.CustomerNumber;
+        // Read after Save because the repository may have assigned or changed the number.
+        var savedCustomerNumber = CurrentCustomer.CustomerNumber;
 
         // The list is filtered to the saved number; if the search text already equals it, the
         // setter would not fire, so Load is called directly.

@@ -384,9 +384,7 @@ public class MaterialsViewModel : ViewModelBase
 
         // ShowDialog returns a nullable bool, and a closed or cancelled dialog counts as no
         // import, so the list is left unreloaded.
-        var result = window.ShowDialog() == true;
-
-        if (!result)
+        if (window.ShowDialog() != true)
             return;
 
         Load(SearchText);
