@@ -308,7 +308,7 @@ namespace ZalriTia.ViewModels
             return LanguageManager.GetString("DashboardNextStepNone");
         }
 
-        private void LoadLatestProjects(System.Collections.Generic.IEnumerable<Models.Project> projects)
+        private void LoadLatestProjects(IEnumerable<Models.Project> projects)
         {
             // Each list is cleared and refilled in place rather than replaced, so bindings to the
             // existing collection keep working.
@@ -320,7 +320,7 @@ namespace ZalriTia.ViewModels
             }
         }
 
-        private void LoadUpcomingAppointments(System.Collections.Generic.IEnumerable<Models.ScheduleItem> appointments)
+        private void LoadUpcomingAppointments(IEnumerable<Models.ScheduleItem> appointments)
         {
             UpcomingAppointments.Clear();
             // Sorted by parsed date, with undated items last. Ties are broken by StartTime, which
@@ -335,7 +335,7 @@ namespace ZalriTia.ViewModels
             }
         }
 
-        private void LoadOpenActivities(System.Collections.Generic.IEnumerable<Models.CrmActivity> activities)
+        private void LoadOpenActivities(IEnumerable<Models.CrmActivity> activities)
         {
             OpenActivities.Clear();
             foreach (var activity in activities
@@ -347,7 +347,7 @@ namespace ZalriTia.ViewModels
             }
         }
 
-        private void LoadMaterialWarnings(System.Collections.Generic.IEnumerable<Models.MaterialItem> materials)
+        private void LoadMaterialWarnings(IEnumerable<Models.MaterialItem> materials)
         {
             MaterialWarnings.Clear();
             foreach (var material in materials
