@@ -257,7 +257,7 @@ public class ProjectsViewModel : ViewModelBase
             return;
         }
 
-        UpdateSelectedProject();
+        UpdateEditedProject();
     }
 
     private void AddNewProject()
@@ -290,7 +290,7 @@ public class ProjectsViewModel : ViewModelBase
         StatusText = LanguageManager.GetString("ProjectsStatusSaved");
     }
 
-    private void UpdateSelectedProject()
+    private void UpdateEditedProject()
     {
         if (editedProject == null)
         {
