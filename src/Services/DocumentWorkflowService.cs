@@ -150,7 +150,7 @@ public static class DocumentWorkflowService
         if (string.IsNullOrWhiteSpace(title) || netAmount <= 0)
             throw new InvalidOperationException("WORKFLOW_INVALID_DESIGN_FEE");
 
-        return CreateDocument(salesOrderId, "DesignFee", "DES", title, description,
+        return CreateDocument(salesOrderId, WorkflowDocumentTypeCodes.DesignFee, "DES", title, description,
             netAmount, vatRate, Math.Max(0, includedCorrections),
             additionalChangesChargeable, 0);
     }
@@ -166,7 +166,7 @@ public static class DocumentWorkflowService
 
         EnsureSchema();
         var invoiceNumber = DatabaseNumberService.GeneratePrepaymentInvoiceNumber();
-        return CreateDocument(salesOrderId, "PrepaymentRequest", "VKA",
+        return CreateDocument(salesOrderId, WorkflowDocumentTypeCodes.PrepaymentRequest, "VKA",
             LanguageManager.GetString("WorkflowTypePrepayment"),
             description, netAmount, vatRate, 0, false, 0, invoiceNumber, items: items);
     }
@@ -183,7 +183,7 @@ public static class DocumentWorkflowService
         // Cancelled partial invoices don't count toward the invoiced total, so their amount can be
         // invoiced again.
         var invoicedNet = GetDocuments(salesOrderId)
-            .Where(d => d.DocumentType == "PartialInvoice" && d.Status != "Cancelled")
+            .Where(d => d.DocumentType == WorkflowDocumentTypeCodes.PartialInvoice && d.Status != WorkflowDocumentStatusCodes.Cancelled)
             .Sum(d => d.NetAmount);
         // Rejects the amount when the partial invoices together would pass the order net by more
         // than half a cent. Example: order 1000.00, already invoiced 600.00, a new 400.00 passes
@@ -198,8 +198,8 @@ public static class DocumentWorkflowService
         var invoice = CreateOfficialInvoice(order, string.IsNullOrWhiteSpace(description)
                 ? LanguageManager.GetString("WorkflowTypePartialInvoice") : description,
             netAmount, vatRate, LanguageManager.GetString("WorkflowTypePartialInvoice")
-                + ": " + order.OrderNumber, "Partial", "Finalized", invoiceNumber, preparedItems);
-        return CreateDocument(salesOrderId, "PartialInvoice", "AR",
+                + ": " + order.OrderNumber, InvoiceTypeCodes.Partial, InvoiceStatusCodes.Finalized, invoiceNumber, preparedItems);
+        return CreateDocument(salesOrderId, WorkflowDocumentTypeCodes.PartialInvoice, "AR",
             LanguageManager.GetString("WorkflowTypePartialInvoice"),
             description, netAmount, vatRate, 0, false, invoice.Id, invoiceNumber,
             items: preparedItems);
@@ -252,14 +252,14 @@ public static class DocumentWorkflowService
         // InvoiceId stays 0 until that happens. Partial and final invoices already carry their
         // invoice.
         if (fullyPaid && invoiceId == 0 &&
-            (document.DocumentType == "DesignFee" || document.DocumentType == "PrepaymentRequest"))
+            (document.DocumentType == WorkflowDocumentTypeCodes.DesignFee || document.DocumentType == WorkflowDocumentTypeCodes.PrepaymentRequest))
         {
             var order = RequireOrder(document.SalesOrderId);
             var invoice = CreateOfficialInvoice(order, document.Title, document.NetAmount,
                 document.VatRate, $"{document.TypeDisplay}: {order.OrderNumber}",
-                document.DocumentType == "PrepaymentRequest" ? "Prepayment" : "Standard",
-                document.DocumentType == "PrepaymentRequest" ? "Paid" : "Finalized",
-                document.DocumentType == "PrepaymentRequest" ? document.DocumentNumber : null,
+                document.DocumentType == WorkflowDocumentTypeCodes.PrepaymentRequest ? InvoiceTypeCodes.Prepayment : InvoiceTypeCodes.Standard,
+                document.DocumentType == WorkflowDocumentTypeCodes.PrepaymentRequest ? InvoiceStatusCodes.Paid : InvoiceStatusCodes.Finalized,
+                document.DocumentType == WorkflowDocumentTypeCodes.PrepaymentRequest ? document.DocumentNumber : null,
                 document.Items.Count > 0 ? document.Items
                     : PrepareDocumentItems(order, document.NetAmount, document.VatRate, null));
             invoiceId = invoice.Id;
@@ -282,7 +282,7 @@ public static class DocumentWorkflowService
                     """;
             command.Parameters.AddWithValue("$InvoiceId", invoiceId);
             command.Parameters.AddWithValue("$Number", invoiceNumber);
-            command.Parameters.AddWithValue("$Status", fullyPaid ? "Paid" : "PartiallyPaid");
+            command.Parameters.AddWithValue("$Status", fullyPaid ? WorkflowDocumentStatusCodes.Paid : WorkflowDocumentStatusCodes.PartiallyPaid);
             command.Parameters.AddWithValue("$Paid", fullyPaid ? 1 : 0);
             command.Parameters.AddWithValue("$PaidAt", NormalizeDate(paymentDate));
             command.Parameters.AddWithValue("$Id", workflowDocumentId);
@@ -300,15 +300,15 @@ public static class DocumentWorkflowService
         var order = RequireOrder(salesOrderId);
         var documents = GetDocuments(salesOrderId);
         // A cancelled final invoice doesn't block a new one.
-        if (documents.Any(d => d.DocumentType == "FinalInvoice" && d.Status != "Cancelled"))
+        if (documents.Any(d => d.DocumentType == WorkflowDocumentTypeCodes.FinalInvoice && d.Status != WorkflowDocumentStatusCodes.Cancelled))
             throw new InvalidOperationException("WORKFLOW_FINAL_ALREADY_EXISTS");
 
         var settings = SettingsService.Load();
         // Credits are paid, not yet applied, not cancelled, non-final documents. With automatic
         // credit application off, nothing is deducted.
         var credits = settings.AutomaticCreditApplication
-            ? documents.Where(d => d.IsPaid && !d.IsApplied && d.Status != "Cancelled" &&
-                d.DocumentType != "FinalInvoice").ToList()
+            ? documents.Where(d => d.IsPaid && !d.IsApplied && d.Status != WorkflowDocumentStatusCodes.Cancelled &&
+                d.DocumentType != WorkflowDocumentTypeCodes.FinalInvoice).ToList()
             : new List<WorkflowDocument>();
         var creditTotal = credits.Sum(d => d.NetAmount);
         // Credits above the order net by more than half a cent would give a negative final
@@ -331,14 +331,14 @@ public static class DocumentWorkflowService
             Title = $"{LanguageManager.GetString("WorkflowTypeFinalInvoice")} – {order.Title}",
             ServiceType = order.ServiceType,
             VatRate = order.VatRate,
-            Status = fullySettled ? "Paid" : "Finalized",
+            Status = fullySettled ? InvoiceStatusCodes.Paid : InvoiceStatusCodes.Finalized,
             DueDate = DateTime.Today.AddDays(settings.DefaultPaymentTermDays)
                 .ToString("yyyy-MM-dd"),
             Notes = $"{LanguageManager.GetString("WorkflowTypeFinalInvoice")}: {order.OrderNumber}",
             IntroductionText = order.IntroductionText,
             ClosingText = order.ClosingText,
             HideItemsTable = order.HideItemsTable,
-            InvoiceType = "Final",
+            InvoiceType = InvoiceTypeCodes.Final,
             SourceSalesOrderId = order.Id
         };
 
@@ -428,7 +428,7 @@ public static class DocumentWorkflowService
         // The invoice is saved first so its id, number and gross amount are known when the
         // workflow document is created.
         InvoiceComplianceService.SaveNew(final);
-        var document = CreateDocument(salesOrderId, "FinalInvoice", "SR",
+        var document = CreateDocument(salesOrderId, WorkflowDocumentTypeCodes.FinalInvoice, "SR",
             LanguageManager.GetString("WorkflowTypeFinalInvoice"),
             LanguageManager.GetString("WorkflowFinalDescription"), final.NetAmount,
             final.VatRate, 0, false, final.Id, final.InvoiceNumber, final.GrossAmount);
@@ -518,7 +518,7 @@ public static class DocumentWorkflowService
         var settings = SettingsService.Load();
         var credits = settings.AutomaticCreditApplication
             ? documents.Where(document => document.IsPaid && !document.IsApplied &&
-                document.Status != "Cancelled" && document.DocumentType != "FinalInvoice").ToList()
+                document.Status != WorkflowDocumentStatusCodes.Cancelled && document.DocumentType != WorkflowDocumentTypeCodes.FinalInvoice).ToList()
             : [];
         var creditTotal = credits.Sum(document => document.NetAmount);
         var fullySettled = credits.Count > 0 && creditTotal + 0.005m >= order.NetAmount;
@@ -532,14 +532,14 @@ public static class DocumentWorkflowService
             Title = LanguageManager.GetString("WorkflowTypeFinalInvoice") + " - " + order.Title,
             ServiceType = order.ServiceType,
             VatRate = order.VatRate,
-            Status = fullySettled ? "Paid" : "Finalized",
+            Status = fullySettled ? InvoiceStatusCodes.Paid : InvoiceStatusCodes.Finalized,
             CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             DueDate = DateTime.Today.AddDays(settings.DefaultPaymentTermDays).ToString("yyyy-MM-dd"),
             Notes = LanguageManager.GetString("WorkflowTypeFinalInvoice") + ": " + order.OrderNumber,
             IntroductionText = order.IntroductionText,
             ClosingText = order.ClosingText,
             HideItemsTable = order.HideItemsTable,
-            InvoiceType = "Final",
+            InvoiceType = InvoiceTypeCodes.Final,
             SourceSalesOrderId = order.Id
         };
 
@@ -809,7 +809,7 @@ public static class DocumentWorkflowService
     /// </summary>
     private static Invoice CreateOfficialInvoice(
         SalesOrder order, string title, decimal netAmount, decimal vatRate,
-        string notes, string invoiceType, string invoiceStatus = "Finalized",
+        string notes, string invoiceType, string invoiceStatus = InvoiceStatusCodes.Finalized,
         string? invoiceNumber = null, IEnumerable<InvoiceItem>? items = null)
     {
         var invoice = new Invoice
