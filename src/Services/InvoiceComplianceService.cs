@@ -30,15 +30,15 @@ public static class InvoiceComplianceService
             // same transaction as the link insert below, so a second draft for the same order is
             // refused.
             if(reader.GetInt32(1)>0)throw new InvalidOperationException("SALES_ORDER_INVOICE_ALREADY_EXISTS");
-            if(status=="Cancelled")
+            if(status==SalesOrderStatusCodes.Cancelled)
                 throw new InvalidOperationException("SALES_ORDER_NOT_READY_FOR_INVOICE");
         }
         var invoice=new Invoice{ProjectId=order.ProjectId,CustomerName=order.CustomerName,
             Title=order.Title,ServiceType=order.ServiceType,VatRate=order.VatRate,
-            Status="Open",DueDate=System.DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"),
+            Status=InvoiceStatusCodes.Open,DueDate=System.DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"),
             Notes=LocalizedFormat("InvoicesFromOrderNotes","Created from order {0}.",order.OrderNumber),
             IntroductionText=order.IntroductionText,ClosingText=order.ClosingText,HideItemsTable=order.HideItemsTable,
-            InvoiceType="Standard",SourceSalesOrderId=order.Id};
+            InvoiceType=InvoiceTypeCodes.Standard,SourceSalesOrderId=order.Id};
         decimal positionSum=0;
         foreach(var item in order.Items)
         {
@@ -177,12 +177,12 @@ public static class InvoiceComplianceService
         // official number.
         invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction, invoice.InvoiceNumber,
             invoice.Id, DateTime.Now.Year);
-        invoice.Status = locks ? requestedStatus : "Open";
+        invoice.Status = locks ? requestedStatus : InvoiceStatusCodes.Open;
         invoice.IsLocked = locks;
         invoice.LockedAt = locks ? now : "";
         // PrintedAt is set only when the requested status is Printed. Other locking statuses lock
         // the invoice without a print time.
-        invoice.PrintedAt = requestedStatus == "Printed" ? now : "";
+        invoice.PrintedAt = requestedStatus == InvoiceStatusCodes.Printed ? now : "";
         invoice.CreatedAt = now;
         using var finalize = connection.CreateCommand();
         finalize.Transaction = transaction;
@@ -237,10 +237,10 @@ public static class InvoiceComplianceService
         invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction,
             string.IsNullOrWhiteSpace(invoice.InvoiceNumber) ? existing.InvoiceNumber : invoice.InvoiceNumber,
             invoice.Id, DateTime.Now.Year);
-        invoice.Status = locks ? requestedStatus : "Open";
+        invoice.Status = locks ? requestedStatus : InvoiceStatusCodes.Open;
         invoice.IsLocked = locks;
         invoice.LockedAt = locks ? now : "";
-        invoice.PrintedAt = requestedStatus == "Printed" ? now : "";
+        invoice.PrintedAt = requestedStatus == InvoiceStatusCodes.Printed ? now : "";
         invoice.CreatedAt = existing.CreatedAt;
 
         using var update = connection.CreateCommand();
@@ -288,7 +288,7 @@ public static class InvoiceComplianceService
             // A draft keeps the official number it got at creation; only a temporary or empty one
             // is replaced inside this transaction, so a failed UPDATE rolls that back with the lock.
             invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction, invoice.InvoiceNumber, invoice.Id, DateTime.Now.Year);
-            invoice.Status = "Printed";
+            invoice.Status = InvoiceStatusCodes.Printed;
             invoice.IsLocked = true;
             invoice.LockedAt = now;
             invoice.PrintedAt = now;
@@ -304,7 +304,7 @@ public static class InvoiceComplianceService
             if (update.ExecuteNonQuery() != 1) throw new InvalidOperationException("INVOICE_LOCKED");
         }
         AddAuditEvent(connection, transaction, invoice.Id,
-            "Printed", invoice.InvoiceNumber);
+            InvoiceStatusCodes.Printed, invoice.InvoiceNumber);
         transaction.Commit();
         // The row is re-read after commit so callers see the stored values. If it cannot be read,
         // the in-memory copy is returned.
@@ -358,7 +358,7 @@ public static class InvoiceComplianceService
         invoice.InvoiceNumber = ResolveInvoiceNumber(connection, transaction, invoice.InvoiceNumber, invoice.Id, DateTime.Now.Year);
         // Preparing for email locks the invoice and keeps or gives it an official number, but leaves Status
         // Open and PrintedAt empty. This keeps it apart from a printed invoice.
-        invoice.Status = "Open";
+        invoice.Status = InvoiceStatusCodes.Open;
         invoice.IsLocked = true;
         invoice.LockedAt = now;
         invoice.PrintedAt = "";
@@ -398,7 +398,7 @@ public static class InvoiceComplianceService
         // number and locks it before the cancellation refers to that number.
         if (!original.IsLocked)
         {
-            original.Status = "Finalized";
+            original.Status = InvoiceStatusCodes.Finalized;
             original = UpdateDraft(original);
         }
 
@@ -413,7 +413,7 @@ public static class InvoiceComplianceService
             NetAmount = -original.NetAmount,
             VatRate = original.VatRate,
             GrossAmount = -original.GrossAmount,
-            Status = "Cancellation",
+            Status = InvoiceStatusCodes.Cancellation,
             DueDate = DateTime.Today.ToString("yyyy-MM-dd"),
             Notes = LocalizedFormat("InvoicesCancellationNotes", "Full cancellation of invoice {0}.", original.InvoiceNumber)
                     + Environment.NewLine
@@ -425,7 +425,7 @@ public static class InvoiceComplianceService
             HideItemsTable = original.HideItemsTable,
             IsCancellation = true,
             OriginalInvoiceId = original.Id,
-            InvoiceType = "Cancellation",
+            InvoiceType = InvoiceTypeCodes.Cancellation,
             SourceSalesOrderId = original.SourceSalesOrderId,
             CancellationReason = reason.Trim()
         };
