@@ -18,7 +18,7 @@ public static class ProductionTaskService
         var order = LoadOrderSnapshot(connection, transaction, salesOrderId)
             ?? throw new InvalidOperationException("SALES_ORDER_NOT_FOUND");
         // Cancelled orders get no new tasks, neither generated nor added by hand.
-        if (order.status == "Cancelled")
+        if (order.status == SalesOrderStatusCodes.Cancelled)
             throw new InvalidOperationException("PRODUCTION_ORDER_CANCELLED");
 
         var items = new List<(int position, string description)>();
@@ -74,7 +74,7 @@ public static class ProductionTaskService
         using var transaction = connection.BeginTransaction();
         var order = LoadOrderSnapshot(connection, transaction, task.SalesOrderId)
             ?? throw new InvalidOperationException("SALES_ORDER_NOT_FOUND");
-        if (order.status == "Cancelled")
+        if (order.status == SalesOrderStatusCodes.Cancelled)
             throw new InvalidOperationException("PRODUCTION_ORDER_CANCELLED");
 
         var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -97,7 +97,7 @@ public static class ProductionTaskService
         command.Parameters.AddWithValue("$Now", now);
         // A task created as completed gets its completion time at once, matching what an update
         // would set.
-        command.Parameters.AddWithValue("$CompletedAt", ProductionTaskCodes.NormalizeStatus(task.Status) == "Completed" ? now : "");
+        command.Parameters.AddWithValue("$CompletedAt", ProductionTaskCodes.NormalizeStatus(task.Status) == ProductionTaskCodes.StatusCompleted ? now : "");
         task.Id = Convert.ToInt32((long)(command.ExecuteScalar() ?? 0L));
         // The order status is derived from all tasks of the order after this insert, inside the
         // same transaction, so the counts include the new task.
@@ -162,7 +162,7 @@ public static class ProductionTaskService
             delete.ExecuteNonQuery();
         }
         if (salesOrderId > 0)
-            SyncOrderStatus(connection, transaction, salesOrderId, "Planned",
+            SyncOrderStatus(connection, transaction, salesOrderId, ProductionTaskCodes.StatusPlanned,
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         transaction.Commit();
     }
@@ -240,11 +240,11 @@ public static class ProductionTaskService
         current.Parameters.AddWithValue("$Id", salesOrderId);
         var currentStatus = SalesOrderStatusCodes.Normalize(Convert.ToString(current.ExecuteScalar()));
         string? target = null;
-        if (total > 0 && completed == total) target = "ReadyForInstallation";
-        else if (taskStatus == "InProgress"
-            || taskStatus == "Blocked"
-            || completed > 0 || currentStatus == "ReadyForInstallation")
-            target = "InProduction";
+        if (total > 0 && completed == total) target = SalesOrderStatusCodes.ReadyForInstallation;
+        else if (taskStatus == ProductionTaskCodes.StatusInProgress
+            || taskStatus == ProductionTaskCodes.StatusBlocked
+            || completed > 0 || currentStatus == SalesOrderStatusCodes.ReadyForInstallation)
+            target = SalesOrderStatusCodes.InProduction;
         if (target is null) return;
         using var update = connection.CreateCommand();
         update.Transaction = transaction;
