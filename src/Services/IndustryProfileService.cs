@@ -223,13 +223,13 @@ public static class IndustryProfileService
     /// and differs only in type.
     /// </summary>
     private static CatalogItem S(string key, string category, string subcategory, string name, string description, string unit, decimal purchasePrice, decimal sellingPrice) =>
-        Item(key, "Dienstleistung", category, subcategory, name, description, unit, purchasePrice, sellingPrice);
+        Item(key, CatalogItemTypes.Service, category, subcategory, name, description, unit, purchasePrice, sellingPrice);
 
     /// <summary>
     /// Builds a material item, with ItemType "Material".
     /// </summary>
     private static CatalogItem M(string key, string category, string subcategory, string name, string description, string unit, decimal purchasePrice, decimal sellingPrice) =>
-        Item(key, "Material", category, subcategory, name, description, unit, purchasePrice, sellingPrice);
+        Item(key, CatalogItemTypes.Material, category, subcategory, name, description, unit, purchasePrice, sellingPrice);
 
     /// <summary>
     /// Every starter item gets a 19 % tax rate, whatever its trade or type. The key is stored with
