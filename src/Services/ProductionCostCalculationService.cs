@@ -39,8 +39,8 @@ public static class ProductionCostCalculationService
         // falls back to 5 minutes per square metre.
         var minutesPerSqm = weedingLevel switch
         {
-            "Complex" => 60m,
-            "Medium" => 20m,
+            WeedingLevels.Complex => 60m,
+            WeedingLevels.Medium => 20m,
             _ => 5m
         };
 
