@@ -19,5 +19,5 @@ public static class VersionService
     /// The " BETA" suffix is appended after localization, so it is never translated.
     /// </summary>
     public static string DisplayVersion =>
-        LanguageManager.Format("DashboardVersionFormat", VersionNumber) + " BETA";
+        LanguageManager.Format("DashboardVersionFormat", VersionNumber) + BuildChannelConfiguration.VersionSuffix;
 }
