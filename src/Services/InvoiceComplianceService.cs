@@ -65,10 +65,10 @@ public static class InvoiceComplianceService
         decimal historicalDifference=MoneyMath.RoundMoney(order.NetAmount-positionSum);
         if(Math.Abs(historicalDifference)>=.005m)
         {
-            // A discount mismatch is when adding the order discount back cancels the gap to under
+            // The gap is the order discount when adding the order discount back cancels it to under
             // a cent. Example: gap -10.00 plus discount 10.00 gives 0.00. Only then are the extra
             // lines labelled as a discount; any other gap is labelled as an order adjustment.
-            bool discountMismatch=order.DiscountAmount>0m&&Math.Abs(historicalDifference+order.DiscountAmount)<.01m;
+            bool hasRealDiscount=order.DiscountAmount>0m&&Math.Abs(historicalDifference+order.DiscountAmount)<.01m;
             decimal discountPercent=MoneyMath.CalculateDiscountPercent(positionSum,order.DiscountAmount);
             // The invoice lines so far are the order's items, or the fallback line when the order
             // has none; the gap is spread over their VAT rates, so a fallback line carries it at
@@ -77,12 +77,12 @@ public static class InvoiceComplianceService
                     item.Quantity,item.UnitPrice,item.VatRate)),historicalDifference))
             {
                 invoice.Items.Add(new InvoiceItem{Position=invoice.Items.Count+1,
-                    Description=discountMismatch
+                    Description=hasRealDiscount
                         ?LocalizedFormat("InvoicesFromOrderDiscount","Discount from order {0} ({1:N2}%)",
                             order.OrderNumber,discountPercent)
                         :LocalizedFormat("InvoicesFromOrderAdjustment","Order adjustment {0}",order.OrderNumber),
                     Quantity=1m,
-                    UnitPrice=part.Item2,VatRate=part.Item1});
+                    UnitPrice=part.UnitPrice,VatRate=part.VatRate});
             }
         }
         Recalculate(invoice);
