@@ -35,7 +35,7 @@ public static class InvoiceComplianceService
         }
         var invoice=new Invoice{ProjectId=order.ProjectId,CustomerName=order.CustomerName,
             Title=order.Title,ServiceType=order.ServiceType,VatRate=order.VatRate,
-            Status=InvoiceStatusCodes.Open,DueDate=System.DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"),
+            Status=InvoiceStatusCodes.Open,DueDate=DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"),
             Notes=LocalizedFormat("InvoicesFromOrderNotes","Created from order {0}.",order.OrderNumber),
             IntroductionText=order.IntroductionText,ClosingText=order.ClosingText,HideItemsTable=order.HideItemsTable,
             InvoiceType=InvoiceTypeCodes.Standard,SourceSalesOrderId=order.Id};
@@ -86,7 +86,7 @@ public static class InvoiceComplianceService
             }
         }
         Recalculate(invoice);
-        string now=System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+        string now=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         using(var insert=connection.CreateCommand())
         {
             insert.Transaction=transaction;
@@ -105,14 +105,14 @@ public static class InvoiceComplianceService
             // A unique DRAFT- placeholder fills the number column before the row id exists.
             // ResolveInvoiceNumber treats this prefix as temporary and replaces it within the same
             // transaction.
-            insert.Parameters.AddWithValue("$InvoiceNumber","DRAFT-"+System.Guid.NewGuid().ToString("N"));
+            insert.Parameters.AddWithValue("$InvoiceNumber","DRAFT-"+Guid.NewGuid().ToString("N"));
             insert.Parameters.AddWithValue("$CreatedAt",now);
             invoice.Id=Convert.ToInt32(insert.ExecuteScalar()??0L);
         }
         InsertItems(connection,transaction,invoice.Id,invoice.Items);
         // An empty requested number always makes ResolveInvoiceNumber allocate a fresh official
         // number. The draft is therefore numbered at creation while it stays unlocked.
-        invoice.InvoiceNumber=ResolveInvoiceNumber(connection,transaction,"",invoice.Id,System.DateTime.Now.Year);
+        invoice.InvoiceNumber=ResolveInvoiceNumber(connection,transaction,"",invoice.Id,DateTime.Now.Year);
         invoice.CreatedAt=now;
         using(var update=connection.CreateCommand())
         {
