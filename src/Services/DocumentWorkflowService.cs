@@ -778,7 +778,7 @@ public static class DocumentWorkflowService
         command.Parameters.AddWithValue("$Corrections", includedCorrections);
         command.Parameters.AddWithValue("$Chargeable", chargeable ? 1 : 0);
         command.Parameters.AddWithValue("$CreatedAt", Now());
-        var id = Convert.ToInt32((long)(command.ExecuteScalar() ?? 0L));
+        var id = Convert.ToInt32(command.ExecuteScalar() ?? 0L);
         // Items are prepared again here. Already prepared items pass through unchanged apart from
         // renumbering from 1.
         foreach (var item in PrepareDocumentItems(order, netAmount, vatRate, items))

@@ -98,7 +98,7 @@ public static class ProductionTaskService
         // A task created as completed gets its completion time at once, matching what an update
         // would set.
         command.Parameters.AddWithValue("$CompletedAt", ProductionTaskCodes.NormalizeStatus(task.Status) == ProductionTaskCodes.StatusCompleted ? now : "");
-        task.Id = Convert.ToInt32((long)(command.ExecuteScalar() ?? 0L));
+        task.Id = Convert.ToInt32(command.ExecuteScalar() ?? 0L);
         // The order status is derived from all tasks of the order after this insert, inside the
         // same transaction, so the counts include the new task.
         SyncOrderStatus(connection, transaction, task.SalesOrderId, ProductionTaskCodes.NormalizeStatus(task.Status), now);

@@ -92,7 +92,7 @@ namespace ZalriTia.Services
             // The batch ends with SELECT last_insert_rowid(), so ExecuteScalar returns the new
             // order Id as a long.
             var orderId = Convert.ToInt32(
-                (long)(command.ExecuteScalar() ?? 0L));
+                command.ExecuteScalar() ?? 0L);
             foreach (var item in offer.Items)
             {
                 // When the offer item names a catalog product, the order line folds name and unit
