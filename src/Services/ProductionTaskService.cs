@@ -28,8 +28,8 @@ public static class ProductionTaskService
             select.CommandText = @"SELECT Position,Description FROM SalesOrderItems
                     WHERE SalesOrderId=$Id ORDER BY Position,Id;";
             select.Parameters.AddWithValue("$Id", salesOrderId);
-            using var r = select.ExecuteReader();
-            while (r.Read()) items.Add((r.GetInt32(0), r.GetString(1)));
+            using var reader = select.ExecuteReader();
+            while (reader.Read()) items.Add((reader.GetInt32(0), reader.GetString(1)));
         }
         // An order without lines still gets one task, at position 1, titled with the order title.
         if (items.Count == 0)
