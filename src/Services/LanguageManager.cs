@@ -55,8 +55,8 @@ public static class LanguageManager
             var mergedDictionaries = Application.Current.Resources.MergedDictionaries;
             // Nur eine Sprach-Ressource gleichzeitig: ältere Sprach-Dictionarys entfernen.
             foreach (var stale in mergedDictionaries
-                .Where(dictionary => dictionary.Source is not null
-                                     && dictionary.Source.OriginalString.Contains("Resources/Languages/Strings.", StringComparison.OrdinalIgnoreCase))
+                .Where(merged => merged.Source is not null
+                                 && merged.Source.OriginalString.Contains("Resources/Languages/Strings.", StringComparison.OrdinalIgnoreCase))
                 .ToList())
             {
                 // ToList takes a snapshot first, because removing entries while enumerating the
