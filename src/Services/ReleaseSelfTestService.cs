@@ -37,7 +37,7 @@ public static class ReleaseSelfTestService
         // for rounding.
         var fallbackOpenedRepeatedly = Enumerable.Range(0, 3).All(_ =>
         {
-            var view = new Views.SettingsView { DataContext = settingsViewModel };
+            var view = new SettingsView { DataContext = settingsViewModel };
             view.Measure(new Size(713, 480));
             view.Arrange(new Rect(0, 0, 713, 480));
             return view.Content is Grid && view.ActualWidth <= 713.01;
@@ -49,7 +49,7 @@ public static class ReleaseSelfTestService
 
         // A larger 1366x900 layout is measured and arranged so the visual tree exists before text
         // boxes are searched by binding path.
-        var editableSettingsView = new Views.SettingsView { DataContext = settingsViewModel };
+        var editableSettingsView = new SettingsView { DataContext = settingsViewModel };
         editableSettingsView.Measure(new Size(1366, 900));
         editableSettingsView.Arrange(new Rect(0, 0, 1366, 900));
         var editableBindings = new[]
