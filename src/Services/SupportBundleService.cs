@@ -25,7 +25,7 @@ public static class SupportBundleService
         {
             // Only flags, counts, versions and status values are written; no settings values other
             // than the language, SMTP security and e-invoice format leave the machine.
-            SupportBundleService.WriteJson(archive, "manifest.json", new
+            WriteJson(archive, "manifest.json", new
             {
                 schema = "ZalriTia.SafeSupportBundle.v1",
                 createdAtUtc = DateTime.UtcNow.ToString("O"),
@@ -33,7 +33,7 @@ public static class SupportBundleService
                 containsSecrets = false,
                 excludes = new string[8] { "database", "customers", "documents", "attachments", "passwords", "tokens", "full-error-logs", "absolute-paths" }
             });
-            SupportBundleService.WriteJson(archive, "system.json", new
+            WriteJson(archive, "system.json", new
             {
                 application = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown",
                 runtime = RuntimeInformation.FrameworkDescription,
@@ -41,20 +41,20 @@ public static class SupportBundleService
                 architecture = RuntimeInformation.ProcessArchitecture.ToString(),
                 culture = CultureInfo.CurrentUICulture.Name,
                 language = settings.LanguageCode,
-                database = SupportBundleService.DatabaseHealth()
+                database = DatabaseHealth()
             });
-            SupportBundleService.WriteJson(archive, "configuration-status.json", new
+            WriteJson(archive, "configuration-status.json", new
             {
-                companyComplete = SupportBundleService.Filled(settings.CompanyName, settings.Street, settings.ZipCode, settings.City),
+                companyComplete = Filled(settings.CompanyName, settings.Street, settings.ZipCode, settings.City),
                 taxIdentifierPresent = !string.IsNullOrWhiteSpace(settings.VatId) || !string.IsNullOrWhiteSpace(settings.TaxNumber),
-                smtpComplete = SupportBundleService.Filled(settings.SmtpHost, settings.SmtpFromAddress),
+                smtpComplete = Filled(settings.SmtpHost, settings.SmtpFromAddress),
                 smtpSecurity = settings.SmtpSecurity is "StartTls" or "SslOnConnect" ? settings.SmtpSecurity : "invalid",
                 defaultEInvoiceFormat = settings.DefaultEInvoiceFormat,
                 updateManifestIsHttps = Uri.TryCreate(settings.UpdateManifestUrl, UriKind.Absolute, out Uri? update) && update.Scheme == Uri.UriSchemeHttps,
-                legalLinksComplete = SupportBundleService.Filled(settings.PrivacyPolicyPath, settings.TermsOfUsePath),
-                logFileCount = SupportBundleService.SafeLogCount()
+                legalLinksComplete = Filled(settings.PrivacyPolicyPath, settings.TermsOfUsePath),
+                logFileCount = SafeLogCount()
             });
-            SupportBundleService.WriteJson(archive, "readiness.json", new
+            WriteJson(archive, "readiness.json", new
             {
                 isReady = readiness.IsReady,
                 passedChecks = readiness.PassedCount,
