@@ -373,10 +373,10 @@ public static class DocumentWorkflowService
                 VatRate = order.VatRate
             });
 
-        var orderedItems = final.Items.Sum(item => item.NetTotal);
+        var itemsNetTotal = final.Items.Sum(item => item.NetTotal);
         // The gap is the difference between the order net and the copied lines. Example: lines
         // 1000.00 with a discount of 100.00 and order net 900.00 give a gap of -100.00.
-        var gap = MoneyMath.RoundMoney(order.NetAmount - orderedItems);
+        var gap = MoneyMath.RoundMoney(order.NetAmount - itemsNetTotal);
         if (Math.Abs(gap) >= 0.005m)
         {
             // The gap counts as the order discount only when it matches the discount to within a
@@ -384,7 +384,7 @@ public static class DocumentWorkflowService
             var hasRealDiscount = order.DiscountAmount > 0 &&
                 Math.Abs(gap + order.DiscountAmount) < 0.01m;
             var discountPercent = MoneyMath.CalculateDiscountPercent(
-                orderedItems, order.DiscountAmount);
+                itemsNetTotal, order.DiscountAmount);
             var sourceRates = order.Items
                 .Select(item => (Quantity: item.Quantity, UnitPrice: item.UnitPrice,
                     VatRate: item.VatRate))
@@ -392,7 +392,7 @@ public static class DocumentWorkflowService
             // Without order items, the whole gap is placed at the order VAT rate against the
             // single fallback line.
             if (sourceRates.Length == 0)
-                sourceRates = [(1m, orderedItems, order.VatRate)];
+                sourceRates = [(1m, itemsNetTotal, order.VatRate)];
 
             // The gap is split over the VAT rates of the source lines, so each rate's total
             // matches the order.
@@ -571,18 +571,18 @@ public static class DocumentWorkflowService
                 VatRate = order.VatRate
             });
 
-        var orderedItems = preview.Items.Sum(item => item.NetTotal);
-        var gap = MoneyMath.RoundMoney(order.NetAmount - orderedItems);
+        var itemsNetTotal = preview.Items.Sum(item => item.NetTotal);
+        var gap = MoneyMath.RoundMoney(order.NetAmount - itemsNetTotal);
         if (Math.Abs(gap) >= 0.005m)
         {
             var hasRealDiscount = order.DiscountAmount > 0 &&
                 Math.Abs(gap + order.DiscountAmount) < 0.01m;
-            var discountPercent = MoneyMath.CalculateDiscountPercent(orderedItems, order.DiscountAmount);
+            var discountPercent = MoneyMath.CalculateDiscountPercent(itemsNetTotal, order.DiscountAmount);
             var sourceRates = order.Items
                 .Select(item => (Quantity: item.Quantity, UnitPrice: item.UnitPrice, VatRate: item.VatRate))
                 .ToArray();
             if (sourceRates.Length == 0)
-                sourceRates = [(1m, orderedItems, order.VatRate)];
+                sourceRates = [(1m, itemsNetTotal, order.VatRate)];
             foreach (var adjustment in MoneyMath.AllocateByVatRate(sourceRates, gap))
             {
                 preview.Items.Add(new InvoiceItem
