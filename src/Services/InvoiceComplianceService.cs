@@ -62,19 +62,19 @@ public static class InvoiceComplianceService
         // Both sides are rounded money, so a gap under half a cent counts as none. Example: order
         // NetAmount 90.00 against item totals 100.00 gives -10.00, which is spread as extra lines
         // by VAT rate.
-        decimal historicalDifference=MoneyMath.RoundMoney(order.NetAmount-positionSum);
-        if(Math.Abs(historicalDifference)>=.005m)
+        decimal gap=MoneyMath.RoundMoney(order.NetAmount-positionSum);
+        if(Math.Abs(gap)>=.005m)
         {
             // The gap is the order discount when adding the order discount back cancels it to under
             // a cent. Example: gap -10.00 plus discount 10.00 gives 0.00. Only then are the extra
             // lines labelled as a discount; any other gap is labelled as an order adjustment.
-            bool hasRealDiscount=order.DiscountAmount>0m&&Math.Abs(historicalDifference+order.DiscountAmount)<.01m;
+            bool hasRealDiscount=order.DiscountAmount>0m&&Math.Abs(gap+order.DiscountAmount)<.01m;
             decimal discountPercent=MoneyMath.CalculateDiscountPercent(positionSum,order.DiscountAmount);
             // The invoice lines so far are the order's items, or the fallback line when the order
             // has none; the gap is spread over their VAT rates, so a fallback line carries it at
             // the order's rate.
             foreach(var part in MoneyMath.AllocateByVatRate(invoice.Items.Select(item=>(
-                    item.Quantity,item.UnitPrice,item.VatRate)),historicalDifference))
+                    item.Quantity,item.UnitPrice,item.VatRate)),gap))
             {
                 invoice.Items.Add(new InvoiceItem{Position=invoice.Items.Count+1,
                     Description=hasRealDiscount
