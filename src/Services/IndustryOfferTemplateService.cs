@@ -4,7 +4,7 @@ using ZalriTia.Models;
 namespace ZalriTia.Services;
 
 /// <summary>
-/// Vorgefertigte Angebotsbausteine je Gewerk mit Katalogpositionen aus vSetup.
+/// Vorgefertigte Angebotsbausteine je Gewerk mit Katalogpositionen aus dem Starterkatalog des Gewerks.
 /// </summary>
 public static class IndustryOfferTemplateService
 {
