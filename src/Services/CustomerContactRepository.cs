@@ -86,10 +86,10 @@ public static class CustomerContactRepository
             "$CustomerId",
             customerId);
 
-        using var r =
+        using var reader =
             cmd.ExecuteReader();
 
-        while(r.Read())
+        while(reader.Read())
         {
             // NULL text columns are read as "" and a NULL IsMainContact as false, so callers never
             // get null strings.
@@ -97,63 +97,63 @@ public static class CustomerContactRepository
                 new CustomerContact
                 {
                     Id =
-                        r.GetInt32(
-                        r.GetOrdinal(
+                        reader.GetInt32(
+                        reader.GetOrdinal(
                         "Id")),
 
                     CustomerId =
-                        r.GetInt32(
-                        r.GetOrdinal(
+                        reader.GetInt32(
+                        reader.GetOrdinal(
                         "CustomerId")),
 
                     FirstName =
                         GetString(
-                        r,
+                        reader,
                         "FirstName"),
 
                     LastName =
                         GetString(
-                        r,
+                        reader,
                         "LastName"),
 
                     Position =
                         GetString(
-                        r,
+                        reader,
                         "Position"),
 
                     Phone =
                         GetString(
-                        r,
+                        reader,
                         "Phone"),
 
                     Mobile =
                         GetString(
-                        r,
+                        reader,
                         "Mobile"),
 
                     Email =
                         GetString(
-                        r,
+                        reader,
                         "Email"),
 
                     IsMainContact =
                         GetInt(
-                        r,
+                        reader,
                         "IsMainContact")==1,
 
                     Notes =
                         GetString(
-                        r,
+                        reader,
                         "Notes"),
 
                     CreatedAt =
                         GetString(
-                        r,
+                        reader,
                         "CreatedAt"),
 
                     UpdatedAt =
                         GetString(
-                        r,
+                        reader,
                         "UpdatedAt")
                 });
         }
@@ -180,7 +180,7 @@ public static class CustomerContactRepository
 
     private static
     void Insert(
-        CustomerContact c)
+        CustomerContact contact)
     {
         using var conn =
             new SqliteConnection(
@@ -224,17 +224,17 @@ SELECT last_insert_rowid();";
 
         AddParameters(
             cmd,
-            c,
+            contact,
             true);
 
-        c.Id =
+        contact.Id =
             Convert.ToInt32(
                 cmd.ExecuteScalar());
     }
 
     private static
     void Update(
-        CustomerContact c)
+        CustomerContact contact)
     {
         using var conn =
             new SqliteConnection(
@@ -264,12 +264,12 @@ WHERE Id=$Id;";
 
         cmd.Parameters.AddWithValue(
             "$Id",
-            c.Id);
+            contact.Id);
 
         // AddParameters also binds $CustomerId and $CreatedAt, which this statement does not use.
         AddParameters(
             cmd,
-            c,
+            contact,
             false);
 
         cmd.ExecuteNonQuery();
@@ -305,7 +305,7 @@ WHERE Id=$Id;";
     private static
     void AddParameters(
         SqliteCommand cmd,
-        CustomerContact c,
+        CustomerContact contact,
         bool isNew)
     {
         // Local time is used as sortable text, for example "2024-03-05 14:07:09" style; CreatedAt
@@ -316,46 +316,46 @@ WHERE Id=$Id;";
 
         cmd.Parameters.AddWithValue(
             "$CustomerId",
-            c.CustomerId);
+            contact.CustomerId);
 
         // Null fields are stored as "", so rows written here never hold NULL text.
         cmd.Parameters.AddWithValue(
             "$FirstName",
-            c.FirstName??"");
+            contact.FirstName??"");
 
         cmd.Parameters.AddWithValue(
             "$LastName",
-            c.LastName??"");
+            contact.LastName??"");
 
         cmd.Parameters.AddWithValue(
             "$Position",
-            c.Position??"");
+            contact.Position??"");
 
         cmd.Parameters.AddWithValue(
             "$Phone",
-            c.Phone??"");
+            contact.Phone??"");
 
         cmd.Parameters.AddWithValue(
             "$Mobile",
-            c.Mobile??"");
+            contact.Mobile??"");
 
         cmd.Parameters.AddWithValue(
             "$Email",
-            c.Email??"");
+            contact.Email??"");
 
         cmd.Parameters.AddWithValue(
             "$IsMainContact",
-            c.IsMainContact==true?1:0);
+            contact.IsMainContact==true?1:0);
 
         cmd.Parameters.AddWithValue(
             "$Notes",
-            c.Notes??"");
+            contact.Notes??"");
 
         cmd.Parameters.AddWithValue(
             "$CreatedAt",
             isNew
                 ? now
-                : c.CreatedAt);
+                : contact.CreatedAt);
 
         cmd.Parameters.AddWithValue(
             "$UpdatedAt",
@@ -364,31 +364,31 @@ WHERE Id=$Id;";
 
     private static
     string GetString(
-        SqliteDataReader r,
+        SqliteDataReader reader,
         string name)
     {
         int ordinal =
-            r.GetOrdinal(name);
+            reader.GetOrdinal(name);
 
         return
-            r.IsDBNull(ordinal)
+            reader.IsDBNull(ordinal)
                 ? ""
-                : r.GetString(
+                : reader.GetString(
                   ordinal);
     }
 
     private static
     int GetInt(
-        SqliteDataReader r,
+        SqliteDataReader reader,
         string name)
     {
         int ordinal =
-            r.GetOrdinal(name);
+            reader.GetOrdinal(name);
 
         return
-            r.IsDBNull(ordinal)
+            reader.IsDBNull(ordinal)
                 ? 0
-                : r.GetInt32(
+                : reader.GetInt32(
                   ordinal);
     }
 }

@@ -151,7 +151,7 @@ namespace ZalriTia.Services
         }
 
         private static void Insert(
-            CustomerProject p)
+            CustomerProject project)
         {
             // Local time, stored as sortable text, for example 2024-03-05 14:07:09; the same value
             // fills CreatedAt and UpdatedAt on insert.
@@ -176,43 +176,43 @@ namespace ZalriTia.Services
 
             command.Parameters.AddWithValue(
                 "$CustomerId",
-                p.CustomerId);
+                project.CustomerId);
 
             command.Parameters.AddWithValue(
                 "$ProjectNumber",
-                p.ProjectNumber ?? "");
+                project.ProjectNumber ?? "");
 
             command.Parameters.AddWithValue(
                 "$Title",
-                p.Title ?? "");
+                project.Title ?? "");
 
             command.Parameters.AddWithValue(
                 "$ProjectType",
-                p.ProjectType ?? "");
+                project.ProjectType ?? "");
 
             command.Parameters.AddWithValue(
                 "$Status",
-                p.Status ?? "");
+                project.Status ?? "");
 
             command.Parameters.AddWithValue(
                 "$Location",
-                p.Location ?? "");
+                project.Location ?? "");
 
             command.Parameters.AddWithValue(
                 "$StartDate",
-                p.StartDate ?? "");
+                project.StartDate ?? "");
 
             command.Parameters.AddWithValue(
                 "$DueDate",
-                p.DueDate ?? "");
+                project.DueDate ?? "");
 
             command.Parameters.AddWithValue(
                 "$EstimatedAmount",
-                p.EstimatedAmount);
+                project.EstimatedAmount);
 
             command.Parameters.AddWithValue(
                 "$Notes",
-                p.Notes ?? "");
+                project.Notes ?? "");
 
             command.Parameters.AddWithValue(
                 "$CreatedAt",
@@ -228,7 +228,7 @@ namespace ZalriTia.Services
         }
 
         private static void Update(
-            CustomerProject p)
+            CustomerProject project)
         {
             var now =
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -259,16 +259,16 @@ namespace ZalriTia.Services
             UpdatedAt=$UpdatedAt
             WHERE Id=$Id;";
 
-            command.Parameters.AddWithValue("$Id", p.Id);
-            command.Parameters.AddWithValue("$ProjectNumber", p.ProjectNumber ?? "");
-            command.Parameters.AddWithValue("$Title", p.Title ?? "");
-            command.Parameters.AddWithValue("$ProjectType", p.ProjectType ?? "");
-            command.Parameters.AddWithValue("$Status", p.Status ?? "");
-            command.Parameters.AddWithValue("$Location", p.Location ?? "");
-            command.Parameters.AddWithValue("$StartDate", p.StartDate ?? "");
-            command.Parameters.AddWithValue("$DueDate", p.DueDate ?? "");
-            command.Parameters.AddWithValue("$EstimatedAmount", p.EstimatedAmount);
-            command.Parameters.AddWithValue("$Notes", p.Notes ?? "");
+            command.Parameters.AddWithValue("$Id", project.Id);
+            command.Parameters.AddWithValue("$ProjectNumber", project.ProjectNumber ?? "");
+            command.Parameters.AddWithValue("$Title", project.Title ?? "");
+            command.Parameters.AddWithValue("$ProjectType", project.ProjectType ?? "");
+            command.Parameters.AddWithValue("$Status", project.Status ?? "");
+            command.Parameters.AddWithValue("$Location", project.Location ?? "");
+            command.Parameters.AddWithValue("$StartDate", project.StartDate ?? "");
+            command.Parameters.AddWithValue("$DueDate", project.DueDate ?? "");
+            command.Parameters.AddWithValue("$EstimatedAmount", project.EstimatedAmount);
+            command.Parameters.AddWithValue("$Notes", project.Notes ?? "");
             command.Parameters.AddWithValue("$UpdatedAt", now);
 
             command.ExecuteNonQuery();

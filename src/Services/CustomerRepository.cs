@@ -402,7 +402,7 @@ namespace ZalriTia.Services
         // ==========================================
 
         private static void Insert(
-            Customer c)
+            Customer customer)
         {
             using var connection =
                 new SqliteConnection(
@@ -487,7 +487,7 @@ namespace ZalriTia.Services
             // true makes CreatedAt the current time regardless of what the object holds.
             AddParameters(
                 command,
-                c,
+                customer,
                 true);
 
             command.ExecuteNonQuery();
@@ -498,7 +498,7 @@ namespace ZalriTia.Services
         // ==========================================
 
         private static void Update(
-            Customer c)
+            Customer customer)
         {
             using var connection =
                 new SqliteConnection(
@@ -548,14 +548,14 @@ namespace ZalriTia.Services
             // no Id parameter.
             command.Parameters.AddWithValue(
                 "$Id",
-                c.Id);
+                customer.Id);
 
             // false keeps the object's CreatedAt, falling back to now only when it is null, so the
             // insert-time stamp survives edits. $CreatedAt is bound even though this UPDATE never
             // uses it.
             AddParameters(
                 command,
-                c,
+                customer,
                 false);
 
             command.ExecuteNonQuery();
@@ -595,7 +595,7 @@ namespace ZalriTia.Services
 
         private static void AddParameters(
             SqliteCommand command,
-            Customer c,
+            Customer customer,
             bool isNew)
         {
             // One timestamp per save, so CreatedAt and UpdatedAt match exactly on insert.
@@ -605,129 +605,129 @@ namespace ZalriTia.Services
 
             command.Parameters.AddWithValue(
                 "$CustomerNumber",
-                c.CustomerNumber ?? "");
+                customer.CustomerNumber ?? "");
 
             command.Parameters.AddWithValue(
                 "$CompanyName",
-                c.CompanyName ?? "");
+                customer.CompanyName ?? "");
 
             command.Parameters.AddWithValue(
                 "$Salutation",
-                DocumentEmailTemplateService.NormalizeSalutation(c.Salutation));
+                DocumentEmailTemplateService.NormalizeSalutation(customer.Salutation));
 
             command.Parameters.AddWithValue(
                 "$ContactPerson",
-                c.ContactPerson ?? "");
+                customer.ContactPerson ?? "");
 
             command.Parameters.AddWithValue(
                 "$Phone",
-                c.Phone ?? "");
+                customer.Phone ?? "");
 
             command.Parameters.AddWithValue(
                 "$Mobile",
-                c.Mobile ?? "");
+                customer.Mobile ?? "");
 
             command.Parameters.AddWithValue(
                 "$Email",
-                c.Email ?? "");
+                customer.Email ?? "");
 
             command.Parameters.AddWithValue(
                 "$Website",
-                c.Website ?? "");
+                customer.Website ?? "");
 
             command.Parameters.AddWithValue(
                 "$Street",
-                c.Street ?? "");
+                customer.Street ?? "");
 
             command.Parameters.AddWithValue(
                 "$ZipCode",
-                c.ZipCode ?? "");
+                customer.ZipCode ?? "");
 
             command.Parameters.AddWithValue(
                 "$City",
-                c.City ?? "");
+                customer.City ?? "");
 
             // Null-only defaults: a null Country, Status or PaymentStatus gets a default value,
             // but an empty string is stored as an empty string.
             command.Parameters.AddWithValue(
                 "$Country",
-                c.Country ?? "Deutschland");
+                customer.Country ?? "Deutschland");
 
             command.Parameters.AddWithValue(
                 "$VatId",
-                c.VatId ?? "");
+                customer.VatId ?? "");
 
             command.Parameters.AddWithValue(
                 "$TaxNumber",
-                c.TaxNumber ?? "");
+                customer.TaxNumber ?? "");
 
             command.Parameters.AddWithValue(
                 "$CustomerType",
-                c.CustomerType ?? "");
+                customer.CustomerType ?? "");
 
             command.Parameters.AddWithValue(
                 "$CustomerGroup",
-                c.CustomerGroup ?? "");
+                customer.CustomerGroup ?? "");
 
             command.Parameters.AddWithValue(
                 "$PriceGroup",
-                c.PriceGroup ?? "");
+                customer.PriceGroup ?? "");
 
             command.Parameters.AddWithValue(
                 "$Status",
-                c.Status ?? "Aktiv");
+                customer.Status ?? "Aktiv");
 
             command.Parameters.AddWithValue(
                 "$PaymentStatus",
-                c.PaymentStatus ?? "OK");
+                customer.PaymentStatus ?? "OK");
 
             command.Parameters.AddWithValue(
                 "$PaymentTerm",
-                c.PaymentTerm ?? "");
+                customer.PaymentTerm ?? "");
 
             // Written as 1 or 0 so that the read side, which checks for exactly 1, gets the same
             // value back.
             command.Parameters.AddWithValue(
                 "$IsActive",
-                c.IsActive != false ? 1 : 0);
+                customer.IsActive != false ? 1 : 0);
 
             command.Parameters.AddWithValue(
                 "$CreatedBy",
-                c.CreatedBy ?? "");
+                customer.CreatedBy ?? "");
 
             command.Parameters.AddWithValue(
                 "$LastEditedBy",
-                c.LastEditedBy ?? "");
+                customer.LastEditedBy ?? "");
 
             command.Parameters.AddWithValue(
                 "$LastContactDate",
-                c.LastContactDate ?? "");
+                customer.LastContactDate ?? "");
 
             command.Parameters.AddWithValue(
                 "$TotalProjects",
-                c.TotalProjects);
+                customer.TotalProjects);
 
             command.Parameters.AddWithValue(
                 "$TotalOffers",
-                c.TotalOffers);
+                customer.TotalOffers);
 
             command.Parameters.AddWithValue(
                 "$TotalInvoices",
-                c.TotalInvoices);
+                customer.TotalInvoices);
 
             command.Parameters.AddWithValue(
                 "$OpenAmount",
-                c.OpenAmount);
+                customer.OpenAmount);
 
             command.Parameters.AddWithValue(
                 "$Notes",
-                c.Notes ?? "");
+                customer.Notes ?? "");
 
             command.Parameters.AddWithValue(
                 "$CreatedAt",
                 isNew
                     ? now
-                    : c.CreatedAt ?? now);
+                    : customer.CreatedAt ?? now);
 
             command.Parameters.AddWithValue(
                 "$UpdatedAt",
