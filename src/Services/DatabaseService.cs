@@ -12,11 +12,11 @@ public static partial class DatabaseService
     /// </summary>
     public static void Initialize()
     {
-        using var c = new SqliteConnection(ConnectionString);
-        c.Open();
+        using var connection = new SqliteConnection(ConnectionString);
+        connection.Open();
 
         // Dates in this schema are stored as TEXT, as with CreatedAt here.
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Customers (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 CompanyName TEXT NOT NULL,
@@ -29,7 +29,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Offers (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -68,7 +68,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS OfferItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 OfferId INTEGER NOT NULL,
@@ -84,7 +84,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS CatalogItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ItemType TEXT NOT NULL DEFAULT 'Material',
@@ -105,7 +105,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS OfferTemplates (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 Name TEXT NOT NULL,
@@ -116,7 +116,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS OfferTemplateItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 TemplateId INTEGER NOT NULL,
@@ -132,12 +132,12 @@ public static partial class DatabaseService
             );
             """);
         // Speeds up loading a template's items, which are fetched by TemplateId.
-        Execute(c, """
+        Execute(connection, """
             CREATE INDEX IF NOT EXISTS IX_OfferTemplateItems_TemplateId
                 ON OfferTemplateItems(TemplateId);
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS SalesOrders (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -180,7 +180,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS SalesOrderItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 SalesOrderId INTEGER NOT NULL,
@@ -197,7 +197,7 @@ public static partial class DatabaseService
 
         // One row per year; LastNumber holds the last sequence value issued in that year, starting
         // from 0.
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS SalesOrderNumberSequences (
                 OrderYear INTEGER PRIMARY KEY,
                 LastNumber INTEGER NOT NULL DEFAULT 0
@@ -205,7 +205,7 @@ public static partial class DatabaseService
             """);
         // One order per offer (unique OfferId) and globally unique order numbers. Inserting a
         // second order for the same offer fails.
-        Execute(c, """
+        Execute(connection, """
             CREATE UNIQUE INDEX IF NOT EXISTS IX_SalesOrders_OrderNumber
                 ON SalesOrders(OrderNumber);
                 CREATE UNIQUE INDEX IF NOT EXISTS IX_SalesOrders_OfferId
@@ -219,7 +219,7 @@ public static partial class DatabaseService
         // and the texts, stay editable. Orders can never be deleted. Inserting items checks the
         // parent's IsLocked, and since IsLocked defaults to 1, an order must be inserted with
         // IsLocked=0 for items to be added afterwards.
-        Execute(c, """
+        Execute(connection, """
             CREATE TRIGGER IF NOT EXISTS TR_SalesOrders_BlockCommercialUpdate
                 BEFORE UPDATE ON SalesOrders
                 WHEN NEW.ProjectId IS NOT OLD.ProjectId
@@ -271,15 +271,15 @@ public static partial class DatabaseService
             """);
 
         // Migration for existing databases
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN ServiceType TEXT;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN MaterialCost REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN WorkHours REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN HourlyRate REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN DiscountAmount REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN ServiceType TEXT;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN MaterialCost REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN WorkHours REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN HourlyRate REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN DiscountAmount REAL NOT NULL DEFAULT 0;");
 
         // Projekt-Datenbank
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Projects (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectNumber TEXT NOT NULL,
@@ -296,14 +296,14 @@ public static partial class DatabaseService
             );
             """);
 
-        TryExecute(c, "ALTER TABLE Projects ADD COLUMN ServiceType TEXT;");
-        TryExecute(c, "ALTER TABLE Projects ADD COLUMN Location TEXT;");
-        TryExecute(c, "ALTER TABLE Projects ADD COLUMN ContactName TEXT;");
-        TryExecute(c, "ALTER TABLE Projects ADD COLUMN Notes TEXT;");
-        TryExecute(c, "ALTER TABLE Projects ADD COLUMN FolderPath TEXT;");
+        TryExecute(connection, "ALTER TABLE Projects ADD COLUMN ServiceType TEXT;");
+        TryExecute(connection, "ALTER TABLE Projects ADD COLUMN Location TEXT;");
+        TryExecute(connection, "ALTER TABLE Projects ADD COLUMN ContactName TEXT;");
+        TryExecute(connection, "ALTER TABLE Projects ADD COLUMN Notes TEXT;");
+        TryExecute(connection, "ALTER TABLE Projects ADD COLUMN FolderPath TEXT;");
 
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Invoices (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -326,7 +326,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS InvoiceItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 InvoiceId INTEGER NOT NULL,
@@ -341,14 +341,14 @@ public static partial class DatabaseService
             """);
 
         // Same per-year counter scheme as the order sequence, kept separately for invoice numbers.
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS InvoiceNumberSequences (
                 InvoiceYear INTEGER PRIMARY KEY,
                 LastNumber INTEGER NOT NULL DEFAULT 0
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS InvoiceAuditEvents (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 InvoiceId INTEGER NOT NULL,
@@ -361,7 +361,7 @@ public static partial class DatabaseService
 
         // The primary key on SalesOrderId allows one invoice per order, and the unique InvoiceId
         // allows one order per invoice, so the link is one-to-one.
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS SalesOrderInvoiceLinks (
                 SalesOrderId INTEGER PRIMARY KEY,
                 InvoiceId INTEGER NOT NULL UNIQUE,
@@ -371,7 +371,7 @@ public static partial class DatabaseService
             );
             """);
 
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS ProductionTasks (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 SalesOrderId INTEGER NOT NULL,
@@ -398,7 +398,7 @@ public static partial class DatabaseService
             """);
         // The partial unique index lets each order position produce at most one task. Tasks with
         // SourcePosition 0 are not tied to a position, so any number of them may exist per order.
-        Execute(c, """
+        Execute(connection, """
             CREATE INDEX IF NOT EXISTS IX_ProductionTasks_Planning
                 ON ProductionTasks(Status,PlannedDate,Priority);
                 CREATE INDEX IF NOT EXISTS IX_ProductionTasks_Order
@@ -409,7 +409,7 @@ public static partial class DatabaseService
             """);
 
         // CRM-Aktivitäten pro Projekt
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS CrmActivities (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -426,10 +426,10 @@ public static partial class DatabaseService
             """);
         // Each of these ProjectId columns defaults to 0 for rows that existed before the column
         // was added.
-        TryExecute(c, "ALTER TABLE CrmActivities ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE CrmActivities ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
 
         // Termin-Datenbank
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS ScheduleItems (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -449,12 +449,12 @@ public static partial class DatabaseService
                 CreatedAt TEXT NOT NULL
             );
             """);
-        TryExecute(c, "ALTER TABLE ScheduleItems ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE ScheduleItems ADD COLUMN LinkedOrderId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE ScheduleItems ADD COLUMN LinkedOrderNumber TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE ScheduleItems ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE ScheduleItems ADD COLUMN LinkedOrderId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE ScheduleItems ADD COLUMN LinkedOrderNumber TEXT NOT NULL DEFAULT '';");
 
         // Materialdatenbank
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Materials (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 Manufacturer TEXT,
@@ -478,7 +478,7 @@ public static partial class DatabaseService
             """);
         // A material has at most one row per width. Example: adding 137 cm twice for the same
         // material fails the UNIQUE constraint.
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS MaterialRollWidths (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 MaterialId INTEGER NOT NULL,
@@ -495,7 +495,7 @@ public static partial class DatabaseService
             """);
 
         // Aufmaßdatenbank
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS Measurements (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -518,10 +518,10 @@ public static partial class DatabaseService
                 CreatedAt TEXT NOT NULL
             );
             """);
-        TryExecute(c, "ALTER TABLE Measurements ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Measurements ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
 
         // Fotos
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS ProjectMedia (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -538,10 +538,10 @@ public static partial class DatabaseService
                 CreatedAt TEXT NOT NULL
             );
             """);
-        TryExecute(c, "ALTER TABLE ProjectMedia ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE ProjectMedia ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
 
         // Materialberechnung
-        Execute(c, """
+        Execute(connection, """
             CREATE TABLE IF NOT EXISTS MaterialCalculations (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 ProjectId INTEGER NOT NULL DEFAULT 0,
@@ -572,82 +572,82 @@ public static partial class DatabaseService
                 CreatedAt TEXT NOT NULL
             );
             """);
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN GrossAreaSqm REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN MaterialRollWidthId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN IsRotated INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN UseTransferFilm INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN TransferFilmPricePerSqm REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN TransferFilmCost REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingLevel TEXT NOT NULL DEFAULT 'Simple';");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingMinutesPerSqm REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingTimeMinutes REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN TotalWorkHours REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN MachineMinutesPerMeter REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN MachineCostPerMinute REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN MachineRuntimeMinutes REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN MachineCost REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN WorkshopSurchargePercent REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN WorkshopSurchargeCost REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN UseAssembly INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningFlatFee REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningCost REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningWorkMinutes REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE MaterialCalculations ADD COLUMN AppliedCleaningWorkMinutes REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN GrossAreaSqm REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN MaterialRollWidthId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN IsRotated INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN UseTransferFilm INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN TransferFilmPricePerSqm REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN TransferFilmCost REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingLevel TEXT NOT NULL DEFAULT 'Simple';");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingMinutesPerSqm REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN WeedingTimeMinutes REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN TotalWorkHours REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN MachineMinutesPerMeter REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN MachineCostPerMinute REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN MachineRuntimeMinutes REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN MachineCost REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN WorkshopSurchargePercent REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN WorkshopSurchargeCost REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN UseAssembly INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningFlatFee REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningCost REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN CleaningWorkMinutes REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE MaterialCalculations ADD COLUMN AppliedCleaningWorkMinutes REAL NOT NULL DEFAULT 0;");
         // Lifecycle timestamps are not covered by the immutability trigger, so they can be filled
         // in on locked orders.
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN ProductionStartedAt TEXT;");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN ReadyAt TEXT;");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN CompletedAt TEXT;");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN CancelledAt TEXT;");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN ProductionStartedAt TEXT;");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN ReadyAt TEXT;");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN CompletedAt TEXT;");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN CancelledAt TEXT;");
 
         // Migrationen für Projekt/Service bei Rechnungen
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN ServiceType TEXT;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN NetAmount REAL NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN VatRate REAL NOT NULL DEFAULT 19;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN DueDate TEXT;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN Notes TEXT;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN ProjectId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN ServiceType TEXT;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN NetAmount REAL NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN VatRate REAL NOT NULL DEFAULT 19;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN DueDate TEXT;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN Notes TEXT;");
         // Added to existing files only, because the CREATE TABLE for Invoices has no IsLocked or
         // LockedAt. The triggers and the backfill below depend on these columns, so these ALTERs
         // must run before them.
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN IsLocked INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN LockedAt TEXT;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN PrintedAt TEXT;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN IsCancellation INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN OriginalInvoiceId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN CustomerId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientContact TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientStreet TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientZipCode TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientCity TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientCountry TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientEmail TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Offers ADD COLUMN RecipientPhone TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE SalesOrders ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN InvoiceType TEXT NOT NULL DEFAULT 'Standard';");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN SourceSalesOrderId INTEGER NOT NULL DEFAULT 0;");
-        TryExecute(c, "ALTER TABLE Invoices ADD COLUMN CancellationReason TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN IsLocked INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN LockedAt TEXT;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN PrintedAt TEXT;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN IsCancellation INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN OriginalInvoiceId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN CustomerId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientContact TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientStreet TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientZipCode TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientCity TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientCountry TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientEmail TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Offers ADD COLUMN RecipientPhone TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE SalesOrders ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN IntroductionText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN ClosingText TEXT NOT NULL DEFAULT '';");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN HideItemsTable INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN InvoiceType TEXT NOT NULL DEFAULT 'Standard';");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN SourceSalesOrderId INTEGER NOT NULL DEFAULT 0;");
+        TryExecute(connection, "ALTER TABLE Invoices ADD COLUMN CancellationReason TEXT NOT NULL DEFAULT '';");
         // Drop and recreate rather than IF NOT EXISTS, because the item update trigger created
         // above (or by an earlier run) would otherwise keep its stricter form. This version blocks
         // only changes to order, position, unit, quantity, prices and VAT on locked orders, so
         // Description can still be edited. It must run after the block above; on a new database
         // that trigger is created and replaced at once.
-        Execute(c, "DROP TRIGGER IF EXISTS TR_SalesOrderItems_BlockLockedUpdate;\n                CREATE TRIGGER TR_SalesOrderItems_BlockLockedUpdate\n                BEFORE UPDATE ON SalesOrderItems\n                WHEN EXISTS (SELECT 1 FROM SalesOrders WHERE Id=OLD.SalesOrderId AND IsLocked=1)\n                  AND (NEW.SalesOrderId IS NOT OLD.SalesOrderId\n                    OR NEW.Position IS NOT OLD.Position\n                    OR NEW.Unit IS NOT OLD.Unit\n                    OR NEW.Quantity IS NOT OLD.Quantity\n                    OR NEW.UnitPrice IS NOT OLD.UnitPrice\n                    OR NEW.UnitPriceCents IS NOT OLD.UnitPriceCents\n                    OR NEW.VatRate IS NOT OLD.VatRate)\n                BEGIN\n                    SELECT RAISE(ABORT, 'SALES_ORDER_IMMUTABLE');\n                END;");
+        Execute(connection, "DROP TRIGGER IF EXISTS TR_SalesOrderItems_BlockLockedUpdate;\n                CREATE TRIGGER TR_SalesOrderItems_BlockLockedUpdate\n                BEFORE UPDATE ON SalesOrderItems\n                WHEN EXISTS (SELECT 1 FROM SalesOrders WHERE Id=OLD.SalesOrderId AND IsLocked=1)\n                  AND (NEW.SalesOrderId IS NOT OLD.SalesOrderId\n                    OR NEW.Position IS NOT OLD.Position\n                    OR NEW.Unit IS NOT OLD.Unit\n                    OR NEW.Quantity IS NOT OLD.Quantity\n                    OR NEW.UnitPrice IS NOT OLD.UnitPrice\n                    OR NEW.UnitPriceCents IS NOT OLD.UnitPriceCents\n                    OR NEW.VatRate IS NOT OLD.VatRate)\n                BEGIN\n                    SELECT RAISE(ABORT, 'SALES_ORDER_IMMUTABLE');\n                END;");
 
         // Maps any localized or free-text status onto the five canonical values; anything
         // unrecognized, including NULL, becomes 'Open'. The WHERE skips rows already canonical, so
         // reruns touch nothing. Example: ' Bezahlt ' is trimmed and lowercased to 'bezahlt', which
         // becomes 'Paid'.
-        Execute(c, """
+        Execute(connection, """
             UPDATE Invoices
             SET Status = CASE
                 WHEN lower(trim(Status)) IN ('finalisiert','finalized','finalisé','finalizzato','kesinleştirildi') THEN 'Finalized'
@@ -667,7 +667,7 @@ public static partial class DatabaseService
 
         // Invoice numbers must be unique, but the partial index leaves '' out, so any number of
         // rows may hold an empty number.
-        Execute(c, """
+        Execute(connection, """
             CREATE UNIQUE INDEX IF NOT EXISTS IX_Invoices_InvoiceNumber
                 ON Invoices(InvoiceNumber)
                 WHERE InvoiceNumber <> '';
@@ -686,7 +686,7 @@ public static partial class DatabaseService
         // Dropped and recreated, like the order item trigger above, so the stricter form from an
         // earlier run or the migration is replaced. Its items cannot be inserted, changed or
         // removed either. Audit events can never be updated or deleted, so they are append-only.
-        Execute(c, """
+        Execute(connection, """
             DROP TRIGGER IF EXISTS TR_Invoices_BlockLockedUpdate;
             CREATE TRIGGER TR_Invoices_BlockLockedUpdate
                 BEFORE UPDATE OF Id,ProjectId,CustomerName,Title,ServiceType,NetAmount,NetAmountCents,VatRate,
