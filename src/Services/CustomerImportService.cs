@@ -71,13 +71,13 @@ namespace ZalriTia.Services
             using var connection = DatabaseConfiguration.CreateConnection();
             connection.Open();
             using var transaction = connection.BeginTransaction();
-            var nextNumbers = LoadExistingNumbers(connection, transaction);
+            var customerIdByNumber = LoadExistingNumbers(connection, transaction);
             var identities = LoadExistingIdentities(connection, transaction);
-            // Reverse of nextNumbers: customer id to its first-loaded number. The lookup runs in
+            // Reverse of customerIdByNumber: customer id to its first-loaded number. The lookup runs in
             // Id order and keeps the first row per number, so when one id holds several numbers,
             // First() takes the one inserted earliest.
-            var numberByCustomerId = nextNumbers.GroupBy(pair => pair.Value).ToDictionary(group => group.Key, group => group.First().Key);
-            var usedNumbers = new HashSet<string>(nextNumbers.Keys, StringComparer.OrdinalIgnoreCase);
+            var numberByCustomerId = customerIdByNumber.GroupBy(pair => pair.Value).ToDictionary(group => group.Key, group => group.First().Key);
+            var usedNumbers = new HashSet<string>(customerIdByNumber.Keys, StringComparer.OrdinalIgnoreCase);
             // Seed is one past the highest existing "KD-" number. With KD-000041 and KD-000007
             // stored, automatic numbering starts at 42.
             var nextAutomaticNumber = NextAutomaticSeed(usedNumbers);
@@ -93,7 +93,7 @@ namespace ZalriTia.Services
                 // A supplied customer number takes priority. The company-plus-email identity is
                 // consulted only when the number is absent or unknown, so a known number wins even
                 // if the email differs.
-                if (hasSuppliedNumber) nextNumbers.TryGetValue(supplied, out id);
+                if (hasSuppliedNumber) customerIdByNumber.TryGetValue(supplied, out id);
                 if (id == 0 && !string.IsNullOrEmpty(identity)) identities.TryGetValue(identity, out id);
                 if (id > 0)
                 {
@@ -107,12 +107,12 @@ namespace ZalriTia.Services
                     // matching the dictionary, so "kd-1" versus "KD-1" is not treated as a change.
                     if (numberByCustomerId.TryGetValue(id, out var oldNumber) &&
                         !string.Equals(oldNumber, number, StringComparison.OrdinalIgnoreCase))
-                        nextNumbers.Remove(oldNumber);
+                        customerIdByNumber.Remove(oldNumber);
                     // All three lookups are refreshed after each row so later rows in the same
                     // file see this row's effect. For example, a duplicate row with the same
                     // company and email updates the customer just inserted instead of adding a
                     // second one.
-                    nextNumbers[number] = id; numberByCustomerId[id] = number; usedNumbers.Add(number);
+                    customerIdByNumber[number] = id; numberByCustomerId[id] = number; usedNumbers.Add(number);
                     if (!string.IsNullOrEmpty(identity)) identities[identity] = id;
                     result.Updated++;
                 }
@@ -120,7 +120,7 @@ namespace ZalriTia.Services
                 {
                     var number = hasSuppliedNumber ? supplied : NextAutomaticNumber(usedNumbers, ref nextAutomaticNumber);
                     var newId = Insert(connection, transaction, row, mapping, number);
-                    nextNumbers[number] = newId; numberByCustomerId[newId] = number;
+                    customerIdByNumber[number] = newId; numberByCustomerId[newId] = number;
                     if (!string.IsNullOrEmpty(identity)) identities[identity] = newId;
                     usedNumbers.Add(number); result.Added++;
                 }
@@ -268,10 +268,10 @@ namespace ZalriTia.Services
             {
                 // Column names come from the fixed DatabaseColumns table and never from file text.
                 // ValidateMapping guarantees every key exists there.
-                var column = DatabaseColumns[field]; var p = "$" + field; sets.Add(column + "=" + p);
+                var column = DatabaseColumns[field]; var parameterName = "$" + field; sets.Add(column + "=" + parameterName);
                 // The customer number always uses the resolved number rather than the raw cell,
                 // which may be blank for an existing customer.
-                cmd.Parameters.AddWithValue(p, field.Equals("customerNumber", StringComparison.OrdinalIgnoreCase)
+                cmd.Parameters.AddWithValue(parameterName, field.Equals("customerNumber", StringComparison.OrdinalIgnoreCase)
                     ? number : field.Equals("salutation", StringComparison.OrdinalIgnoreCase) ? DocumentEmailTemplateService.NormalizeSalutation(Value(row, mapping, field))
                     : Value(row, mapping, field));
             }
