@@ -99,7 +99,7 @@ public static class DemoDataService
             new Project { ProjectNumber="PRJ-DEMO-002", CustomerName="Café Sonnenseite", Title="Schaufensterbeschriftung", ServiceType="Scheibentönung und Folierung", Status="Angebot", DueDate=DateTime.Today.AddDays(8).ToString("yyyy-MM-dd"), Location="Musterstadt", ContactName="Laura Sommer", Notes="Aufmaß vor Ort abgeschlossen." },
             new Project { ProjectNumber="PRJ-DEMO-003", CustomerName="Praxis Dr. Linde", Title="Praxisschild und Wegweiser", ServiceType="Schilder", Status="Montage", DueDate=DateTime.Today.AddDays(2).ToString("yyyy-MM-dd"), Location="Musterstadt", ContactName="Dr. Eva Linde", Notes="Alu-Dibond, matt laminiert." }
         };
-        foreach (var p in projects) DatabaseService.AddProject(p);
+        foreach (var project in projects) DatabaseService.AddProject(project);
     }
     /// <summary>
     /// Customers and projects are read back after saving so their database Ids can be linked; a
@@ -166,13 +166,13 @@ public static class DemoDataService
         // cycle through three slots, and only the first project gets a "Montage" ending at 12:00.
         for (int i = 0; i < projects.Count; i++)
         {
-            var p = projects[i];
+            var project = projects[i];
             var item = new ScheduleItem
             {
-                ProjectId = p.Id, AppointmentDate = DateTime.Today.AddDays(i + 1).ToString("yyyy-MM-dd"),
-                StartTime = times[i % times.Length], EndTime = i == 0 ? "12:00" : "15:30", CustomerName = p.CustomerName,
-                ProjectTitle = p.Title, AppointmentType = i == 0 ? "Montage" : "Aufmaß", InstallerName = "Demo-Team",
-                Location = p.Location, Status = "Geplant", Notes = "DEMO-Termin – keine echte Planung."
+                ProjectId = project.Id, AppointmentDate = DateTime.Today.AddDays(i + 1).ToString("yyyy-MM-dd"),
+                StartTime = times[i % times.Length], EndTime = i == 0 ? "12:00" : "15:30", CustomerName = project.CustomerName,
+                ProjectTitle = project.Title, AppointmentType = i == 0 ? "Montage" : "Aufmaß", InstallerName = "Demo-Team",
+                Location = project.Location, Status = "Geplant", Notes = "DEMO-Termin – keine echte Planung."
             };
             DatabaseService.AddScheduleItem(item);
         }
