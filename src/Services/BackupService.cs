@@ -72,7 +72,7 @@ public static class BackupService
                 $"Erstellt: {DateTime.Now:yyyy-MM-dd HH:mm:ss}" +
                 $"{Environment.NewLine}" +
                 $"Schema-Version: " +
-                $"{15}" +
+                $"{DatabaseIntegrityService.CurrentSchemaVersion}" +
                 $"{Environment.NewLine}");
 
             ZipFile.CreateFromDirectory(
@@ -329,7 +329,7 @@ public static class BackupService
         // Accepts older schemas, since migration can raise them later, but rejects anything newer
         // than 15, the version this code writes into backup-info.txt.
         if (schemaVersion
-            > 15)
+            > DatabaseIntegrityService.CurrentSchemaVersion)
         {
             throw new InvalidDataException(
                 "BACKUP_SCHEMA_TOO_NEW");
