@@ -145,7 +145,7 @@ public static class DemoDataService
         var invoice = new Invoice
         {
             ProjectId = invoiceProject?.Id ?? 0, InvoiceNumber = "RE-DEMO-0001", CustomerName = "Praxis Dr. Linde", Title = "Praxisschild und Wegweiser",
-            ServiceType = "Schilder", VatRate = 19, DueDate = DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), Status = "Open", Notes = "DEMO – NICHT GÜLTIG",
+            ServiceType = "Schilder", VatRate = 19, DueDate = DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), Status = InvoiceStatusCodes.Open, Notes = "DEMO – NICHT GÜLTIG",
             Items = [new InvoiceItem { Position=1, Description="Alu-Dibond-Praxisschild inklusive Druck und Montage", Unit="Pauschal", Quantity=1, UnitPrice=560, VatRate=19 }]
         };
         InvoiceComplianceService.SaveNew(invoice);
@@ -153,7 +153,7 @@ public static class DemoDataService
         {
             ProjectId = projects.FirstOrDefault(p => p.CustomerName == "Autohaus König")?.Id ?? 0,
             InvoiceNumber = "RE-DEMO-0002", CustomerName = "Autohaus König", Title = "Teilproduktion Fahrzeugbeschriftung",
-            ServiceType = "Fahrzeugbeschriftung", VatRate = 19, DueDate = DateTime.Today.AddDays(10).ToString("yyyy-MM-dd"), Status = "Open", Notes = "DEMO – NICHT GÜLTIG",
+            ServiceType = "Fahrzeugbeschriftung", VatRate = 19, DueDate = DateTime.Today.AddDays(10).ToString("yyyy-MM-dd"), Status = InvoiceStatusCodes.Open, Notes = "DEMO – NICHT GÜLTIG",
             Items = [new InvoiceItem { Position=1, Description="Folienproduktion und Datenaufbereitung", Unit="Pauschal", Quantity=1, UnitPrice=645, VatRate=19 }]
         };
         InvoiceComplianceService.SaveNew(invoice2);
