@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using System;
 using System.Linq;
+using ZalriTia.Models;
 
 namespace ZalriTia.Services;
 
@@ -139,7 +140,7 @@ public static class DatabaseNumberService
         RepairLegacyWorkflowNumbers(
             connection,
             transaction,
-            "PrepaymentRequest",
+            WorkflowDocumentTypeCodes.PrepaymentRequest,
             "VKA",
             settings.PrepaymentInvoicePrefix,
             settings.PrepaymentInvoiceStartNumber,
@@ -150,7 +151,7 @@ public static class DatabaseNumberService
         RepairLegacyWorkflowNumbers(
             connection,
             transaction,
-            "PartialInvoice",
+            WorkflowDocumentTypeCodes.PartialInvoice,
             "AR",
             settings.PartialInvoicePrefix,
             settings.PartialInvoiceStartNumber,
