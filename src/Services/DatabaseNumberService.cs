@@ -208,7 +208,7 @@ public static class DatabaseNumberService
         command.Parameters.AddWithValue("$Prefix", prefix + "%");
 
         using var reader = command.ExecuteReader();
-        var usedNumbers = new System.Collections.Generic.HashSet<int>();
+        var usedNumbers = new HashSet<int>();
         while (reader.Read())
         {
             var number = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
@@ -259,7 +259,7 @@ public static class DatabaseNumberService
             {
                 return number;
             }
-            System.Threading.Thread.Sleep(1);
+            Thread.Sleep(1);
         }
 
         // Reached only when all 100 candidates were already taken.
@@ -370,7 +370,7 @@ public static class DatabaseNumberService
         DocumentNumberType numberType,
         bool updateLinkedInvoice)
     {
-        var rows = new System.Collections.Generic.List<(
+        var rows = new List<(
             int DocumentId,
             int InvoiceId,
             int Year)>();

@@ -95,7 +95,7 @@ namespace ZalriTia.Services
             command.Parameters.AddWithValue("$Notes", activity.Notes);
             // CreatedAt is stamped here in local time as a sortable "yyyy-MM-dd HH:mm:ss" string.
             // The value on the activity object is ignored.
-            command.Parameters.AddWithValue("$CreatedAt", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            command.Parameters.AddWithValue("$CreatedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             activity.Id = Convert.ToInt32(command.ExecuteScalar());
         }
@@ -246,7 +246,7 @@ public static void UpdateCrmActivity(CrmActivity activity)
             command.Parameters.AddWithValue("$Notes", item.Notes);
             // Local time in the same text format that CrmActivities uses. Any CreatedAt already on
             // the item is not written.
-            command.Parameters.AddWithValue("$CreatedAt", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            command.Parameters.AddWithValue("$CreatedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             item.Id = Convert.ToInt32(command.ExecuteScalar());
         }

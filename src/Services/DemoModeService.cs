@@ -22,7 +22,7 @@ public static class DemoModeService
             // An explicit override folder wins and is made absolute, so relative values resolve
             // against the current working directory.
             if (!string.IsNullOrWhiteSpace(value)) return Path.GetFullPath(value);
-            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "ZalriTiaBeta", "Demo");
         }
     }
@@ -34,7 +34,7 @@ public static class DemoModeService
         // documents land inside the demo folder; they affect only this process and any child it
         // starts.
         Environment.SetEnvironmentVariable(DataDirectoryVariable, DemoFolder);
-        Environment.SetEnvironmentVariable(ProjectsDirectoryVariable, System.IO.Path.Combine(DemoFolder, "Dokumente"));
+        Environment.SetEnvironmentVariable(ProjectsDirectoryVariable, Path.Combine(DemoFolder, "Dokumente"));
     }
     public static LicenseInfo CreateDemoLicense() => new()
     {
