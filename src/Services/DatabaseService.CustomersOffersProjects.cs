@@ -788,9 +788,7 @@ public static partial class DatabaseService
     public static void AddProject(Project project)
     {
         Initialize();
-        var folderPath = ProjectFolderService.CreateProjectFolder(project.Title);
-
-        project.FolderPath = folderPath;
+        project.FolderPath = ProjectFolderService.CreateProjectFolder(project.Title);
 
         using var connection = new SqliteConnection(ConnectionString);
 
