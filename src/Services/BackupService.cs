@@ -327,9 +327,8 @@ public static class BackupService
         }
 
         // Accepts older schemas, since migration can raise them later, but rejects anything newer
-        // than 15, the version this code writes into backup-info.txt.
-        if (schemaVersion
-            > DatabaseIntegrityService.CurrentSchemaVersion)
+        // than CurrentSchemaVersion, the version this code writes into backup-info.txt.
+        if (schemaVersion > DatabaseIntegrityService.CurrentSchemaVersion)
         {
             throw new InvalidDataException(
                 "BACKUP_SCHEMA_TOO_NEW");
